@@ -1,0 +1,44 @@
+using System.Linq;
+
+namespace Obsarix.Lib.Dicom
+{
+    public class DicomChannel
+    {
+        public DicomChannel(DataSequence paletteColorSequence, string name)
+        {
+            this.Name = name;
+
+            this.RedDescriptor = paletteColorSequence.FindElements(
+                DataElement.ElementTag.RedPaletteColorLookupTableDescriptor).First().GetUInt16Array();
+            this.GreenDescriptor = paletteColorSequence.FindElements(
+                DataElement.ElementTag.GreenPaletteColorLookupTableDescriptor).First().GetUInt16Array();
+            this.BlueDescriptor = paletteColorSequence.FindElements(
+                DataElement.ElementTag.BluePaletteColorLookupTableDescriptor).First().GetUInt16Array();
+
+            this.RedTable = paletteColorSequence.FindElements(
+                DataElement.ElementTag.RedPaletteColorLookupTableData).First().GetUInt16Array();
+            this.GreenTable = paletteColorSequence.FindElements(
+                DataElement.ElementTag.GreenPaletteColorLookupTableData).First().GetUInt16Array();
+            this.BlueTable = paletteColorSequence.FindElements(
+                DataElement.ElementTag.BluePaletteColorLookupTableData).First().GetUInt16Array();
+        }
+
+        public string Name { get; protected set; }
+
+        protected ushort[] RedDescriptor { get; set; }
+        protected ushort[] GreenDescriptor { get; set; }
+        protected ushort[] BlueDescriptor { get; set; }
+        protected ushort[] RedTable { get; set; }
+        protected ushort[] GreenTable { get; set; }
+        protected ushort[] BlueTable { get; set; }
+
+        public System.Drawing.Color GetColor(int value)
+        {
+            ushort red = this.RedTable[value];
+            ushort green = this.GreenTable[value];
+            ushort blue = this.BlueTable[value];
+            return System.Drawing.Color.FromArgb(red, green, blue);
+        }
+
+    }
+}

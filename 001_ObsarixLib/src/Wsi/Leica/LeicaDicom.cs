@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using Obsarix.Lib.Dicom;
+using Obsarix.Lib.IO;
+
+namespace Obsarix.Lib.Wsi.Leica
+{
+    public class LeicaDicom : WholeSlideImage
+    {
+        #region Fields
+
+        private DicomDataset Dataset;
+
+        #endregion
+
+        #region Constructors
+
+        public LeicaDicom(StreamAccessor accessor) : base(accessor)
+        {
+            this.Dataset = new DicomDataset((object)this.Accessor as StreamAccessor);
+            this.FileFormat = Defines.Leica_ScanScopeXML;
+
+            switch (this.Dataset.Compression)
+            {
+                case DicomCompression.Jpeg:
+                    this.Compression = Defines.Jpeg;
+                    break;
+                case DicomCompression.Jpeg2000:
+                    this.Compression = Defines.Jpeg2000;
+                    break;
+                case DicomCompression.Uncompressed:
+                    this.Compression = Defines.Uncompressed;
+                    break;
+            }
+
+            this.TimeFrames = new List<TimeFrame>();
+            TimeFrame _timeFrame = new TimeFrame(this, 0);
+            this.TimeFrames.Add(_timeFrame);
+
+            this.Width = this.Dataset.Width;
+            this.Height = this.Dataset.Height;
+            this.MicrometresPerPixelX = this.Dataset.MicrometresPerPixelX;
+            this.MicrometresPerPixelY = this.Dataset.MicrometresPerPixelY;
+
+            foreach (var layerPair in this.Dataset.ZOffsets.Select((index, offset) => new { offset, index }).OrderBy(pair => pair.index))
+            {
+                ImageLayer _imageLayer = new ImageLayer(layerPair.offset, _timeFrame, this.Width, this.Height);
+                _timeFrame.Layers.Add(_imageLayer);
+
+                if (this.Dataset.Channels.Count == 0)
+                {
+                    Channel _channel = new Channel();
+                    _channel.Name = Defines.Default_Wet__RGB;
+                    _channel.Color = Color.White.ToArgb();
+                    _imageLayer.Channels.Add(_channel);
+                }
+                else
+                {
+                    _imageLayer.Channels.AddRange(this.Dataset.Channels);
+                }
+            }
+        }
+
+        public override string[] GetFileNames()
+        {
+            return this.Dataset.Directories.SelectMany(dir => dir.Layers).Select(layer => layer.Path).ToArray();
+        }
+
+        #endregion		
+
+        #region Methods
+
+        internal override async Task<Bitmap> ReadRegionAsync(int z, int zi, ChannelRenderOption[] channels, long x, long y, long w, long h, double scaleFactor)
+        {
+            Bitmap _return = await this.Dataset.ReadRegion(channels, this.Dataset.ZOffsets[zi], x, y, w, h, scaleFactor);
+
+            return _return;
+        }
+
+        internal override byte[] Hash()
+        {
+            using (MemoryStream _stream = new MemoryStream())
+            {
+                using (BinaryWriter _writer = new BinaryWriter(_stream))
+                {
+                    byte[] _signature = Encoding.UTF8.GetBytes(this.FileFormat);
+                    _stream.Write(_signature,0, _signature.Length);
+                    _writer.Write(this.Width);
+                    _writer.Write(this.Height);
+                    _writer.Write(this.PhysicalSize);
+
+                    using (Stream _imageStream = ((StreamAccessor)(object)Accessor).OpenRead(Accessor.Filename))
+                    {
+                        _signature = new byte[Math.Min(4096, _imageStream.Length)];
+                        _imageStream.Read(_signature, 0, (int)_signature.Length);
+                        _stream.Write(_signature, 0, _signature.Length);
+                    }
+
+                    return _stream.ToArray();
+                }
+            }
+        }
+
+        protected override void Dispose(bool freeManagedObjects) { }
+
+        #endregion
+    }
+}

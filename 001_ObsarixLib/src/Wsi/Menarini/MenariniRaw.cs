@@ -1,0 +1,187 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using Obsarix.Lib;
+using Obsarix.Lib.IO;
+using Obsarix.Lib.Recipes;
+
+namespace Obsarix.Lib.Wsi.Menarini
+{
+    public class MenariniRaw: WholeSlideImage
+    {
+
+        #region Fields
+
+        private int m_rows; private int Rows { get => m_rows; set => m_rows = value; }
+        private int m_columns; private int Columns { get => m_columns; set => m_columns = value; }
+        private int m_width; private int TileSize { get => m_width; set => m_width = value; }
+        private int m_height; private int TileHeight { get => m_height; set => m_height = value; }
+        private Dictionary<string, Dictionary<string, string>> m_sectionValues; private Dictionary<string, Dictionary<string, string>> SectionValues { get => m_sectionValues; set => m_sectionValues = value; }
+        private int m_overlap; private int Overlap { get => m_overlap; set => m_overlap = value; }
+        private int m_zoom; private int Zoom { get => m_zoom; set => m_zoom = value; }
+
+        #endregion
+
+        #region Constructors
+
+        public MenariniRaw(StreamAccessor accessor) : base(accessor)
+        {
+            this.BackgroundColor = Color.White;
+
+            if (!((StreamAccessor)(object)Accessor).FileExists(Accessor.Filename))
+                throw new UnrecognizedFormatException(Accessor.Filename);
+
+            using (Stream _stream = accessor.OpenRead(Accessor.Filename))
+            {
+                SectionValues = IniFiles.ReadIni(_stream);
+            }
+
+            this.MicrometresPerPixelX = 0.0;
+            this.MicrometresPerPixelY = 0.0;
+
+            try
+            {
+                this.Columns = int.Parse(this.SectionValues[Defines.LayoutCharacteristics][Defines.TileLayout_NTiles1]);
+                this.Rows = int.Parse(this.SectionValues[Defines.LayoutCharacteristics][Defines.TileLayout_NTiles2]);
+                this.TileSize = int.Parse(this.SectionValues[Defines.LayoutCharacteristics][Defines.ImageWidth]);
+                this.TileHeight = int.Parse(this.SectionValues[Defines.LayoutCharacteristics][Defines.ImageHeight]);
+                this.Overlap = int.Parse(this.SectionValues[Defines.LayoutCharacteristics][Defines.Overlap]);
+                this.Zoom = int.Parse(this.SectionValues[Defines.LayoutCharacteristics][Defines.Zoom]);
+
+                string zoom = Defines.ObjectiveMagnification;
+                if (this.SectionValues[Defines.LayoutCharacteristics].ContainsKey(zoom))
+                {
+                    int _zoom = int.Parse(this.SectionValues[Defines.LayoutCharacteristics][zoom]);
+                    if (_zoom > 0)
+                    {
+                        this.MicrometresPerPixelX = (_zoom * -0.0125) + 0.75;
+                        this.MicrometresPerPixelY = (_zoom * -0.0125) + 0.75;
+                    }
+                }
+            }
+            catch
+            {
+                throw new WsiException(Strings.CouldNotFindChapter);
+            }
+
+            this.Width = ((this.TileSize - this.Overlap) * (this.Columns - 1)) + this.TileSize;
+            this.Height = ((this.TileHeight - this.Overlap) * (this.Rows - 1)) + this.TileHeight;
+
+            if (this.Width <= 0 || this.Height <= 0)
+            {
+                this.Dispose();
+                throw new InvalidDimensionsException();                
+            }
+
+            this.TimeFrames = new List<TimeFrame>();
+            TimeFrame _tf = new TimeFrame(this, 0);
+            this.TimeFrames.Add(_tf);
+
+            ImageLayer _il = new ImageLayer(0, _tf, this.Width, this.Height);
+            _il.LayerID = 0;
+            _tf.Layers.Add(_il);
+            Channel _channel = new Channel();
+            _channel.Name = Defines.Default_Wet__RGB;
+            _channel.Color = Color.White.ToArgb();
+            _il.Channels.Add(_channel);
+
+            this.FileFormat = Defines.Format;
+            this.Compression = Defines.Tiled;
+        }
+
+        internal override async Task<Bitmap> ReadRegionAsync(int z, int zi, ChannelRenderOption[] channels, long x, long y, long w, long h, double scaleFactor)
+        {
+            Point _startTile = new Point((int)Math.Floor((double)x / (this.TileSize - this.Overlap)), (int)Math.Floor((double)y / (this.TileHeight - this.Overlap)));
+            Point _endTile = new Point((int)Math.Floor((double)(x - 1 + w) / (this.TileSize - this.Overlap)), (int)Math.Floor((double)(y - 1 + h) / (this.TileHeight - this.Overlap)));
+
+            if (_endTile.X == this.Columns) _endTile.X = this.Columns - 1;
+            if (_endTile.Y == this.Rows) _endTile.Y = this.Rows - 1;
+
+            Bitmap _return = new Bitmap((int)(Math.Round(w * scaleFactor)), (int)(Math.Round(h * scaleFactor)), PixelFormat.Format32bppPArgb);
+            BitmapData _returnData = _return.LockBits(new Rectangle(0, 0, _return.Width, _return.Height), ImageLockMode.WriteOnly, _return.PixelFormat);
+            Bild.fill(_returnData, this.BackgroundColor);
+
+            for (int col = _startTile.X; col <= _endTile.X; col++)
+            {
+                for (int row = _startTile.Y; row <= _endTile.Y; row++)
+                {
+                    int _tileIndex = (row * this.Columns) + col;
+                    int _tileX = col * (this.TileSize - this.Overlap);
+                    int _tileY = row * (this.TileHeight - this.Overlap);
+
+                    string filename = this.SectionValues[string.Format(Defines.IndividualTileSections, _tileIndex)][Defines.Wet__RGB];
+
+                    string path = Path.Combine(Path.GetDirectoryName(this.Accessor.Filename), filename);
+                    if (!((StreamAccessor)(object)Accessor).FileExists(path)) throw new WsiException(Strings.DataCorrupted);
+                    using (Stream _tileStream = ((StreamAccessor)(object)Accessor).OpenRead(path))
+                    {
+                        byte[] imageData = new byte[_tileStream.Length];
+                        _tileStream.Read(imageData, 0, (int)_tileStream.Length);
+
+                        using (Bitmap _tile = new Bitmap(this.TileHeight, this.TileSize, PixelFormat.Format24bppRgb))
+                        {
+                            BitmapData _data = _tile.LockBits(new Rectangle(0, 0, _tile.Width, _tile.Height), ImageLockMode.WriteOnly, _tile.PixelFormat);
+                            int _copyLength = (int)Math.Min((long)imageData.Length, (long)Math.Abs(_data.Stride) * _data.Height);
+                            System.Runtime.InteropServices.Marshal.Copy(imageData, 0, _data.Scan0, _copyLength);
+                            _tile.UnlockBits(_data);
+
+                            _tile.RotateFlip(RotateFlipType.Rotate270FlipNone);
+
+                            Point _intersect = new Point(Convert.ToInt32(Math.Max(0, ((_tileX - x) * scaleFactor))), Convert.ToInt32(Math.Max(0, ((_tileY - y) * scaleFactor))));
+                            Point _offset = new Point((int)Math.Max(0, x - _tileX), (int)Math.Max(0, y - _tileY));
+
+                            Bild.draw(_tile, new Rectangle(_offset.X, _offset.Y, (int)(this.TileSize - _offset.X), (int)(this.TileHeight - _offset.Y)), _returnData, new Rectangle(_intersect.X, _intersect.Y, Convert.ToInt32((this.TileSize - _offset.X) * scaleFactor), Convert.ToInt32((this.TileHeight - _offset.Y) * scaleFactor)));
+                        }
+                    }
+                }
+            }
+
+            _return.UnlockBits(_returnData);
+            return await Task.FromResult(_return);
+        }
+
+        #endregion
+
+        #region Methods
+        internal override byte[] Hash()
+        {
+            using (MemoryStream _stream = new MemoryStream())
+            {
+                using (BinaryWriter _writer = new BinaryWriter(_stream))
+                {
+                    byte[] _signature = Encoding.UTF8.GetBytes(this.FileFormat);
+                    _stream.Write(_signature,0, _signature.Length);
+                    _writer.Write(this.Width);
+                    _writer.Write(this.Height);
+                    _writer.Write(this.PhysicalSize);
+
+                    int _col = this.Rows / 2 * this.Columns + (this.Columns / 2);
+                    string _filename = this.SectionValues[string.Format(Defines.IndividualTileSections, _col)][Defines.Wet__RGB];
+                    string _path = Path.Combine(Path.GetDirectoryName(this.Accessor.Filename), _filename);
+
+                    if (!((StreamAccessor)(object)Accessor).FileExists(_path))
+                        throw new WsiException(Strings.DataCorrupted);
+
+                    using (Stream _tileStream = ((StreamAccessor)(object)Accessor).OpenRead(_path))
+                    {
+
+                        _signature = new byte[Math.Min(4096, _tileStream.Length)];
+                        _tileStream.Read(_signature, 0, (int)_signature.Length);
+                        _stream.Write(_signature, 0, _signature.Length);
+                    }
+
+                    return _stream.ToArray();
+                }
+            }
+        }
+
+        protected override void Dispose(bool freeManagedObjects) { }
+
+        #endregion
+    }
+}

@@ -1,0 +1,7 @@
+namespace RENNEDOR.Start.Models
+{
+    public class MyObsarixConnectedRequest
+    {
+        public string AccessToken { get; set; }
+    }
+}
