@@ -134,6 +134,7 @@ namespace RENNEDOR.Start
             services.AddControllersWithViews(options => {
                 options.RespectBrowserAcceptHeader = true;   
                 options.OutputFormatters.RemoveType<Microsoft.AspNetCore.Mvc.Formatters.StringOutputFormatter>();
+                options.Filters.Add<ErrorHandlingFilter>();
             }).AddJsonOptions(options => options.JsonSerializerOptions.PropertyNamingPolicy = null)
                 .AddRazorRuntimeCompilation();
             services.AddRazorPages();
@@ -201,7 +202,7 @@ namespace RENNEDOR.Start
 
             // Register the Swagger generator and the Swagger UI middlewares
             app.UseOpenApi();
-            app.UseSwaggerUi3(config => {
+            app.UseSwaggerUi(config => {
                 config.CustomJavaScriptPath = "/js/swagger.js";
                 config.DocumentTitle = "RENNEDOR.start API documentation";
             });

@@ -180,7 +180,7 @@ namespace Obsarix.Lib.Wsi
         /// <summary>
         /// A collection keeps no cache of its own and returns an empty array.
         /// </summary>
-        internal override byte[] GetFromCache()
+        internal override byte[] GetDescription()
         {
             return new byte[0] { };
         }
@@ -190,7 +190,7 @@ namespace Obsarix.Lib.Wsi
         /// of every intersecting slide and drawing it at its offset. Returns null when the scaled
         /// size rounds to zero.
         /// </summary>
-        internal override async Task<Bitmap> GetTileFromServer(int timeframe, int layer, ChannelRenderOption[] options, long left, long top, long width, long height, double bScale)
+        internal override async Task<Bitmap> ReadRegion(int timeframe, int layer, ChannelRenderOption[] options, long left, long top, long width, long height, double bScale)
         {
             int resizedWidth = Convert.ToInt32(Math.Round(width * bScale)), resizedHeight = Convert.ToInt32(Math.Round(height * bScale));
             if (resizedWidth <= 0 || resizedHeight <= 0)
@@ -259,7 +259,7 @@ namespace Obsarix.Lib.Wsi
                     {
                         // The region is converted back into source pixels by dividing by the unit
                         // ratio before it is requested.
-                        Bitmap tile = await Config.WholeSlideImageSources[intersection.WsiIndex].GetTileFromServer(timeframe, layer,
+                        Bitmap tile = await Config.WholeSlideImageSources[intersection.WsiIndex].ReadRegion(timeframe, layer,
                             slotToOptionMap.ToArray(),
                             Convert.ToInt64(leftU / xUnits),
                             Convert.ToInt64(topU / yUnits),
@@ -276,7 +276,7 @@ namespace Obsarix.Lib.Wsi
                         {
                             // Ceiling on the position and truncation on the size can leave the
                             // placed tile up to a pixel narrower or shifted at scaled edges.
-                            global::A.j.A(tile,
+                            Imaging.FasterBitmaps.Copy(tile,
                                     resultData,
                                     Convert.ToInt32(Math.Ceiling(channelTargetX * bScale)),
                                     Convert.ToInt32(Math.Ceiling(channelTargetY * bScale)),
@@ -347,7 +347,7 @@ namespace Obsarix.Lib.Wsi
                 maxH = Math.Max(maxH, Convert.ToInt32(element.Height * yUnits));
                 maxW = Math.Max(maxW, Convert.ToInt32(element.Width * xUnits));
 
-                if (Config.CollectionLayout == CollectionLayout.Horizontal)
+                if (Config.CollectionLayout == CollectionWsiConfig.CollectionLayouts.Horizontal)
                 {
                     curX += Convert.ToInt32(element.Width * xUnits) + Config.CollectionTileMargin;
                 }
@@ -358,7 +358,7 @@ namespace Obsarix.Lib.Wsi
 
                 if ((itemCount + 1) % itemsPerRow == 0)
                 {
-                    if (Config.CollectionLayout == CollectionLayout.Horizontal)
+                    if (Config.CollectionLayout == CollectionWsiConfig.CollectionLayouts.Horizontal)
                     {
                         // A new row starts below the tallest tile of the row just finished, plus
                         // the margin.

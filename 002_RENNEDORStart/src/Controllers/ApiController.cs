@@ -22,7 +22,6 @@ using RENNEDOR.Start.Models.RennedorCore;
 using System.Net.NetworkInformation;
 using static RENNEDOR.Start.Models.RootDirectories.RootDirectory;
 using Serilog;
-using RENNEDOR.Start.Models.Anonymization;
 using Obsarix.Lib.Anonymization;
 
 namespace RENNEDOR.Start.Controllers
@@ -818,7 +817,7 @@ namespace RENNEDOR.Start.Controllers
 
 			var (wsi, accessor) = slideHelper.FetchWsiAndAccessor(model.Path);
 
-			_ = Anonymizer.Anonymize(accessor as StreamAccessor, wsi, model.KeepCopyOriginal);
+			Anonymizer.Anonymize(accessor as StreamAccessor, wsi, model.KeepCopyOriginal);
 
 			return Ok(model.Path);
 		}
@@ -865,15 +864,15 @@ namespace RENNEDOR.Start.Controllers
 
 			foreach (var timeFrame in wsi.TimeFrames)
 			{
-				var tf = new TimeFrame() { TimeID = timeFrame.TimeID };
+				var tf = new Models.TimeFrame() { TimeID = timeFrame.TimeID };
 				foreach (var layer in timeFrame.Layers)
 				{
-					var l = new ImageLayer() { LayerID = layer.LayerID };
+					var l = new Models.ImageLayer() { LayerID = layer.LayerID };
 
 					int index = 0;
 					foreach (var channel in layer.Channels)
 					{
-						l.Channels.Add(new Channel()
+						l.Channels.Add(new Models.Channel()
 						{
 							ChannelID = index++,
 							Color = channel.Color.ToString("x8"),

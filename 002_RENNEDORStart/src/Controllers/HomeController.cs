@@ -10,7 +10,6 @@ using Microsoft.Extensions.Options;
 using Serilog;
 using Dropbox.Api;
 using System.Threading.Tasks;
-using RENNEDOR.Start.Models.HttpProcessor;
 using System.Collections.Generic;
 using System.Collections;
 using Awesome.Net.WritableOptions;

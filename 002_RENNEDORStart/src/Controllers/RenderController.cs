@@ -9,7 +9,6 @@ using RENNEDOR.Start.Models;
 using Obsarix.Lib;
 using Obsarix.Lib.Wsi;
 using Obsarix.Lib.Wsi.Render;
-using Obsarix.Lib.Wsi.Server;
 using Serilog;
 using System;
 using System.Drawing;
@@ -55,7 +54,7 @@ namespace RENNEDOR.Start.Controllers
             var isConnected = HttpContext.User.Identity.IsAuthenticated;
             // Each request gets its own RenderHelper, so format and quality changes never leak
             // between requests. The defaults are JPEG at quality 80.
-            RenderHelper renderHelper = new RenderHelper(slideHelper, appConfiguration.Tilesize, OutputImageFormat.JPEG, 80);
+            RenderHelper renderHelper = new RenderHelper(slideHelper, appConfiguration.Tilesize, OutputImageFormat.Jpeg, 80);
             if (AllowHeaderCORS(this.Request))
                 HttpContext.Response.Headers["Access-Control-Allow-Origin"] = "*";
             // Images from a network share are sent with headers that forbid caching in browsers
@@ -116,7 +115,7 @@ namespace RENNEDOR.Start.Controllers
             string format = null, int quality = -1)
         {
             var isConnected = HttpContext.User.Identity.IsAuthenticated;
-            RenderHelper renderHelper = new RenderHelper(slideHelper, appConfiguration.Tilesize, OutputImageFormat.JPEG, 80);
+            RenderHelper renderHelper = new RenderHelper(slideHelper, appConfiguration.Tilesize, OutputImageFormat.Jpeg, 80);
 
             SetUpFormatParameters(renderHelper, format, quality);
             ChannelRenderOption[] channelOptions = ProcessChannelOptions(channels, channelClipping, channelColor, gamma);
@@ -182,7 +181,7 @@ namespace RENNEDOR.Start.Controllers
             int h = 0)
         {
             var isConnected = HttpContext.User.Identity.IsAuthenticated;
-            RenderHelper renderHelper = new RenderHelper(slideHelper, appConfiguration.Tilesize, OutputImageFormat.JPEG, 80);
+            RenderHelper renderHelper = new RenderHelper(slideHelper, appConfiguration.Tilesize, OutputImageFormat.Jpeg, 80);
 
             if (AllowHeaderCORS(this.Request))
                 HttpContext.Response.Headers["Access-Control-Allow-Origin"] = "*";
@@ -224,7 +223,7 @@ namespace RENNEDOR.Start.Controllers
 
             // This sets the CORS header before delegating. The delegated call checks and sets the
             // same header again.
-            return await RenderAssociatedImage(sessionID, pathOrUid, AssociatedImageType.BARCODE, 0, rotation);
+            return await RenderAssociatedImage(sessionID, pathOrUid, AssociatedImageType.Barcode, 0, rotation);
         }
 
         [ActionName("thumbnail")]
@@ -238,7 +237,7 @@ namespace RENNEDOR.Start.Controllers
             if (AllowHeaderCORS(this.Request))
                 HttpContext.Response.Headers["Access-Control-Allow-Origin"] = "*";
 
-            return await RenderAssociatedImage(sessionID, pathOrUid, AssociatedImageType.THUMBNAIL, orientation, 0, w, h);
+            return await RenderAssociatedImage(sessionID, pathOrUid, AssociatedImageType.Thumbnail, orientation, 0, w, h);
         }
 
         [ActionName("macro")]
@@ -250,7 +249,7 @@ namespace RENNEDOR.Start.Controllers
             if (AllowHeaderCORS(this.Request))
                 HttpContext.Response.Headers["Access-Control-Allow-Origin"] = "*";
 
-            return await RenderAssociatedImage(sessionID, pathOrUid, AssociatedImageType.MACRO, orientation);
+            return await RenderAssociatedImage(sessionID, pathOrUid, AssociatedImageType.Macro, orientation);
         }
 
         /// <summary>
@@ -275,20 +274,20 @@ namespace RENNEDOR.Start.Controllers
                 if ((quality <= 0) || (quality > 100))
                     quality = 90;
                 if (format.Equals("png", System.StringComparison.InvariantCultureIgnoreCase))
-                    rh.Format = OutputImageFormat.PNG;
+                    rh.Format = OutputImageFormat.Png;
                 else if (format.Equals("tiff", System.StringComparison.InvariantCultureIgnoreCase) || format.Equals("tif", System.StringComparison.InvariantCultureIgnoreCase))
                 {
-                    rh.Format = OutputImageFormat.TIFF;
+                    rh.Format = OutputImageFormat.Tiff;
                     rh.ImageQuality = quality;
                 }
                 else if (format.Equals("jpeg", System.StringComparison.InvariantCultureIgnoreCase) || format.Equals("jpg", System.StringComparison.InvariantCultureIgnoreCase))
                 {
-                    rh.Format = OutputImageFormat.JPEG;
+                    rh.Format = OutputImageFormat.Jpeg;
                     rh.ImageQuality = quality;
                 }
                 else if (format.Equals("dicom", System.StringComparison.InvariantCultureIgnoreCase))
                 {
-                    rh.Format = OutputImageFormat.DICOM;
+                    rh.Format = OutputImageFormat.Dicom;
                     rh.ImageQuality = quality;
                 }
             }

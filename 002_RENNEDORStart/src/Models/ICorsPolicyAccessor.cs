@@ -2,8 +2,6 @@ using Awesome.Net.WritableOptions;
 using Microsoft.AspNetCore.Cors.Infrastructure;
 using NSwag;
 using Obsarix.Lib;
-using Obsarix.Lib.Connection;
-using Obsarix.Lib.Configuration;
 
 namespace RENNEDOR.Start.Models
 {

@@ -50,7 +50,7 @@ namespace Obsarix.Lib.Wsi.Jpeg
         /// <summary>
         /// Returns a null bitmap instead of pixels.
         /// </summary>
-        internal override Task<Bitmap> GetTile(int layer, int timeframe, ChannelRenderOption[] channelRenderOptions, long x, long y, long width, long height, double zoom)
+        internal override Task<Bitmap> ReadRegion(int layer, int timeframe, ChannelRenderOption[] channelRenderOptions, long x, long y, long width, long height, double zoom)
         {
             // nothing for now ...
             using (Stream stream = (Accessor as Obsarix.Lib.IO.StreamAccessor).OpenRead(this.Accessor.Filename!))

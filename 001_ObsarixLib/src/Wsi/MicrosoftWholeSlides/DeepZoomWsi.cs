@@ -38,7 +38,7 @@ namespace Obsarix.Lib.Wsi.MicrosoftWholeSlides
 
             // The resolution sidecar is looked for beside the descriptor; without it the
             // micrometre-per-pixel values stay as the base class leaves them.
-            var filenameMPP = Path.Combine(Path.GetDirectoryName(Accessor.Filename), Path.GetFileNameWithoutExtension(Accessor.Filename) + ".dzc", ".mpp.xml");
+            var filenameMPP = Path.Combine(Path.GetDirectoryName(Accessor.Filename), Path.GetFileNameWithoutExtension(Accessor.Filename) + ".mpp.xml");
             if (accessor.FileExists(filenameMPP))
             {
                 using (var stream = accessor.OpenRead(filenameMPP))
@@ -85,7 +85,7 @@ namespace Obsarix.Lib.Wsi.MicrosoftWholeSlides
             return result.ToArray();
         }
 
-        internal override async Task<Bitmap> ReadCalibratedRegion(int frame, int layer, ChannelRenderOption[] channels, long x0, long y0, long x1, long y1, double scale)
+        internal override async Task<Bitmap> ReadRegion(int frame, int layer, ChannelRenderOption[] channels, long x0, long y0, long x1, long y1, double scale)
         {
             // Picks the coarsest level that still has at least the requested resolution; scale
             // 0.25 on that 3000-pixel image gives level 10, and zoom then becomes 4
@@ -94,8 +94,7 @@ namespace Obsarix.Lib.Wsi.MicrosoftWholeSlides
             var zoom = System.Math.Pow(2, maximumPyramidLevel - pyramidLevel); // Zoom level in the current image
 
             // Tile indices are found by converting full-resolution coordinates to level pixels
-            // (divide by zoom) and then to tiles (divide by tileSize); overlap is not subtracted
-            // here.
+            // (divide by zoom) and then to tiles (divide by tileSize).
             var tileTopLeft = new System.Drawing.Point(System.Convert.ToInt32(System.Math.Floor(x0 / zoom / tileSize)),
                                                         System.Convert.ToInt32(System.Math.Floor(y0 / zoom / tileSize)));
             // x1 and y1 act as width and height, so the last covered pixel is x0 + x1 - 1; without
@@ -122,13 +121,14 @@ namespace Obsarix.Lib.Wsi.MicrosoftWholeSlides
                     using (var stream = Accessor.OpenRead(tileFilenameAbsolute))
                     using (var tileBitmap = (Bitmap)Image.FromStream(stream))
                     {
-                        // Each tile is placed at its full-resolution origin shifted by the region
-                        // origin and scaled; scale * zoom is 1 when the level exactly matches the
-                        // request, otherwise the tile is stretched up to twice its size.
-                        tileBitmap.DrawIncludingAlpha(bitmapData, System.Convert.ToSingle((dx * tileSize * zoom - x0) * scale),
-                                                                  System.Convert.ToSingle((dy * tileSize * zoom - y0) * scale),
+                        // Each tile is placed at its full-resolution origin, less the overlap it
+                        // repeats of its left and top neighbours, shifted by the region origin and
+                        // scaled; scale * zoom is 1 when the level exactly matches the request,
+                        // otherwise the tile is stretched up to twice its size.
+                        Imaging.FasterBitmaps.Copy(tileBitmap, bitmapData, System.Convert.ToSingle(((dx * tileSize - (dx > 0 ? tileOverlap : 0)) * zoom - x0) * scale),
+                                                                  System.Convert.ToSingle(((dy * tileSize - (dy > 0 ? tileOverlap : 0)) * zoom - y0) * scale),
                                                                   System.Convert.ToSingle(tileBitmap.Width * (scale * zoom)),
-                                                                  System.Convert.ToSingle(tileBitmap.Height * (scale * zoom)));
+                                                                  System.Convert.ToSingle(tileBitmap.Height * (scale * zoom)), false);
                     }
                 }
             }
@@ -139,7 +139,7 @@ namespace Obsarix.Lib.Wsi.MicrosoftWholeSlides
             return await Task.FromResult(bitmap);
         }
 
-        internal override byte[] GenerateSlidePreview()
+        internal override byte[] GetDescription()
         {
             using (MemoryStream ms = new MemoryStream())
             using (BinaryWriter writer = new BinaryWriter(ms))

@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Obsarix.Lib.IO;
+using Obsarix.Lib.Wsi;
+using Obsarix.Lib.Wsi.MicrosoftWholeSlides;
+
+namespace Obsarix.Lib.Services
+{
+    /// <summary>
+    /// The reader factory: picks the reader of a slide by its file's extension, trying the readers
+    /// registered for it in order until one does not refuse the file with an
+    /// UnrecognizedFormatException. The same table tells which files are slides and which folders
+    /// belong to them.
+    /// </summary>
+    public static class WsiManager
+    {
+        private class Reader
+        {
+            private string[] m_extensions;
+            private Func<IWsiAccessor, WholeSlideImage> m_create;
+            private Func<string, IEnumerable<string>> m_companionDirectories;
+
+            public Reader(string[] extensions, Func<IWsiAccessor, WholeSlideImage> create, Func<string, IEnumerable<string>> companionDirectories = null)
+            {
+                this.Extensions = extensions;
+                this.Create = create;
+                this.CompanionDirectories = companionDirectories ?? (f => Enumerable.Empty<string>());
+            }
+
+            public string[] Extensions { get { return this.m_extensions; } set { this.m_extensions = value; } }
+
+            public Func<IWsiAccessor, WholeSlideImage> Create { get { return this.m_create; } set { this.m_create = value; } }
+
+            /// <summary>
+            /// The folders beside a slide file that hold the slide's other files.
+            /// </summary>
+            public Func<string, IEnumerable<string>> CompanionDirectories { get { return this.m_companionDirectories; } set { this.m_companionDirectories = value; } }
+        }
+
+        private static readonly List<Reader> s_readers = new List<Reader>
+        {
+            new Reader(new[] { ".dzi" }, a => new DeepZoomWsi((StreamAccessor)a), f => new[] { Path.Combine(Path.GetDirectoryName(f), Path.GetFileNameWithoutExtension(f) + "_files") }),
+        };
+
+        private static IEnumerable<Reader> ReadersFor(string path)
+        {
+            var extension = Path.GetExtension(path ?? string.Empty);
+            return s_readers.Where(r => r.Extensions.Contains(extension, StringComparer.OrdinalIgnoreCase));
+        }
+
+        public static bool IsSlideFile(string path)
+        {
+            return ReadersFor(path).Any();
+        }
+
+        public static IEnumerable<string> GetCompanionDirectories(string path)
+        {
+            return ReadersFor(path).SelectMany(r => r.CompanionDirectories(path));
+        }
+
+        /// <summary>
+        /// Opens the slide whose main file is the accessor's Filename.
+        /// </summary>
+        /// <exception cref="FileNotFoundException">The file does not exist.</exception>
+        /// <exception cref="UnrecognizedFormatException">No reader opens the file.</exception>
+        public static WholeSlideImage Open(IWsiAccessor accessor)
+        {
+            if (accessor is StreamAccessor streamAccessor && !streamAccessor.FileExists(accessor.Filename))
+            {
+                throw new FileNotFoundException("Slide not found", accessor.Filename);
+            }
+
+            var refusals = new List<string>();
+            foreach (var reader in ReadersFor(accessor.Filename))
+            {
+                try
+                {
+                    return reader.Create(accessor);
+                }
+                catch (UnrecognizedFormatException e)
+                {
+                    refusals.Add(e.Message);
+                }
+            }
+            throw new UnrecognizedFormatException(accessor.Filename, string.Join("; ", refusals));
+        }
+    }
+}
