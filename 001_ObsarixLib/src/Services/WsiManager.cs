@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Obsarix.Lib.IO;
 using Obsarix.Lib.Wsi;
+using Obsarix.Lib.Wsi.Jpeg;
 using Obsarix.Lib.Wsi.MicrosoftWholeSlides;
 
 namespace Obsarix.Lib.Services
@@ -42,6 +43,7 @@ namespace Obsarix.Lib.Services
         private static readonly List<Reader> s_readers = new List<Reader>
         {
             new Reader(new[] { ".dzi" }, a => new DeepZoomWsi((StreamAccessor)a), f => new[] { Path.Combine(Path.GetDirectoryName(f), Path.GetFileNameWithoutExtension(f) + "_files") }),
+            new Reader(new[] { ".jpg", ".jpeg" }, a => new JpegWsi((StreamAccessor)a)),
         };
 
         private static IEnumerable<Reader> ReadersFor(string path)

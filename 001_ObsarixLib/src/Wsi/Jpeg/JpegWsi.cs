@@ -58,7 +58,7 @@ namespace Obsarix.Lib.Wsi.Jpeg
         /// <summary>
         /// The decode runs on the thread pool because both decoders block while reading the file.
         /// </summary>
-        internal override async Task<Bitmap> GetTile(int layer, int timeframe, ChannelRenderOption[] channelRenderOptions, long x, long y, long width, long height, double zoom)
+        internal override async Task<Bitmap> ReadRegion(int layer, int timeframe, ChannelRenderOption[] channelRenderOptions, long x, long y, long width, long height, double zoom)
         {
             var res = await Task.Run(() =>
             {
@@ -142,6 +142,7 @@ namespace Obsarix.Lib.Wsi.Jpeg
                 dinfo.jpeg_stdio_src(stream);
 
                 dinfo.jpeg_read_header(true);
+                dinfo.Out_color_space = BitMiracle.LibJpeg.Classic.J_COLOR_SPACE.JCS_RGB;
                 // The DCT and dither settings are assigned twice; the later assignments are the
                 // ones in effect.
                 dinfo.Dct_method = BitMiracle.LibJpeg.Classic.J_DCT_METHOD.JDCT_IFAST;
