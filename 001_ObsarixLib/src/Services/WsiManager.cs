@@ -44,6 +44,8 @@ namespace Obsarix.Lib.Services
         {
             new Reader(new[] { ".dzi" }, a => new DeepZoomWsi((StreamAccessor)a), f => new[] { Path.Combine(Path.GetDirectoryName(f), Path.GetFileNameWithoutExtension(f) + "_files") }),
             new Reader(new[] { ".jpg", ".jpeg" }, a => new JpegWsi((StreamAccessor)a)),
+            new Reader(new[] { ".jp2", ".j2k", ".j2c" }, a => new Jpeg2000Wsi(a)),
+            new Reader(new[] { ".jp2", ".j2k", ".j2c" }, a => new OpenJpegWsi((StreamAccessor)a)),
         };
 
         private static IEnumerable<Reader> ReadersFor(string path)

@@ -13,7 +13,7 @@ namespace Obsarix.Lib.Imaging.OpenJpeg
         /// </summary>
         private const string WindowsX64Library = "OpenJpegNative\\Windows\\x64\\openjp2.dll";
         private const string WindowsX86Library = "OpenJpegNative\\Windows\\x86\\openjp2.dll";
-        private const string LinuxX64Library = "OpenJpegNative/Linux/x64/libopenjp2.so.2.4.0";
+        private const string LinuxX64Library = "libopenjp2.so.7";
         private const string OsxX64Library = "OpenJpegNative/OSX/x64/libopenjp2.2.4.0.dylib";
         /// <summary>
         /// Every import below uses this one convention. The callback delegates declare Cdecl
@@ -68,19 +68,19 @@ namespace Obsarix.Lib.Imaging.OpenJpeg
         }
 
         [DllImport(LinuxX64Library, EntryPoint = "opj_stream_create", CallingConvention = NativeCallingConvention, CharSet = CharSet.Ansi)]
-        internal static extern IntPtr StreamCreateLinux64(int bufferSize, int isInput);
+        internal static extern IntPtr StreamCreateLinux64(nuint bufferSize, int isInput);
         [DllImport(OsxX64Library, EntryPoint = "opj_stream_create", CallingConvention = NativeCallingConvention, CharSet = CharSet.Ansi)]
-        internal static extern IntPtr StreamCreateOsx64(int bufferSize, int isInput);
+        internal static extern IntPtr StreamCreateOsx64(nuint bufferSize, int isInput);
         [DllImport(WindowsX64Library, EntryPoint = "opj_stream_create", CallingConvention = NativeCallingConvention, CharSet = CharSet.Ansi)]
-        internal static extern IntPtr StreamCreateWin64(int bufferSize, int isInput);
+        internal static extern IntPtr StreamCreateWin64(nuint bufferSize, int isInput);
         [DllImport(WindowsX86Library, EntryPoint = "opj_stream_create", CallingConvention = NativeCallingConvention, CharSet = CharSet.Ansi)]
-        internal static extern IntPtr StreamCreateWin32(int bufferSize, int isInput);
+        internal static extern IntPtr StreamCreateWin32(nuint bufferSize, int isInput);
         /// <summary>
         /// Each wrapper picks the native build from the operating system and, on Windows only, from
-        /// process bitness. Linux and any platform other than Windows always get the x64 build, so
-        /// a 32-bit or ARM process there loads a build that cannot match it.
+        /// process bitness. Linux gets the system's libopenjp2 of the process's own architecture;
+        /// any other platform gets the macOS x64 build.
         /// </summary>
-        internal static IntPtr StreamCreate(int bufferSize, int isInput)
+        internal static IntPtr StreamCreate(nuint bufferSize, int isInput)
         {
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {

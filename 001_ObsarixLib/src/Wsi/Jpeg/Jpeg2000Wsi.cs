@@ -73,8 +73,10 @@ namespace Obsarix.Lib.Wsi.Jpeg
             ch.Color = Color.White.ToArgb() | (255 << 24);
             layer.Channels.Add(ch);
 
-            MicrometresPerPixelX = 0;
-            MicrometresPerPixelY = 0;
+            using (var stream = ((IO.StreamAccessor)Accessor).OpenRead(Accessor.Filename))
+            {
+                MicrometresPerPixelX = MicrometresPerPixelY = Imaging.Jp2Utilities.ReadResolution(stream) ?? 0;
+            }
             FileFormat = WsiTypes.Jpeg2000;
             // A FileType of 2 or more is reported as Jp2 compression; anything lower is reported
             // as a plain codestream.
@@ -87,7 +89,7 @@ namespace Obsarix.Lib.Wsi.Jpeg
         /// The region is given in full-resolution pixels, and zoom scales the output bitmap, so
         /// 1000 pixels at zoom 0.5 give a 500-pixel-wide result.
         /// </summary>
-        internal override async Task<Bitmap> GetTile(int layer, int timeframe, ChannelRenderOption[] channelRenderOptions, long x, long y, long width, long height, double zoom)
+        internal override async Task<Bitmap> ReadRegion(int layer, int timeframe, ChannelRenderOption[] channelRenderOptions, long x, long y, long width, long height, double zoom)
         {
             // determine the tile indexes
             var tl = new Point(
@@ -107,8 +109,8 @@ namespace Obsarix.Lib.Wsi.Jpeg
                 // Picks the reduction level nearest to 1/zoom as a power of two; zoom 0.25 gives
                 // log2(4) = 2, and any zoom above 1 gives a negative level.
                 var resolution = Convert.ToInt32(Math.Round(Math.Log(1 / zoom, 2)));
-                // Clamped only from above, to the number of resolutions the file reports.
-                resolution = Math.Min(resolution, j2kImg.Resolutions);
+                // Clamped to the resolution levels the file has, 0 to Resolutions - 1.
+                resolution = Math.Max(0, Math.Min(resolution, j2kImg.Resolutions - 1));
                 j2kImg.Resolution = resolution;
                 // Scale of the decoded pixels against full resolution; level 2 gives 0.25.
                 var fct = 1 / Math.Pow(2, resolution);
@@ -123,7 +125,7 @@ namespace Obsarix.Lib.Wsi.Jpeg
                     // Row i selects a continuous run of tiles from column tl.X to br.X; with 10
                     // columns, row 2 and columns 3 to 5 select tiles 23 through 25.
                     var index1d = i * PacketsPerPackage + tl.X;
-                    var index2d = index1d + (br.X - tl.X);
+                    var index2d = index1d + (Math.Min(br.X, PacketsPerPackage - 1) - tl.X);
                     // An end index beyond the tile count is passed as -1.
                     if (index2d > PacketsPerPackage * PackagesPerResolution)
                         index2d = -1;

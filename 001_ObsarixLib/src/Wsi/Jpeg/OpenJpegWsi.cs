@@ -1,4 +1,4 @@
-using Obsarix.Lib.Imaging.OpenJpeg.Interop;
+using Obsarix.Lib.Imaging.OpenJpeg;
 using Obsarix.Lib.Utils;
 using System;
 using System.Drawing;
@@ -27,9 +27,9 @@ namespace Obsarix.Lib.Wsi.Jpeg
                 var resolution = Imaging.Jp2Utilities.ReadResolution(fileStream).GetValueOrDefault();
                 fileStream.Seek(0, SeekOrigin.Begin);                
 
-                var reader = new OpenJpegRenderedReader(
+                var reader = new OpenJpegStreamSource(
                         fileStream,
-                        ri.OPJ_CODEC_J2K,
+                        OpenJpegStreamSource.DetectCodec(fileStream),
                         Imaging.WsiColorSpace.Rgb
                     );
 
@@ -57,15 +57,15 @@ namespace Obsarix.Lib.Wsi.Jpeg
             }
         }
 
-        internal override async Task<Bitmap> GetTile(int layer, int timeframe, ChannelRenderOption[] channelRenderOptions, long x, long y, long width, long height, double zoom)
+        internal override async Task<Bitmap> ReadRegion(int layer, int timeframe, ChannelRenderOption[] channelRenderOptions, long x, long y, long width, long height, double zoom)
         {
             var res = await Task.Run(() =>
             {
                 using (var fileStream = (Accessor as IO.StreamAccessor).OpenRead(Accessor.Filename!))
                 {
-                    var reader = new OpenJpegRenderedReader(
+                    var reader = new OpenJpegStreamSource(
                             fileStream,
-                            ri.OPJ_CODEC_J2K,
+                            OpenJpegStreamSource.DetectCodec(fileStream),
                             Imaging.WsiColorSpace.Rgb
                         );
 
