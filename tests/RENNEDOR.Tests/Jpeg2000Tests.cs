@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Drawing;
 using System.Text;
 using System.Text.Json;
@@ -22,13 +21,7 @@ public class Jpeg2000Tests
     }
 
     /// <summary>Encodes a PPM or PGM losslessly into tiles of 128 with four resolution levels.</summary>
-    public static void Compress(string input, string output)
-    {
-        using var process = Process.Start(new ProcessStartInfo("opj_compress", $"-i {input} -o {output} -t 128,128 -n 4") { RedirectStandardOutput = true, RedirectStandardError = true });
-        process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        Assert.Equal(0, process.ExitCode);
-    }
+    public static void Compress(string input, string output) => TestTiff.Run("opj_compress", $"-i {input} -o {output} -t 128,128 -n 4");
 
     public static void WritePpm(string path, Bitmap image)
     {

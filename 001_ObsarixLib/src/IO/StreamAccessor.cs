@@ -40,5 +40,15 @@ namespace Obsarix.Lib.IO
         public abstract void Copy(string sourcePath, string destinationPath);
 
         public abstract string[] EnumerateFiles(string directory, SearchOption searchOption);
+
+        /// <summary>
+        /// An accessor of the same store for another file, such as another file of a slide's set.
+        /// </summary>
+        public virtual StreamAccessor GetAccessor(string path)
+        {
+            var accessor = (StreamAccessor)this.MemberwiseClone();
+            accessor.Filename = path;
+            return accessor;
+        }
     }
 }

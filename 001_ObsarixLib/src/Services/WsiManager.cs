@@ -5,7 +5,9 @@ using System.Linq;
 using Obsarix.Lib.IO;
 using Obsarix.Lib.Wsi;
 using Obsarix.Lib.Wsi.Jpeg;
+using Obsarix.Lib.Wsi.GenericTiff;
 using Obsarix.Lib.Wsi.MicrosoftWholeSlides;
+using Obsarix.Lib.Wsi.Ome;
 
 namespace Obsarix.Lib.Services
 {
@@ -17,6 +19,8 @@ namespace Obsarix.Lib.Services
     /// </summary>
     public static class WsiManager
     {
+        public const string FileFormatOmeTiff = "OME-TIFF";
+
         private class Reader
         {
             private string[] m_extensions;
@@ -46,7 +50,14 @@ namespace Obsarix.Lib.Services
             new Reader(new[] { ".jpg", ".jpeg" }, a => new JpegWsi((StreamAccessor)a)),
             new Reader(new[] { ".jp2", ".j2k", ".j2c" }, a => new Jpeg2000Wsi(a)),
             new Reader(new[] { ".jp2", ".j2k", ".j2c" }, a => new OpenJpegWsi((StreamAccessor)a)),
+            new Reader(new[] { ".tif", ".tiff" }, a => IsOmeTiff((StreamAccessor)a) ? new OmeTiffWsi((StreamAccessor)a) : throw new UnrecognizedFormatException(a.Filename, "no OME-XML")),
+            new Reader(new[] { ".tif", ".tiff" }, a => new TiffWsi((StreamAccessor)a)),
         };
+
+        private static bool IsOmeTiff(StreamAccessor accessor)
+        {
+            return (TiffWsi.ReadFirstDescription(accessor) ?? string.Empty).Contains("<OME");
+        }
 
         private static IEnumerable<Reader> ReadersFor(string path)
         {

@@ -1,0 +1,116 @@
+using System.Drawing;
+using System.Text.Json;
+
+namespace RENNEDOR.Tests;
+
+/// <summary>
+/// Generic tiled and striped TIFFs (tiffcp makes the layouts and compressions) and OME-TIFFs.
+/// </summary>
+[Collection("server")]
+public class TiffTests
+{
+    private readonly ServerFixture server;
+    private readonly string dir;
+
+    public TiffTests(ServerFixture server)
+    {
+        this.server = server;
+        dir = Directory.CreateDirectory(Path.Combine(server.Slides, "tiff")).FullName;
+    }
+
+    private string VirtualPath(string file) => Uri.EscapeDataString(ServerFixture.VirtualPath(file));
+
+    private async Task<JsonElement> Info(string file) =>
+        JsonDocument.Parse(await server.Client.GetStringAsync($"/api/json/GetImageInfo?pathOrUid={VirtualPath(file)}")).RootElement;
+
+    [Fact]
+    public async Task TiledJpegPyramidWithALabel()
+    {
+        using var image = Pixels.Gradient(1000, 700);
+        using var label = Pixels.Gradient(240, 120);
+        var source = Path.Combine(dir, "pyramid-source.tif");
+        TestTiff.Write(source, TestTiff.Rgb(image, "slide", 0, 0.25), TestTiff.Rgb(Pixels.Half(image), "", 1), TestTiff.Rgb(label, "label", 1));
+        var file = Path.Combine(dir, "pyramid.tif");
+        TestTiff.Run("tiffcp", $"-c jpeg:95 -t -w 256 -l 256 {source} {file}");
+
+        var info = await Info(file);
+        Assert.Equal(1000, info.GetProperty("Width").GetInt64());
+        Assert.Equal(1, info.GetProperty("MaxZoomLevel").GetInt32());
+        Assert.Equal(0.25, info.GetProperty("MicrometresPerPixelX").GetDouble(), 6);
+        Assert.Equal(new[] { "Barcode" }, info.GetProperty("AssociatedImageTypes").EnumerateArray().Select(e => e.GetString()));
+
+        using var full = await server.GetImage($"/tile?pathOrUid={VirtualPath(file)}&x=1&y=1&z=1&format=png");
+        Assert.InRange(Pixels.MeanDifference(image, full, new Rectangle(512, 512, 488, 188)), 0, 3);
+        using var reduced = await server.GetImage($"/tile?pathOrUid={VirtualPath(file)}&x=0&y=0&z=0&format=png");
+        Assert.InRange(Pixels.MeanDifference(Pixels.Half(image), reduced), 0, 3);
+        using var region = await server.GetImage($"/region?pathOrUid={VirtualPath(file)}&x=300&y=200&width=400&height=300&scale=1&format=png");
+        Assert.InRange(Pixels.MeanDifference(image, region, new Rectangle(300, 200, 400, 300)), 0, 3);
+        using var barcode = await server.GetImage($"/barcode?pathOrUid={VirtualPath(file)}");
+        Assert.Equal(label.Size, barcode.Size);
+        Assert.InRange(Pixels.MeanDifference(label, barcode), 0, 4);
+    }
+
+    [Fact]
+    public async Task StripedCompressedBigAndBigEndianTiffsDecodeExactly()
+    {
+        using var image = Pixels.Pattern(300, 200);
+        var source = Path.Combine(dir, "plain.tif");
+        TestTiff.Write(source, TestTiff.Rgb(image));
+        foreach (var (name, options) in new[] { ("lzw", "-c lzw:2 -r 64"), ("deflate", "-c zip -r 50"), ("packbits", "-c packbits"), ("big", "-8 -c zip -t -w 128 -l 128"), ("motorola", "-B -c lzw") })
+        {
+            var file = Path.Combine(dir, name + ".tif");
+            TestTiff.Run("tiffcp", $"{options} {source} {file}");
+            using var region = await server.GetImage($"/region?pathOrUid={VirtualPath(file)}&x=0&y=0&width=300&height=200&scale=1&format=png");
+            Pixels.AssertEqual(image, region);
+        }
+    }
+
+    private static TestTiff.Page Grey(int width, int height, Func<int, int, int> value, string description = null) =>
+        new(width, height, 1, Enumerable.Range(0, width * height).Select(i => (byte)value(i % width, i / width)).ToArray(), description);
+
+    private const string OmeHead = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><OME xmlns=\"http://www.openmicroscopy.org/Schemas/OME/2016-06\" UUID=\"{0}\">";
+
+    [Fact]
+    public async Task OmeTiffChannelsAndPlanes()
+    {
+        var xml = string.Format(OmeHead, "urn:uuid:1") + "<Image ID=\"Image:0\"><Pixels ID=\"Pixels:0\" DimensionOrder=\"XYCZT\" Type=\"uint8\" SizeX=\"300\" SizeY=\"200\" SizeZ=\"2\" SizeC=\"2\" SizeT=\"1\">" +
+            "<Channel ID=\"Channel:0:0\" Name=\"DAPI\" Color=\"65535\"/><Channel ID=\"Channel:0:1\" Name=\"FITC\" Color=\"16711935\"/><TiffData IFD=\"0\" PlaneCount=\"4\"/></Pixels></Image></OME>";
+        var file = Path.Combine(dir, "planes.ome.tif");
+        TestTiff.Write(file, Grey(300, 200, (x, y) => x % 256, xml), Grey(300, 200, (x, y) => y % 256), Grey(300, 200, (x, y) => 255 - x % 256), Grey(300, 200, (x, y) => 128));
+
+        var info = await Info(file);
+        var channels = info.GetProperty("TimeFrames")[0].GetProperty("Layers")[0].GetProperty("Channels");
+        Assert.Equal(new[] { "DAPI", "FITC" }, channels.EnumerateArray().Select(c => c.GetProperty("Name").GetString()));
+        Assert.Equal(new[] { "ff0000ff", "ff00ff00" }, channels.EnumerateArray().Select(c => c.GetProperty("Color").GetString()));
+        Assert.Equal(2, info.GetProperty("TimeFrames")[0].GetProperty("Layers").GetArrayLength());
+
+        var tile = $"/tile?pathOrUid={VirtualPath(file)}&x=0&y=0&z=0&format=png";
+        int[] Columns(Bitmap b) => Pixels.Read(b, new Rectangle(0, 10, 256, 1));
+        var x = Enumerable.Range(0, 256).ToArray();
+        using (var both = await server.GetImage(tile + "&channels=0,1"))
+            Assert.Equal(x.Select(v => unchecked((int)0xFF000000) | (10 << 8) | v), Columns(both));
+        using (var red = await server.GetImage(tile + "&channels=0&channelColor=FFFF0000"))
+            Assert.Equal(x.Select(v => v << 16), Columns(red).Select(p => p & 0xFFFFFF));
+        using (var clipped = await server.GetImage(tile + "&channels=0&channelClipping=0,50"))
+            Assert.Equal(x.Select(v => Math.Min(v, 128) * 255 / 128), Columns(clipped).Select(p => p & 255));
+        using (var gamma = await server.GetImage(tile + "&channels=0&gamma=2"))
+            Assert.Equal(x.Select(v => (int)Math.Round(255 * Math.Sqrt(v / 255.0))), Columns(gamma).Select(p => p & 255));
+        using (var second = await server.GetImage(tile + "&channels=0&layer=1"))
+            Assert.Equal(x.Select(v => 255 - v), Columns(second).Select(p => p & 255));
+    }
+
+    [Fact]
+    public async Task TwoFileOmeTiffSet()
+    {
+        string Data(int c, string file, string uuid) => $"<TiffData FirstC=\"{c}\" IFD=\"0\" PlaneCount=\"1\"><UUID FileName=\"{file}\">{uuid}</UUID></TiffData>";
+        var xml = string.Format(OmeHead, "urn:uuid:a") + "<Image ID=\"Image:0\"><Pixels ID=\"Pixels:0\" DimensionOrder=\"XYZCT\" Type=\"uint8\" SizeX=\"64\" SizeY=\"32\" SizeZ=\"1\" SizeC=\"2\" SizeT=\"1\">" +
+            "<Channel ID=\"Channel:0:0\" Name=\"A\" Color=\"-16776961\"/><Channel ID=\"Channel:0:1\" Name=\"B\" Color=\"16711935\"/>" +
+            Data(0, "set-a.ome.tif", "urn:uuid:a") + Data(1, "set-b.ome.tif", "urn:uuid:b") + "</Pixels></Image></OME>";
+        var first = Path.Combine(dir, "set-a.ome.tif");
+        TestTiff.Write(first, Grey(64, 32, (x, y) => 200, xml));
+        TestTiff.Write(Path.Combine(dir, "set-b.ome.tif"), Grey(64, 32, (x, y) => 100, string.Format(OmeHead, "urn:uuid:b") + "<BinaryOnly MetadataFile=\"set-a.ome.tif\" UUID=\"urn:uuid:a\"/></OME>"));
+
+        using var tile = await server.GetImage($"/tile?pathOrUid={VirtualPath(first)}&x=0&y=0&z=0&format=png&channels=0,1");
+        Assert.Equal(unchecked((int)0xFFC86400), Pixels.Read(tile)[0]);
+    }
+}
