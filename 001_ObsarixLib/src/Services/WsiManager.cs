@@ -5,8 +5,11 @@ using System.Linq;
 using Obsarix.Lib.IO;
 using Obsarix.Lib.Wsi;
 using Obsarix.Lib.Wsi.Jpeg;
+using Obsarix.Lib.Wsi.CarlZeiss;
 using Obsarix.Lib.Wsi.GenericTiff;
 using Obsarix.Lib.Wsi.MicrosoftWholeSlides;
+using Obsarix.Lib.Wsi.Nikon;
+using Obsarix.Lib.Wsi.Olympus;
 using Obsarix.Lib.Wsi.Ome;
 
 namespace Obsarix.Lib.Services
@@ -50,13 +53,16 @@ namespace Obsarix.Lib.Services
             new Reader(new[] { ".jpg", ".jpeg" }, a => new JpegWsi((StreamAccessor)a)),
             new Reader(new[] { ".jp2", ".j2k", ".j2c" }, a => new Jpeg2000Wsi(a)),
             new Reader(new[] { ".jp2", ".j2k", ".j2c" }, a => new OpenJpegWsi((StreamAccessor)a)),
+            new Reader(new[] { ".tif", ".tiff" }, a => NikonTiff.IsNikonTiff(TiffWsi.ReadFirstDirectory((StreamAccessor)a)) ? new NikonTiff((StreamAccessor)a) : throw new UnrecognizedFormatException(a.Filename, "no NIS-Elements tags")),
             new Reader(new[] { ".tif", ".tiff" }, a => IsOmeTiff((StreamAccessor)a) ? new OmeTiffWsi((StreamAccessor)a) : throw new UnrecognizedFormatException(a.Filename, "no OME-XML")),
             new Reader(new[] { ".tif", ".tiff" }, a => new TiffWsi((StreamAccessor)a)),
+            new Reader(new[] { ".lsm" }, a => new LsmWsi((StreamAccessor)a)),
+            new Reader(new[] { ".vsi" }, a => new VsiWsi((StreamAccessor)a), f => new[] { VsiWsi.CompanionDirectory(f) }),
         };
 
         private static bool IsOmeTiff(StreamAccessor accessor)
         {
-            return (TiffWsi.ReadFirstDescription(accessor) ?? string.Empty).Contains("<OME");
+            return (TiffWsi.ReadFirstDirectory(accessor).Description ?? string.Empty).Contains("<OME");
         }
 
         private static IEnumerable<Reader> ReadersFor(string path)

@@ -222,8 +222,8 @@ namespace Obsarix.Lib.Wsi.GenericTiff
 
         /// <summary>
         /// Reads the full-resolution region (x, y, width, height) from this directory, scaled to
-        /// scaledWidth x scaledHeight. Colour images are drawn in colour; of other images the
-        /// sample sampleIndex is drawn as grey.
+        /// scaledWidth x scaledHeight. With a sampleIndex of -1 colour images are drawn in colour
+        /// and others by their first sample; else the sample sampleIndex is drawn as grey.
         /// </summary>
         public Task<Bitmap> ReadRegion(ExtendedBinaryReader br, int sampleIndex, long x, long y, int width, int height, int scaledWidth, int scaledHeight)
         {
@@ -263,6 +263,14 @@ namespace Obsarix.Lib.Wsi.GenericTiff
         private Bitmap DecodeBlock(ExtendedBinaryReader br, int index, int rows, int sampleIndex)
         {
             var (offsets, byteCounts) = this.Blocks;
+            int samples = this.SamplesPerPixel;
+            if (this.PlanarConfiguration == TiffPlanarConfigurationType.Separate && samples > 1)
+            {
+                // each sample has its own blocks, one plane after the other
+                index += Math.Max(0, sampleIndex) * (offsets.Length / samples);
+                samples = 1;
+                sampleIndex = 0;
+            }
             br.BaseStream.Seek(offsets[index], SeekOrigin.Begin);
             var bytes = br.ReadBytes((int)byteCounts[index]);
             int width = (int)this.BlockWidth, height = this.IsTiled ? (int)this.TileHeight : rows;
@@ -289,15 +297,15 @@ namespace Obsarix.Lib.Wsi.GenericTiff
 
             if (this.Predictor == TiffPredictor.HorizontalDifferencing)
             {
-                TiffCodecs.UndoPredictor(raw, width, this.SamplesPerPixel, this.BitsPerSample[0], this.IsLittleEndian);
+                TiffCodecs.UndoPredictor(raw, width, samples, this.BitsPerSample[0], this.IsLittleEndian);
             }
-            return this.ToBitmap(raw, width, height, sampleIndex);
+            return this.ToBitmap(raw, width, height, samples, sampleIndex);
         }
 
-        private unsafe Bitmap ToBitmap(byte[] raw, int width, int height, int sampleIndex)
+        private unsafe Bitmap ToBitmap(byte[] raw, int width, int height, int samples, int sampleIndex)
         {
-            int samples = this.SamplesPerPixel, bits = this.BitsPerSample[0], bytesPerSample = Math.Max(1, bits / 8);
-            bool color = samples >= 3 && (this.PhotometricInterpretation == TiffPhotometricInterpretation.Rgb || this.PhotometricInterpretation == TiffPhotometricInterpretation.YCbCr);
+            int bits = this.BitsPerSample[0], bytesPerSample = Math.Max(1, bits / 8);
+            bool color = sampleIndex < 0 && samples >= 3 && (this.PhotometricInterpretation == TiffPhotometricInterpretation.Rgb || this.PhotometricInterpretation == TiffPhotometricInterpretation.YCbCr);
             int sample = Math.Min(Math.Max(0, sampleIndex), samples - 1);
 
             int Value(long pixel, int s)

@@ -104,15 +104,15 @@ namespace Obsarix.Lib.Wsi.GenericTiff
         }
 
         /// <summary>
-        /// The description of a TIFF's first directory, without building a slide.
+        /// A TIFF's first directory, without building a slide.
         /// </summary>
-        public static string ReadFirstDescription(StreamAccessor accessor)
+        public static TiffDirectory ReadFirstDirectory(StreamAccessor accessor)
         {
             using (var stream = accessor.OpenRead(accessor.Filename))
             using (var reader = ReadHeader(stream, accessor.Filename, out _, out var bigTiff, out var offset))
             {
                 stream.Seek(offset, SeekOrigin.Begin);
-                return new TiffDirectory(null, reader, 0, bigTiff).Description;
+                return new TiffDirectory(null, reader, 0, bigTiff);
             }
         }
 
@@ -187,7 +187,7 @@ namespace Obsarix.Lib.Wsi.GenericTiff
             using (var stream = this.Accessor.OpenRead(this.Accessor.Filename))
             using (var reader = new ExtendedBinaryReader(stream, this.LittleEndian))
             {
-                return await directory.ReadRegion(reader, 0, 0, 0, (int)directory.Width, (int)directory.Height, (int)directory.Width, (int)directory.Height);
+                return await directory.ReadRegion(reader, -1, 0, 0, (int)directory.Width, (int)directory.Height, (int)directory.Width, (int)directory.Height);
             }
         }
 
@@ -212,13 +212,13 @@ namespace Obsarix.Lib.Wsi.GenericTiff
         /// <summary>
         /// Reads a region from a directory, in the file the directory belongs to.
         /// </summary>
-        private async Task<Bitmap> ReadDirectory(TiffDirectory directory, long x, long y, long width, long height, int outWidth, int outHeight)
+        private async Task<Bitmap> ReadDirectory(TiffDirectory directory, int sampleIndex, long x, long y, long width, long height, int outWidth, int outHeight)
         {
             var accessor = (directory.Tiff ?? this).Accessor;
             using (var stream = accessor.OpenRead(accessor.Filename))
             using (var reader = new ExtendedBinaryReader(stream, directory.IsLittleEndian))
             {
-                return await directory.ReadRegion(reader, 0, x, y, (int)width, (int)height, outWidth, outHeight);
+                return await directory.ReadRegion(reader, sampleIndex, x, y, (int)width, (int)height, outWidth, outHeight);
             }
         }
 
@@ -232,7 +232,7 @@ namespace Obsarix.Lib.Wsi.GenericTiff
             if (!this.RendersChannels)
             {
                 var directory = this.SelectDirectory(timeframe, layer, -1, scale);
-                return directory == null ? null : await this.ReadDirectory(directory, x, y, width, height, outWidth, outHeight);
+                return directory == null ? null : await this.ReadDirectory(directory, -1, x, y, width, height, outWidth, outHeight);
             }
 
             var channels = this.TimeFrames[timeframe].Layers[layer].Channels;
@@ -245,7 +245,9 @@ namespace Obsarix.Lib.Wsi.GenericTiff
                     var directory = this.SelectDirectory(timeframe, layer, option.Index, scale);
                     if (directory != null)
                     {
-                        using (var plane = await this.ReadDirectory(directory, x, y, width, height, outWidth, outHeight))
+                        // a directory of one channel holds it in its first sample; else each
+                        // channel is a sample
+                        using (var plane = await this.ReadDirectory(directory, directory.ChannelIndex >= 0 ? 0 : option.Index, x, y, width, height, outWidth, outHeight))
                         {
                             channels[option.Index].Render(plane, data, option);
                         }

@@ -4,7 +4,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Threading.Tasks;
 using Obsarix.Lib.IO;
-using Obsarix.Lib.Tiff;
 using Obsarix.Lib.Wsi.GenericTiff;
 
 namespace Obsarix.Lib.Wsi.Nikon
@@ -52,7 +51,7 @@ namespace Obsarix.Lib.Wsi.Nikon
                 var resultData = result.LockBits(new Rectangle(0, 0, result.Width, result.Height), ImageLockMode.WriteOnly, result.PixelFormat);
 
                 // init result by setting it's background color
-                TileUtil.Fill(resultData, this.Tiff.BackgroundColor);
+                Imaging.FasterBitmaps.Clear(resultData, this.Tiff.BackgroundColor);
 
                 // create rectangle on downsampled image to copy strip to
                 new Rectangle(outX, (int)y, width, height);
@@ -61,7 +60,7 @@ namespace Obsarix.Lib.Wsi.Nikon
                 using (var bmp = await this.ReadStrips(br, firstStrip, lastStrip, channelIndex))
                 {
                     // read part of the data we want and copy it into the result
-                    TileUtil.CopyInto(bmp, resultData, System.Convert.ToSingle(-outX * zoomFactor), System.Convert.ToInt32(Math.Floor(-(y % this.RowsPerStrip) * zoomFactor)), System.Convert.ToSingle(bmp.Width * zoomFactor), System.Convert.ToSingle(bmp.Height * zoomFactor));
+                    Imaging.FasterBitmaps.Copy(bmp, resultData, System.Convert.ToSingle(-outX * zoomFactor), System.Convert.ToInt32(Math.Floor(-(y % this.RowsPerStrip) * zoomFactor)), System.Convert.ToSingle(bmp.Width * zoomFactor), System.Convert.ToSingle(bmp.Height * zoomFactor), false);
                 }
 
                 // return result

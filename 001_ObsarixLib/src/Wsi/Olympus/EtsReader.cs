@@ -1,8 +1,9 @@
 using Obsarix.Lib.IO;
 using Obsarix.Lib.Imaging.JpegLossless;
-using Obsarix.Lib.Imaging.OpenJpeg.Interop;
+using Obsarix.Lib.Imaging.OpenJpeg;
+using CodecFormat = Obsarix.Lib.Imaging.OpenJpeg.Interop.CodecFormat;
 using pbi = Obsarix.Lib.Imaging;
-using Smasher = A.j;
+using Smasher = Obsarix.Lib.Imaging.FasterBitmaps;
 
 using System;
 using System.Collections.Generic;
@@ -185,7 +186,7 @@ namespace Obsarix.Lib.Wsi.Olympus
                     using (var image1 = await ReadRegion(br, mask, bgColor, layer, x, y, regionWidth, regionHeight, destWidth, destHeight, displayLimits))
                     {
                         if (channel.Brightfield)
-                            Smasher.Smash(image1, data, 0, 0);
+                            Smasher.Copy(image1, data, 0, 0);
                         else
                             channel.Render(image1, data, option);
                     }
@@ -528,7 +529,7 @@ namespace Obsarix.Lib.Wsi.Olympus
 
                 if (compression == CompressionType.JPEG2000)
                 {
-                    var imageFile = new ImageBuffer(reader.BaseStream, CodecFormat.J2K, pbi.WsiColorSpace.Rgb, block.DataSize);
+                    var imageFile = new OpenJpegStreamSource(reader.BaseStream, CodecFormat.J2k, pbi.WsiColorSpace.Rgb, block.DataSize);
                     if (colorSpace == ColorSpaceType.Grayscale && bitsPerPixel == 16 && displayLimits != null)
                         return ConvertImageRawToBitmap(imageFile.Decode(0, 0, this.Block1Width, this.Block1Height, 0, unsigned), displayLimits);
 
@@ -623,7 +624,7 @@ namespace Obsarix.Lib.Wsi.Olympus
                         using (Bitmap decodedBlock = (Bitmap)await resLayer.ReadBlock(br, blockX, blockY, displayLimits))
                         {
                             if (decodedBlock != null)
-                                Smasher.Smash(decodedBlock,
+                                Smasher.Copy(decodedBlock,
                                 map,
                                 Convert.ToInt32(Math.Ceiling((rectangleBlock.X - regionX) * overlayRatio)),
                                 Convert.ToInt32(Math.Ceiling((rectangleBlock.Y - regionY) * overlayRatio)),

@@ -22,7 +22,7 @@ namespace Obsarix.Lib.Wsi.Olympus
 		{
 			if ((DisplayColorLut?.Length ?? 0) == 0)
 			{
-				base.Render(input, output, null);
+				base.Render(input, output, renderOption);
 				return;
 			}
 
@@ -36,8 +36,8 @@ namespace Obsarix.Lib.Wsi.Olympus
 			if (renderOption.Colorize && renderOption.Color != -1 && renderOption.Color != Color)
 			{
 				colorLUT = new Color[256];
-				Color prevColor = Color.Black;
-				var colorualColor = Color.FromArgb(renderOption.Color);
+				Color prevColor = System.Drawing.Color.Black;
+				var colorualColor = System.Drawing.Color.FromArgb(renderOption.Color);
 
 				double r = Math.Sqrt(Math.Pow(colorualColor.R, 2) + Math.Pow(colorualColor.G, 2) + Math.Pow(colorualColor.B, 2));
 				double cR = colorualColor.R / r;
@@ -46,7 +46,7 @@ namespace Obsarix.Lib.Wsi.Olympus
 				for (int j = 0; j < 256; j++)
 				{
 					colorLUT[j] = prevColor;
-					prevColor = Color.FromArgb(Convert.ToInt32(Math.Min(255, Math.Round(prevColor.R + cR))), Convert.ToInt32(Math.Min(255, Math.Round(prevColor.G + cG))), Convert.ToInt32(Math.Min(255, Math.Round(prevColor.B + cB))));
+					prevColor = System.Drawing.Color.FromArgb(Convert.ToInt32(Math.Min(255, Math.Round(prevColor.R + cR))), Convert.ToInt32(Math.Min(255, Math.Round(prevColor.G + cG))), Convert.ToInt32(Math.Min(255, Math.Round(prevColor.B + cB))));
 				}
 			};
 
