@@ -139,7 +139,7 @@ namespace Obsarix.Lib.Dicom
 								if (itemType2 != null && itemType2.GetString() == "STUDY")
 								{
 									// First() throws when a STUDY record has no ReferenceFileID.
-									var fileAsString = Path.Combine(Path.GetDirectoryName(ia.Filename), item.FindElements(DataElement.ElementTag.ReferenceFileID).First().GetString());
+									var fileAsString = Path.Combine(new[] { Path.GetDirectoryName(ia.Filename) }.Concat(item.FindElements(DataElement.ElementTag.ReferenceFileID).First().GetString().Split('\\')).ToArray());
 
 									// Only files that resolve inside the root file's folder and
 									// exist are kept. If none remain, this PATIENT adds no
@@ -321,8 +321,8 @@ namespace Obsarix.Lib.Dicom
 			if (allFiles == null || allFiles.Length == 0)
 				return;
 
-			// Only files with a .tif extension, in any letter case, are candidates.
-			var allFilesWithTifExtension = allFiles.Where(file => file.EndsWith(".tif", StringComparison.OrdinalIgnoreCase));
+			// Only files with a .tif or .dcm extension, in any letter case, are candidates.
+			var allFilesWithTifExtension = allFiles.Where(file => file.EndsWith(".tif", StringComparison.OrdinalIgnoreCase) || file.EndsWith(".dcm", StringComparison.OrdinalIgnoreCase));
 			var found = new List<string>();
 
 			foreach (var file in allFilesWithTifExtension)

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Obsarix.Lib.IO;
 using Obsarix.Lib.Utils;
 using Obsarix.Lib.Wsi;
-using Obsarix.Lib.Wsi.Metadata;
 
 namespace Obsarix.Lib.Dicom
 {

@@ -5,6 +5,7 @@ using System.Linq;
 using Obsarix.Lib.IO;
 using Obsarix.Lib.Wsi;
 using Obsarix.Lib.Wsi.Jpeg;
+using Obsarix.Lib.Wsi.Leica;
 using Obsarix.Lib.Wsi.CarlZeiss;
 using Obsarix.Lib.Wsi.GenericTiff;
 using Obsarix.Lib.Wsi.MicrosoftWholeSlides;
@@ -57,6 +58,7 @@ namespace Obsarix.Lib.Services
             new Reader(new[] { ".tif", ".tiff" }, a => IsOmeTiff((StreamAccessor)a) ? new OmeTiffWsi((StreamAccessor)a) : throw new UnrecognizedFormatException(a.Filename, "no OME-XML")),
             new Reader(new[] { ".tif", ".tiff" }, a => new TiffWsi((StreamAccessor)a)),
             new Reader(new[] { ".lsm" }, a => new LsmWsi((StreamAccessor)a)),
+            new Reader(new[] { "DICOMDIR", ".dcm" }, a => new LeicaDicom((StreamAccessor)a)),
             new Reader(new[] { ".vsi" }, a => new VsiWsi((StreamAccessor)a), f => new[] { VsiWsi.CompanionDirectory(f) }),
         };
 
@@ -67,8 +69,10 @@ namespace Obsarix.Lib.Services
 
         private static IEnumerable<Reader> ReadersFor(string path)
         {
+            // a reader is registered for an extension, or for a whole file name such as DICOMDIR
             var extension = Path.GetExtension(path ?? string.Empty);
-            return s_readers.Where(r => r.Extensions.Contains(extension, StringComparer.OrdinalIgnoreCase));
+            var name = Path.GetFileName(path ?? string.Empty);
+            return s_readers.Where(r => r.Extensions.Contains(extension, StringComparer.OrdinalIgnoreCase) || r.Extensions.Contains(name, StringComparer.OrdinalIgnoreCase));
         }
 
         public static bool IsSlideFile(string path)

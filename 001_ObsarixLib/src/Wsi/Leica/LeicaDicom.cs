@@ -67,23 +67,41 @@ namespace Obsarix.Lib.Wsi.Leica
             }
         }
 
+        /// <summary>
+        /// Palette channels are rendered by the dataset itself.
+        /// </summary>
+        protected override bool RendersChannels { get { return this.Dataset.Channels.Count > 0; } }
+
         public override string[] GetFileNames()
         {
-            return this.Dataset.Directories.SelectMany(dir => dir.Layers).Select(layer => layer.Path).ToArray();
+            return new[] { this.Accessor.Filename }.Concat(this.Dataset.Directories.SelectMany(dir => dir.Layers.Append(dir.Label)).Where(layer => layer != null).Select(layer => layer.Path)).Distinct().ToArray();
+        }
+
+        /// <summary>
+        /// The slide's label is served as its barcode image.
+        /// </summary>
+        public override List<AssociatedImageType> GetAssociatedImageTypes()
+        {
+            return this.Dataset.HasLabel ? new List<AssociatedImageType> { AssociatedImageType.Barcode } : new List<AssociatedImageType>();
+        }
+
+        public override async Task<Image> ReadAssociatedImage(AssociatedImageType imageType)
+        {
+            return imageType == AssociatedImageType.Barcode ? await this.Dataset.ReadLabel() : null;
         }
 
         #endregion		
 
         #region Methods
 
-        internal override async Task<Bitmap> ReadRegionAsync(int z, int zi, ChannelRenderOption[] channels, long x, long y, long w, long h, double scaleFactor)
+        internal override async Task<Bitmap> ReadRegion(int z, int zi, ChannelRenderOption[] channels, long x, long y, long w, long h, double scaleFactor)
         {
             Bitmap _return = await this.Dataset.ReadRegion(channels, this.Dataset.ZOffsets[zi], x, y, w, h, scaleFactor);
 
             return _return;
         }
 
-        internal override byte[] Hash()
+        internal override byte[] GetDescription()
         {
             using (MemoryStream _stream = new MemoryStream())
             {
