@@ -21,7 +21,7 @@ public class ServerTests
     {
         this.server = server;
         source = Pixels.Pattern(1000, 700);
-        slide = Path.Combine(server.Slides, "dz", "slide.dzi");
+        slide = Path.Combine(server.Slides, "browse", "dz", "slide.dzi");
         if (!File.Exists(slide))
             WriteDeepZoom(slide, source, 256, 1, 0.25);
     }
@@ -92,7 +92,7 @@ public class ServerTests
             var files = (await Json($"/api/json/GetFiles?path={folder}&scope={scope}")).EnumerateArray().Select(e => e.GetString()).ToList();
             Assert.Equal(new[] { ServerFixture.VirtualPath(slide) }, files);
         }
-        var parent = Uri.EscapeDataString(ServerFixture.VirtualPath(server.Slides));
+        var parent = Uri.EscapeDataString(ServerFixture.VirtualPath(Path.Combine(server.Slides, "browse")));
         Assert.Contains(ServerFixture.VirtualPath(slide), (await Json($"/api/json/GetFiles?path={parent}&scope=2")).EnumerateArray().Select(e => e.GetString()));
         Assert.Empty((await Json($"/api/json/GetFiles?path={parent}&scope=0")).EnumerateArray());
     }

@@ -58,6 +58,7 @@ namespace Obsarix.Lib.Services
             new Reader(new[] { ".tif", ".tiff" }, a => IsOmeTiff((StreamAccessor)a) ? new OmeTiffWsi((StreamAccessor)a) : throw new UnrecognizedFormatException(a.Filename, "no OME-XML")),
             new Reader(new[] { ".tif", ".tiff" }, a => new TiffWsi((StreamAccessor)a)),
             new Reader(new[] { ".lsm" }, a => new LsmWsi((StreamAccessor)a)),
+            new Reader(new[] { ".zvi" }, a => new ZviWsi((StreamAccessor)a)),
             new Reader(new[] { "DICOMDIR", ".dcm" }, a => new LeicaDicom((StreamAccessor)a)),
             new Reader(new[] { ".vsi" }, a => new VsiWsi((StreamAccessor)a), f => new[] { VsiWsi.CompanionDirectory(f) }),
         };

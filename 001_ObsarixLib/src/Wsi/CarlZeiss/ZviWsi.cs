@@ -75,6 +75,9 @@ namespace Obsarix.Lib.Wsi.CarlZeiss
 			Read();
 		}
 
+		// Each channel is rendered through Channel.Render by ReadRegion itself.
+		protected override bool RendersChannels { get { return true; } }
+
 		internal override async Task<Bitmap> ReadRegion(int timeFrameIndex, int layerIndex, ChannelRenderOption[] options, long srcx, long srcy, long srcw, long srch, double scale)
 		{
 			int actualWidth = Convert.ToInt32(Math.Round(srcw * scale));
@@ -84,10 +87,10 @@ namespace Obsarix.Lib.Wsi.CarlZeiss
 				return null;
 
 			using (Stream s = Accessor.OpenRead(Accessor.Filename))
-			using (CompoundFile cf = new CompoundFile(s, CFSUpdateMode.ReadOnly, CFSConfiguration.Default))
+			using (RootStorage cf = RootStorage.Open(s, StorageModeFlags.LeaveOpen))
 			{
 				// get the root storage for the file
-				CFStorage root = cf.RootStorage.GetStorage(Literals.Contents);
+				Storage root = cf.OpenStorage(Literals.Contents);
 
 				// create our output bitmap
 				Bitmap target = new Bitmap(actualWidth, actualHeight, PixelFormat.Format32bppPArgb);
@@ -119,7 +122,7 @@ namespace Obsarix.Lib.Wsi.CarlZeiss
 			}
 		}
 
-		internal override byte[] GetBytes()
+		internal override byte[] GetDescription()
 		{
 			using (var ms = new MemoryStream())
 			using (var writer = new BinaryWriter(ms))
@@ -159,16 +162,16 @@ namespace Obsarix.Lib.Wsi.CarlZeiss
 		private void Read()
 		{
 			using (Stream s = Accessor.OpenRead(Accessor.Filename))
-			using (CompoundFile cf = new CompoundFile(s, CFSUpdateMode.ReadOnly, CFSConfiguration.Default))
+			using (RootStorage cf = RootStorage.Open(s, StorageModeFlags.LeaveOpen))
 			{
 				// read image info:
 				// width, height, magic number
-				CFStream mainContent = cf.RootStorage.GetStream(Literals.ImageInfo);
+				CfbStream mainContent = cf.OpenStream(Literals.ImageInfo);
 				ReadImageInfo(mainContent);
 
 				// read the contents storage
-				CFStorage contents = cf.RootStorage.GetStorage(Literals.Contents);
-				CFStream tagsContent = contents.GetStream(Literals.CoordinateXA1);
+				Storage contents = cf.OpenStorage(Literals.Contents);
+				CfbStream tagsContent = contents.OpenStream(Literals.CoordinateXA1);
 
 				long readLocation = 0;
 				tagsContent.ReadTaggedInt32(ref readLocation);
@@ -186,7 +189,7 @@ namespace Obsarix.Lib.Wsi.CarlZeiss
 
 				var result = new List<ZviImage>();
 				for (int i = 0; i < imageCount; i++)
-					result.Add(new ZviImage(contents.GetStorage(Literals.Image + i + Literals.ItemSuffix)));
+					result.Add(new ZviImage(contents.OpenStorage(Literals.Image + i + Literals.ItemSuffix)));
 
 				if (imageCount == 1)
 				{
@@ -241,8 +244,8 @@ namespace Obsarix.Lib.Wsi.CarlZeiss
 					channel.Images.Add(im);
 				}
 
-				CFStorage scStorage = contents.GetStorage(Literals.ScalingInfo);
-				CFStream scaleInfo = scStorage.GetStream(Literals.CoordinateXA1);
+				Storage scStorage = contents.OpenStorage(Literals.ScalingInfo);
+				CfbStream scaleInfo = scStorage.OpenStream(Literals.CoordinateXA1);
 				long offset = 0;
 				scaleInfo.ReadTaggedInt32(ref offset); // "ApplicationCount"  v_u32
 				scaleInfo.ReadString(ref offset); // "ApplicationId"  v_strz
@@ -258,12 +261,12 @@ namespace Obsarix.Lib.Wsi.CarlZeiss
 			}
 		}
 
-		private void ReadImageInfo(CFStream content)
+		private void ReadImageInfo(CfbStream content)
 		{
 			this.StagePositionX = 0;
 			this.StagePositionY = 0;
 
-			MemoryStream ms = new MemoryStream(content.GetData());
+			MemoryStream ms = new MemoryStream(); content.CopyTo(ms);
 			BinaryReader Reader = new BinaryReader(ms);
 
 			// Skip the magic number
