@@ -7,6 +7,7 @@ using Obsarix.Lib.Wsi;
 using Obsarix.Lib.Wsi.Jpeg;
 using Obsarix.Lib.Wsi.Leica;
 using Obsarix.Lib.Wsi.CarlZeiss;
+using Obsarix.Lib.Wsi.CarlZeiss.Czi;
 using Obsarix.Lib.Wsi.GenericTiff;
 using Obsarix.Lib.Wsi.MicrosoftWholeSlides;
 using Obsarix.Lib.Wsi.Nikon;
@@ -59,6 +60,7 @@ namespace Obsarix.Lib.Services
             new Reader(new[] { ".tif", ".tiff" }, a => new TiffWsi((StreamAccessor)a)),
             new Reader(new[] { ".lsm" }, a => new LsmWsi((StreamAccessor)a)),
             new Reader(new[] { ".zvi" }, a => new ZviWsi((StreamAccessor)a)),
+            new Reader(new[] { ".czi" }, a => new CziWsi((StreamAccessor)a)),
             new Reader(new[] { "DICOMDIR", ".dcm" }, a => new LeicaDicom((StreamAccessor)a)),
             new Reader(new[] { ".vsi" }, a => new VsiWsi((StreamAccessor)a), f => new[] { VsiWsi.CompanionDirectory(f) }),
         };

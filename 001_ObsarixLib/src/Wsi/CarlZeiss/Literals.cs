@@ -21,5 +21,7 @@ namespace Obsarix.Lib.Wsi.CarlZeiss
         public const string UnexpectedHeaderValue = "Unexpected value in the ZVI header.";
         public const string ExpectedThumbnailHeader = "Expected the ZVI thumbnail header, found 0x";
         public const string UnsupportedPixelFormat = "Unsupported ZVI pixel format: ";
+        public const string ExpectedAttachmentHeader = "Expected a CZI attachment segment.";
+        public const string ExpectedAttachmentsDirectoryHeader = "Expected the CZI attachment directory segment.";
     }
 }

@@ -31,10 +31,10 @@ namespace Obsarix.Lib.Wsi.CarlZeiss.Czi
             MetadataSize = br.ReadInt32();
             AttachmentSize = br.ReadInt32();
             DataSize = br.ReadInt64();
+            DirectoryEntry = new SubBlockDirectorySegment.DirectoryEntryDV(br);
             MetadataPosition = DataStart + Math.Max(256, br.BaseStream.Position - DataStart);
             DataPosition = MetadataPosition + MetadataSize;
             AttachmentPosition = MetadataPosition + MetadataSize + DataSize;
-            DirectoryEntry = new SubBlockDirectorySegment.DirectoryEntryDV(br);
                 
             var _metadata = GetMetadata(br);
             
@@ -126,7 +126,7 @@ namespace Obsarix.Lib.Wsi.CarlZeiss.Czi
                     return ToBitmap(uncompressedBytes, dimXStored, dimYStored, DirectoryEntry.PixelType,
                         channel?.Low ?? 0, channel?.High ?? 1, channel?.Gamma ?? 1, channel?.BitCount);
                 }
-                catch (FileFormatException)
+                catch (InvalidDataException)
                 {
                     // this file is compressed in jpegXR. .NET supports only HD-Photo (PNG/BMP/TIFF) variant, so we cannot
                     // process this
