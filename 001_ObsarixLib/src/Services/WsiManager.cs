@@ -6,6 +6,7 @@ using Obsarix.Lib.IO;
 using Obsarix.Lib.Wsi;
 using Obsarix.Lib.Wsi.Jpeg;
 using Obsarix.Lib.Wsi.Leica;
+using Obsarix.Lib.Wsi.Menarini;
 using Obsarix.Lib.Wsi.CarlZeiss;
 using Obsarix.Lib.Wsi.CarlZeiss.Czi;
 using Obsarix.Lib.Wsi.GenericTiff;
@@ -31,13 +32,21 @@ namespace Obsarix.Lib.Services
             private string[] m_extensions;
             private Func<IWsiAccessor, WholeSlideImage> m_create;
             private Func<string, IEnumerable<string>> m_companionDirectories;
+            private Func<StreamAccessor, string, bool> m_accepts;
 
-            public Reader(string[] extensions, Func<IWsiAccessor, WholeSlideImage> create, Func<string, IEnumerable<string>> companionDirectories = null)
+            public Reader(string[] extensions, Func<IWsiAccessor, WholeSlideImage> create, Func<string, IEnumerable<string>> companionDirectories = null, Func<StreamAccessor, string, bool> accepts = null)
             {
                 this.Extensions = extensions;
                 this.Create = create;
                 this.CompanionDirectories = companionDirectories ?? (f => Enumerable.Empty<string>());
+                this.Accepts = accepts ?? ((a, f) => true);
             }
+
+            /// <summary>
+            /// Whether a file of the reader's extension is a slide, for extensions that other
+            /// files share.
+            /// </summary>
+            public Func<StreamAccessor, string, bool> Accepts { get { return this.m_accepts; } set { this.m_accepts = value; } }
 
             public string[] Extensions { get { return this.m_extensions; } set { this.m_extensions = value; } }
 
@@ -61,6 +70,8 @@ namespace Obsarix.Lib.Services
             new Reader(new[] { ".lsm" }, a => new LsmWsi((StreamAccessor)a)),
             new Reader(new[] { ".zvi" }, a => new ZviWsi((StreamAccessor)a)),
             new Reader(new[] { ".czi" }, a => new CziWsi((StreamAccessor)a)),
+            new Reader(new[] { ".gxp" }, a => new MenariniGxp((StreamAccessor)a)),
+            new Reader(new[] { ".ini" }, a => IsMenariniRaw((StreamAccessor)a, a.Filename) ? new MenariniRaw((StreamAccessor)a) : throw new UnrecognizedFormatException(a.Filename, "no layout section"), null, IsMenariniRaw),
             new Reader(new[] { "DICOMDIR", ".dcm" }, a => new LeicaDicom((StreamAccessor)a)),
             new Reader(new[] { ".vsi" }, a => new VsiWsi((StreamAccessor)a), f => new[] { VsiWsi.CompanionDirectory(f) }),
         };
@@ -78,9 +89,32 @@ namespace Obsarix.Lib.Services
             return s_readers.Where(r => r.Extensions.Contains(extension, StringComparer.OrdinalIgnoreCase) || r.Extensions.Contains(name, StringComparer.OrdinalIgnoreCase));
         }
 
-        public static bool IsSlideFile(string path)
+        /// <summary>
+        /// Whether a reader opens the file; the folder's accessor, when given, lets a reader look
+        /// into files of an extension that other files share.
+        /// </summary>
+        public static bool IsSlideFile(string path, IWsiAccessor folderAccessor = null)
         {
-            return ReadersFor(path).Any();
+            var accessor = folderAccessor as StreamAccessor;
+            return ReadersFor(path).Any(r => accessor == null || r.Accepts(accessor, path));
+        }
+
+        /// <summary>
+        /// A Menarini raw descriptor: an INI file with the layout section.
+        /// </summary>
+        private static bool IsMenariniRaw(StreamAccessor accessor, string path)
+        {
+            try
+            {
+                using (var stream = accessor.OpenRead(path))
+                {
+                    return IniFiles.ReadIni(stream).ContainsKey(Defines.LayoutCharacteristics);
+                }
+            }
+            catch (IOException)
+            {
+                return false;
+            }
         }
 
         public static IEnumerable<string> GetCompanionDirectories(string path)

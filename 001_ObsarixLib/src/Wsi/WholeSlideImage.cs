@@ -240,7 +240,7 @@ namespace Obsarix.Lib.Wsi
         /// </summary>
         public static List<string> FilterFiles(IEnumerable<string> files, IWsiAccessor folderAccessor)
         {
-            return files.Where(WsiManager.IsSlideFile).ToList();
+            return files.Where(f => WsiManager.IsSlideFile(f, folderAccessor)).ToList();
         }
     }
 }

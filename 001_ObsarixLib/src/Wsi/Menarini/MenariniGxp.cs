@@ -73,27 +73,27 @@ namespace Obsarix.Lib.Wsi.Menarini
 
         public override List<AssociatedImageType> GetAssociatedImageTypes()
         {
-            var result = new List<AssociatedImageType> { AssociatedImageType.Thumbnail };
+            var result = new List<AssociatedImageType>();
             if (!string.IsNullOrEmpty(GetOrExtractFile("04_PREVIEW_REFERENCE.JPG")))
             {
-                result.Add(AssociatedImageType.Barcode);
+                result.Add(AssociatedImageType.Thumbnail);
             }
 
             return result;
         }
 
-        internal override async Task<Bitmap> ReadCalibratedRegion(int frame, int layer, ChannelRenderOption[] channels, long x0, long y0, long x1, long y1, double scale)
+        internal override async Task<Bitmap> ReadRegion(int frame, int layer, ChannelRenderOption[] channels, long x0, long y0, long x1, long y1, double scale)
         {
             // Regions are read by reopening the hierarchy file named inside the main JPEG header,
             // extracted into the cache, as a separate JPEG slide each time.
             var jpegFilename = GetOrExtractFile(CamInfFilenames[0]);
             using (var miraxScan = new OpenJpegWsi(new FileSystemAccessor(string.Empty) { Filename = jpegFilename } ))
             {
-                return await miraxScan.ReadCalibratedRegion(frame, layer, channels, x0, y0, x1, y1, scale);
+                return await miraxScan.ReadRegion(frame, layer, channels, x0, y0, x1, y1, scale);
             }
         }
 
-        internal override byte[] GenerateSlidePreview()
+        internal override byte[] GetDescription()
         {
             using (MemoryStream ms = new MemoryStream())
             using (BinaryWriter writer = new BinaryWriter(ms))

@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading.Tasks;
 using Obsarix.Lib;
 using Obsarix.Lib.IO;
-using Obsarix.Lib.Recipes;
 
 namespace Obsarix.Lib.Wsi.Menarini
 {
@@ -94,7 +93,7 @@ namespace Obsarix.Lib.Wsi.Menarini
             this.Compression = Defines.Tiled;
         }
 
-        internal override async Task<Bitmap> ReadRegionAsync(int z, int zi, ChannelRenderOption[] channels, long x, long y, long w, long h, double scaleFactor)
+        internal override async Task<Bitmap> ReadRegion(int z, int zi, ChannelRenderOption[] channels, long x, long y, long w, long h, double scaleFactor)
         {
             Point _startTile = new Point((int)Math.Floor((double)x / (this.TileSize - this.Overlap)), (int)Math.Floor((double)y / (this.TileHeight - this.Overlap)));
             Point _endTile = new Point((int)Math.Floor((double)(x - 1 + w) / (this.TileSize - this.Overlap)), (int)Math.Floor((double)(y - 1 + h) / (this.TileHeight - this.Overlap)));
@@ -104,7 +103,7 @@ namespace Obsarix.Lib.Wsi.Menarini
 
             Bitmap _return = new Bitmap((int)(Math.Round(w * scaleFactor)), (int)(Math.Round(h * scaleFactor)), PixelFormat.Format32bppPArgb);
             BitmapData _returnData = _return.LockBits(new Rectangle(0, 0, _return.Width, _return.Height), ImageLockMode.WriteOnly, _return.PixelFormat);
-            Bild.fill(_returnData, this.BackgroundColor);
+            Imaging.FasterBitmaps.Clear(_returnData, this.BackgroundColor);
 
             for (int col = _startTile.X; col <= _endTile.X; col++)
             {
@@ -126,8 +125,10 @@ namespace Obsarix.Lib.Wsi.Menarini
                         using (Bitmap _tile = new Bitmap(this.TileHeight, this.TileSize, PixelFormat.Format24bppRgb))
                         {
                             BitmapData _data = _tile.LockBits(new Rectangle(0, 0, _tile.Width, _tile.Height), ImageLockMode.WriteOnly, _tile.PixelFormat);
-                            int _copyLength = (int)Math.Min((long)imageData.Length, (long)Math.Abs(_data.Stride) * _data.Height);
-                            System.Runtime.InteropServices.Marshal.Copy(imageData, 0, _data.Scan0, _copyLength);
+                            // The file's rows have no padding; the bitmap's rows are padded to its stride.
+                            int _rowLength = _data.Width * 3;
+                            for (int _row = 0; _row < _data.Height && (_row + 1) * _rowLength <= imageData.Length; _row++)
+                                System.Runtime.InteropServices.Marshal.Copy(imageData, _row * _rowLength, _data.Scan0 + _row * _data.Stride, _rowLength);
                             _tile.UnlockBits(_data);
 
                             _tile.RotateFlip(RotateFlipType.Rotate270FlipNone);
@@ -135,7 +136,7 @@ namespace Obsarix.Lib.Wsi.Menarini
                             Point _intersect = new Point(Convert.ToInt32(Math.Max(0, ((_tileX - x) * scaleFactor))), Convert.ToInt32(Math.Max(0, ((_tileY - y) * scaleFactor))));
                             Point _offset = new Point((int)Math.Max(0, x - _tileX), (int)Math.Max(0, y - _tileY));
 
-                            Bild.draw(_tile, new Rectangle(_offset.X, _offset.Y, (int)(this.TileSize - _offset.X), (int)(this.TileHeight - _offset.Y)), _returnData, new Rectangle(_intersect.X, _intersect.Y, Convert.ToInt32((this.TileSize - _offset.X) * scaleFactor), Convert.ToInt32((this.TileHeight - _offset.Y) * scaleFactor)));
+                            Imaging.FasterBitmaps.Copy(_tile, new Rectangle(_offset.X, _offset.Y, (int)(this.TileSize - _offset.X), (int)(this.TileHeight - _offset.Y)), _returnData, new Rectangle(_intersect.X, _intersect.Y, Convert.ToInt32((this.TileSize - _offset.X) * scaleFactor), Convert.ToInt32((this.TileHeight - _offset.Y) * scaleFactor)));
                         }
                     }
                 }
@@ -148,7 +149,7 @@ namespace Obsarix.Lib.Wsi.Menarini
         #endregion
 
         #region Methods
-        internal override byte[] Hash()
+        internal override byte[] GetDescription()
         {
             using (MemoryStream _stream = new MemoryStream())
             {

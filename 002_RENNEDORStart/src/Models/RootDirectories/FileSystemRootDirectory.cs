@@ -25,7 +25,7 @@ namespace RENNEDOR.Start.Models.RootDirectories
             string absolutePath = ToAbsolutePath(virtualPath);
             // Only the accessor's filename is set here. Path, Username and Password are not passed
             // on.
-            var accessor = new FileSystemAccessor(string.Empty)
+            var accessor = new FileSystemAccessor(cachePath)
             {
                 Filename = absolutePath
             };
