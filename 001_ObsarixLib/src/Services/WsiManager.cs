@@ -71,6 +71,7 @@ namespace Obsarix.Lib.Services
             new Reader(new[] { ".zvi" }, a => new ZviWsi((StreamAccessor)a)),
             new Reader(new[] { ".czi" }, a => new CziWsi((StreamAccessor)a)),
             new Reader(new[] { ".gxp" }, a => new MenariniGxp((StreamAccessor)a)),
+            new Reader(new[] { ".oir" }, a => new OirWsi((StreamAccessor)a)),
             new Reader(new[] { ".ini" }, a => IsMenariniRaw((StreamAccessor)a, a.Filename) ? new MenariniRaw((StreamAccessor)a) : throw new UnrecognizedFormatException(a.Filename, "no layout section"), null, IsMenariniRaw),
             new Reader(new[] { "DICOMDIR", ".dcm" }, a => new LeicaDicom((StreamAccessor)a)),
             new Reader(new[] { ".vsi" }, a => new VsiWsi((StreamAccessor)a), f => new[] { VsiWsi.CompanionDirectory(f) }),

@@ -15,5 +15,8 @@ namespace le
 
         /// <summary>The suffix of the Anonymizer's backup file name.</summary>
         public static string CL() { return Hidden(nameof(CL)); }
+
+        /// <summary>The prefix of OirPixelType's unsupported byte width message.</summary>
+        public static string aZ() { return Hidden(nameof(aZ)); }
     }
 }

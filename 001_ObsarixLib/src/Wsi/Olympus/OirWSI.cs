@@ -1,7 +1,5 @@
-using Obsarix.Lib.Base;
 using Obsarix.Lib.Imaging;
 using Obsarix.Lib.IO;
-using Obsarix.Lib.Utilities;
 using Obsarix.Lib.Wsi.Formats;
 using System;
 using System.Collections.Generic;
@@ -177,7 +175,7 @@ namespace Obsarix.Lib.Wsi.Olympus
                         layer.Channels.Add(new Channel()
                         {
                             Name = this.mChannel[k].Name,
-                            Color = -1
+                            Color = this.mChannel[k].Color != 0 ? this.mChannel[k].Color : -1
                         });
                     }
                 }
@@ -565,7 +563,8 @@ namespace Obsarix.Lib.Wsi.Olympus
                 if (ndBitCounts != null)
                 {
                     int pixelType = Int32.Parse(ndBitCounts.InnerText);
-                    this.mPixelType = OirPixelType.GetPixelTypeFromBytes(pixelType, false, false);
+                    // the bit counts, brought to bytes
+                    this.mPixelType = OirPixelType.GetPixelTypeFromBytes(pixelType / 8, false, false);
                 }
                 if (ndCountsOfValidBits != null)
                 {
@@ -652,7 +651,7 @@ namespace Obsarix.Lib.Wsi.Olympus
                     XmlNode fluoro = GetSingleNode(nd, Resources.WsiContextInfoResources.FluoroChannelName, ns);
                     if (fluoro != null)
                     {
-                        ch.Name = fluoro.Value;
+                        ch.Name = fluoro.InnerText;
                     }
                     XmlNode dimensions = nd.SelectSingleNode(Resources.WsiContextInfoResources.ImageBitlength, ns);
                     if (dimensions != null)
@@ -669,11 +668,11 @@ namespace Obsarix.Lib.Wsi.Olympus
                     if (meters != null)
                     {
                         ch.PhysicalSizeX = double.TryParse(meters.SelectSingleNode(Resources.WsiContextInfoResources.ImageWidth, ns).InnerText, out double value) ? (double?)value : null;
-                        ch.PhysicalUnitX = calibrations?.SelectSingleNode(Resources.WsiContextInfoResources.CalibrationUnit)?.InnerText;
+                        ch.PhysicalUnitX = calibrations?.SelectSingleNode(Resources.WsiContextInfoResources.CalibrationUnit, ns)?.InnerText;
                         ch.PhysicalSizeY = double.TryParse(meters.SelectSingleNode(Resources.WsiContextInfoResources.ImageHeight, ns).InnerText, out value) ? (double?)value : null;
-                        ch.PhysicalUnitY = calibrations?.SelectSingleNode(Resources.WsiContextInfoResources.CalibrationUnitY)?.InnerText;
+                        ch.PhysicalUnitY = calibrations?.SelectSingleNode(Resources.WsiContextInfoResources.CalibrationUnitY, ns)?.InnerText;
                         ch.PhysicalSizeZ = double.TryParse(meters.SelectSingleNode(Resources.WsiContextInfoResources.ImageDepth, ns).InnerText, out value) ? (double?)value : null;
-                        ch.PhysicalUnitZ = calibrations?.SelectSingleNode(Resources.WsiContextInfoResources.CalibrationUnitZ)?.InnerText;
+                        ch.PhysicalUnitZ = calibrations?.SelectSingleNode(Resources.WsiContextInfoResources.CalibrationUnitZ, ns)?.InnerText;
                     }
 
                     while (offset > mChannel.Count) { mChannel.Add(null); }
@@ -843,7 +842,7 @@ namespace Obsarix.Lib.Wsi.Olympus
             }
 
             XmlNode identifier = node.Item(0);
-            String name = root.SelectSingleNode(Resources.WsiContextInfoResources.Name, ns)?.Value;
+            String name = root.SelectSingleNode(Resources.WsiContextInfoResources.Name, ns)?.InnerText;
             if (id != null)
             {
                 bool found = false;
@@ -951,6 +950,7 @@ namespace Obsarix.Lib.Wsi.Olympus
                     String grandParentName = grandParent.Name;
                     key = grandParentName.Substring(grandParentName.IndexOf(Resources.WsiContextInfoResources.PrefixSeparator) + 1) + Resources.WsiContextInfoResources.PathSeparator + key;
                 }
+                this.MetaData[key] = value;
             }
             else
             {
@@ -1039,7 +1039,7 @@ namespace Obsarix.Lib.Wsi.Olympus
         }
         #endregion Analysis
 
-        internal override byte[] Signature()
+        internal override byte[] GetDescription()
         {
             using (MemoryStream ms = new MemoryStream())
             {
@@ -1099,9 +1099,38 @@ namespace Obsarix.Lib.Wsi.Olympus
             return await reader.ReadBytesAsync(dataLength);
         }
 
-        internal override async Task<Bitmap> Render(int t, int layer, ChannelRenderOption[] channelRenderOptions, long x, long y, long w, long h, double zoom)
+        // Each requested channel is rendered through Channel.Render here.
+        protected override bool RendersChannels { get { return true; } }
+
+        internal override async Task<Bitmap> ReadRegion(int t, int layer, ChannelRenderOption[] channelRenderOptions, long x, long y, long w, long h, double zoom)
         {
-            int[] indizies = new int[] { layer, channelRenderOptions[0].Index, t };
+            using (Bitmap img = new Bitmap((int)w, (int)h, PixelFormat.Format32bppPArgb))
+            {
+                bool drawn = false;
+                foreach (var option in channelRenderOptions)
+                {
+                    drawn |= await this.RenderChannel(img, t, layer, option, x, y, w, h);
+                }
+                if (!drawn)
+                {
+                    return null; // This means the layer is empty
+                }
+
+                Bitmap result = new Bitmap(Convert.ToInt32(Math.Round(w * zoom)), Convert.ToInt32(Math.Round(h * zoom)), PixelFormat.Format32bppPArgb);
+                BitmapData dataScaled = result.LockBits(new Rectangle(0, 0, result.Width, result.Height), ImageLockMode.WriteOnly, result.PixelFormat);
+                FasterBitmaps.Copy(img, dataScaled, 0, 0, Convert.ToSingle(img.Width * zoom), Convert.ToSingle(img.Height * zoom), false);
+                result.UnlockBits(dataScaled);
+
+                return result;
+            }
+        }
+
+        /// <summary>
+        /// Renders one channel of the region into the image; false when the layer has no blocks.
+        /// </summary>
+        private async Task<bool> RenderChannel(Bitmap img, int t, int layer, ChannelRenderOption option, long x, long y, long w, long h)
+        {
+            int[] indizies = new int[] { layer, option.Index, t };
             int minBlock = -1;
             int maxBlock = 0;
             for (int i = 0; i < this.mPixelBlockKeys.Length; i++)
@@ -1119,7 +1148,7 @@ namespace Obsarix.Lib.Wsi.Olympus
             }
             if (minBlock < 0)
             {
-                return null; // This means the layer is empty
+                return false;
             }
 
             int bytesPerPixel = (int)Math.Ceiling((double)this.mBytesPerPixel / 8);
@@ -1169,20 +1198,11 @@ namespace Obsarix.Lib.Wsi.Olympus
 
             using (Bitmap bmp = ToBitmap(bytes, (int)w, (int)h, bytesPerPixel * 8))
             {
-                using (Bitmap img = new Bitmap(bmp.Width, bmp.Height, PixelFormat.Format32bppPArgb))
-                {
-                    BitmapData data = img.LockBits(new Rectangle(0, 0, img.Width, img.Height), ImageLockMode.WriteOnly, img.PixelFormat);
-                    channel.Render(bmp, data, channelRenderOptions[0]);
-                    img.UnlockBits(data);
-
-                    Bitmap result = new Bitmap(Convert.ToInt32(Math.Round(w * zoom)), Convert.ToInt32(Math.Round(h * zoom)), PixelFormat.Format32bppPArgb);
-                    BitmapData dataScaled = result.LockBits(new Rectangle(0, 0, result.Width, result.Height), ImageLockMode.WriteOnly, result.PixelFormat);
-                    Bitmapper.Scale(img, dataScaled, 0, 0, Convert.ToSingle(bmp.Width * zoom), Convert.ToSingle(bmp.Height * zoom), false);
-                    result.UnlockBits(dataScaled);
-
-                    return result;
-                }
+                BitmapData data = img.LockBits(new Rectangle(0, 0, img.Width, img.Height), ImageLockMode.ReadWrite, img.PixelFormat);
+                channel.Render(bmp, data, option);
+                img.UnlockBits(data);
             }
+            return true;
         }
         #endregion rendering
 
