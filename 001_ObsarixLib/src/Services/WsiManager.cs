@@ -14,6 +14,8 @@ using Obsarix.Lib.Wsi.MicrosoftWholeSlides;
 using Obsarix.Lib.Wsi.Nikon;
 using Obsarix.Lib.Wsi.Olympus;
 using Obsarix.Lib.Wsi.Ome;
+using Obsarix.Lib.Wsi.Sakura;
+using Obsarix.Lib.Wsi.UnicTech;
 
 namespace Obsarix.Lib.Services
 {
@@ -72,6 +74,8 @@ namespace Obsarix.Lib.Services
             new Reader(new[] { ".czi" }, a => new CziWsi((StreamAccessor)a)),
             new Reader(new[] { ".gxp" }, a => new MenariniGxp((StreamAccessor)a)),
             new Reader(new[] { ".oir" }, a => new OirWsi((StreamAccessor)a)),
+            new Reader(new[] { ".svslide" }, a => new SakuraFile((StreamAccessor)a)),
+            new Reader(new[] { ".tmap" }, a => new TmapWsi((StreamAccessor)a)),
             new Reader(new[] { ".ini" }, a => IsMenariniRaw((StreamAccessor)a, a.Filename) ? new MenariniRaw((StreamAccessor)a) : throw new UnrecognizedFormatException(a.Filename, "no layout section"), null, IsMenariniRaw),
             new Reader(new[] { "DICOMDIR", ".dcm" }, a => new LeicaDicom((StreamAccessor)a)),
             new Reader(new[] { ".vsi" }, a => new VsiWsi((StreamAccessor)a), f => new[] { VsiWsi.CompanionDirectory(f) }),

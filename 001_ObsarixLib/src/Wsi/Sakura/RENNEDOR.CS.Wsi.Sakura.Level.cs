@@ -116,7 +116,7 @@ namespace Obsarix.Lib.Wsi.Sakura
                 ImageLockMode.WriteOnly,
                 background.PixelFormat);
 
-            dataBackground.FillColor(m_backgroundColor);
+            Imaging.FasterBitmaps.Clear(dataBackground, m_backgroundColor);
 
             Rectangle regionInLevelSpace = new Rectangle(m_downSampledX, downSampledY, width, height);
             Rectangle regionInTileSpace = new Rectangle(0, 0, TileSize, TileSize);
@@ -144,7 +144,7 @@ namespace Obsarix.Lib.Wsi.Sakura
                     {
                         if (tile != null)
                         {
-                            tile.ShiftAndDraw(dataBackground,
+                            Imaging.FasterBitmaps.Copy(tile, dataBackground,
                                 Convert.ToInt32(Math.Ceiling((regionInTileSpace.X - m_downSampledX) * factor)),
                                 Convert.ToInt32(Math.Ceiling((regionInTileSpace.Y - downSampledY) * factor)),
                                 outputX, outputY, false);
@@ -193,9 +193,11 @@ namespace Obsarix.Lib.Wsi.Sakura
                         for (int x = 0; x < tileData.Width; ++x)
                         {
                             int idx = x + y * (tileData.Stride / 4);
-                            int r = idx < redLength ? pRedData[idx] : 0;
-                            int g = idx < greenLength ? pGreenData[idx] : 0;
-                            int b = idx < blueLength ? pBlueData[idx] : 0;
+                            // the grey channel tiles are read as 24-bit, three bytes a pixel
+                            int src = x * 3 + y * redData.Stride;
+                            int r = src < redLength ? pRedData[src] : 0;
+                            int g = src < greenLength ? pGreenData[src] : 0;
+                            int b = src < blueLength ? pBlueData[src] : 0;
                             pTileData[idx] =
                                 unchecked((int)0xFF000000) |
                                 (r << 16) |

@@ -27,7 +27,7 @@ namespace Obsarix.Lib.Wsi.Sakura
             }
         }
 
-        internal override async Task<Bitmap> A(int deviceHandle, int focalPlane, ChannelRenderOption[] channelRenderOptions, long x, long y, long width, long height, double downsample)
+        internal override async Task<Bitmap> ReadRegion(int deviceHandle, int focalPlane, ChannelRenderOption[] channelRenderOptions, long x, long y, long width, long height, double downsample)
         {
             // DeviceHandle is not used!
 
@@ -78,7 +78,7 @@ namespace Obsarix.Lib.Wsi.Sakura
         /// image, used to create thumbnails.
         /// </summary>
         /// <returns>an array of bytes representing the thumbnail image</returns>
-        internal override byte[] A()
+        internal override byte[] GetDescription()
         {
             using (var ms = new MemoryStream())
             using (var writer = new BinaryWriter(ms))

@@ -68,7 +68,7 @@ namespace Obsarix.Lib.Wsi.UnicTech
 				using (var bitmap = await Tiles.FirstOrDefault(a => a.Zoom == 1).ReadTile(br))
 				{
 					if (bitmap != null)
-						RENNEDOR.BitmapExtensions.DrawBitmap(bitmap, surface, destX, destY, destWidth, destHeight, false);
+						RENNEDOR.Imaging.FasterBitmaps.Copy(bitmap, surface, destX, destY, destWidth, destHeight, false);
 				}
 			}
 			else
@@ -83,7 +83,7 @@ namespace Obsarix.Lib.Wsi.UnicTech
 					using (var bitmap = await tile.ReadTile(br))
 					{
 						if (bitmap != null)
-							RENNEDOR.BitmapExtensions.DrawBitmap(bitmap, surface, destX, destY, destWidth, destHeight, false);
+							RENNEDOR.Imaging.FasterBitmaps.Copy(bitmap, surface, destX, destY, destWidth, destHeight, false);
 					}
 				}
 			}
