@@ -86,6 +86,14 @@ namespace RENNEDOR.Start
         }
 
         /// <summary>
+        /// Closes the slide, so that the next request reads its files again.
+        /// </summary>
+        public void Release(string pathOrUid)
+        {
+            cache.Remove("wsi:" + ToVirtualPath(pathOrUid));
+        }
+
+        /// <summary>
         /// The slide's files, as virtual paths with their sizes.
         /// </summary>
         public IEnumerable<Models.RennedorCore.FileInfo> GetAllFilesForSlide(string pathOrUid)

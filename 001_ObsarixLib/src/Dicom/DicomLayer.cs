@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -80,6 +81,13 @@ namespace Obsarix.Lib.Dicom
         }
 
         public string Path { get; protected set; }
+
+        /// <summary>
+        /// The position and length of each frame in the file, and their compression.
+        /// </summary>
+        public IReadOnlyList<(long Offset, long Length)> Frames { get { return this.m_frames; } }
+
+        public DicomCompression Compression { get { return this.m_compression; } }
 
         /// <summary>
         /// Full-resolution pixels per pixel of this layer.

@@ -818,6 +818,7 @@ namespace RENNEDOR.Start.Controllers
 			var (wsi, accessor) = slideHelper.FetchWsiAndAccessor(model.Path);
 
 			Anonymizer.Anonymize(accessor as StreamAccessor, wsi, model.KeepCopyOriginal);
+			slideHelper.Release(model.Path);
 
 			return Ok(model.Path);
 		}

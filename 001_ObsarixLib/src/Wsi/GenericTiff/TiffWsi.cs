@@ -5,6 +5,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Obsarix.Lib.Anonymization;
 using Obsarix.Lib.IO;
 
 namespace Obsarix.Lib.Wsi.GenericTiff
@@ -14,7 +15,7 @@ namespace Obsarix.Lib.Wsi.GenericTiff
     /// the constructor, each handed to ProcessDirectory, and CreateStructure then builds the slide.
     /// With no subclass it reads a pyramidal TIFF: the largest image is the slide, its reduced
     /// copies are the pyramid, and small images named label, macro or thumbnail (or of the macro
-    /// subfile type) are the associated images.
+    /// subfile type, or else of another shape, which are labels) are the associated images.
     /// </summary>
     public class TiffWsi : WholeSlideImage
     {
@@ -48,6 +49,39 @@ namespace Obsarix.Lib.Wsi.GenericTiff
                 throw new UnrecognizedFormatException(accessor.Filename, "no image in the TIFF");
             }
             this.CreateStructure();
+            this.RecordAssociatedImages();
+        }
+
+        /// <summary>
+        /// Lists the label and macro images for the Anonymizer: their tiles or strips (JPEG
+        /// images, else coloured blocks) and the text of their ImageDescription.
+        /// </summary>
+        private void RecordAssociatedImages()
+        {
+            foreach (var directory in this.AssociatedDirectories.Where(a => a.Key != AssociatedImageType.Thumbnail).Select(a => a.Value))
+            {
+                var file = (directory.Tiff ?? this).Accessor.Filename;
+                var (offsets, byteCounts) = directory.Blocks;
+                bool jpeg = directory.Compression == TiffCompression.Jpeg || directory.Compression == TiffCompression.JpegTechnote2;
+                for (int i = 0; offsets != null && i < offsets.Length; i++)
+                {
+                    this.wu.Add(new ByteChunk
+                    {
+                        File = file,
+                        Offset = offsets[i],
+                        Length = byteCounts[i],
+                        Type = jpeg ? ByteChunk.ChunkType.JpegImage : ByteChunk.ChunkType.ColoredImage,
+                        Width = (int)(directory.IsTiled ? directory.TileWidth : directory.Width),
+                        Height = (int)(directory.IsTiled ? directory.TileHeight : Math.Min(directory.RowsPerStrip, directory.Height - i * directory.RowsPerStrip))
+                    });
+                }
+                var description = directory.DescriptionRecord;
+                if (description != null && description.Count > (this.BigTiff ? 8 : 4))
+                {
+                    // the text, without its closing NUL
+                    this.wu.Add(new ByteChunk { File = file, Offset = description.Offset, Length = description.Count - 1, Type = ByteChunk.ChunkType.AsciiText });
+                }
+            }
         }
 
         public bool LittleEndian { get { return this.m_littleEndian; } protected set { this.m_littleEndian = value; } }
@@ -152,7 +186,9 @@ namespace Obsarix.Lib.Wsi.GenericTiff
                 double ratio = (double)directory.Width / directory.Height, mainRatio = (double)main.Width / main.Height;
                 if (directory != main && (type.HasValue || Math.Abs(ratio - mainRatio) > 0.02 * mainRatio))
                 {
-                    this.AssociatedDirectories.TryAdd(type ?? AssociatedImageType.Macro, directory);
+                    // an image of another shape that is named nothing and not marked as a macro
+                    // is the label, as it is once anonymised
+                    this.AssociatedDirectories.TryAdd(type ?? AssociatedImageType.Barcode, directory);
                     this.TiledDirectories.Remove(directory);
                     this.StripDirectories.Remove(directory);
                     continue;

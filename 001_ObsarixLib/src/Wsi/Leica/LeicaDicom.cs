@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using Obsarix.Lib.Anonymization;
 using Obsarix.Lib.Dicom;
 using Obsarix.Lib.IO;
 
@@ -64,6 +65,12 @@ namespace Obsarix.Lib.Wsi.Leica
                 {
                     _imageLayer.Channels.AddRange(this.Dataset.Channels);
                 }
+            }
+
+            // the label's frames, for the Anonymizer
+            foreach (var label in this.Dataset.Directories.Select(d => d.Label).Where(l => l != null && !this.Dataset.Directories.Any(d => d.Layers.Contains(l))))
+            {
+                this.wu.AddRange(label.Frames.Select(f => new ByteChunk { File = label.Path, Offset = f.Offset, Length = f.Length, Type = label.Compression == DicomCompression.Jpeg ? ByteChunk.ChunkType.JpegImage : ByteChunk.ChunkType.ColoredImage }));
             }
         }
 

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using Obsarix.Lib.Anonymization;
 using Obsarix.Lib.IO;
 
 namespace Obsarix.Lib.Wsi.CarlZeiss.Czi
@@ -78,6 +79,11 @@ namespace Obsarix.Lib.Wsi.CarlZeiss.Czi
                         if (entry.Name == "Label")
                         {
                             this.m_attachments[AssociatedImageType.Barcode] = entry.FilePosition;
+                            // the label's JPEG, after the segment and attachment headers, for the Anonymizer
+                            long position = stream.Position;
+                            stream.Seek(entry.FilePosition + 32, SeekOrigin.Begin);
+                            this.wu.Add(new ByteChunk { File = accessor.Filename, Offset = entry.FilePosition + 32 + 256, Length = br.ReadInt32(), Type = ByteChunk.ChunkType.JpegImage });
+                            stream.Seek(position, SeekOrigin.Begin);
                         }
                         else if (entry.Name == "SlidePreview" || entry.Name == "Thumbnail")
                         {
