@@ -79,7 +79,7 @@ public class TiffFamilyTests
     }
 
     /// <summary>An ETS stack of JPEG tiles: a full-resolution level and the halved ones.</summary>
-    private static void WriteEts(string path, Bitmap image, int tile)
+    public static void WriteEts(string path, Bitmap image, int tile)
     {
         var tiles = new List<(int X, int Y, int Level, byte[] Jpeg)>();
         var level = new Bitmap(image);

@@ -43,14 +43,14 @@ namespace RENNEDOR.Start.Models.RennedorCore
             }
             else
             {
-                var rennedorCoreResponse = Authenticate(username, password, "RENNEDOR.start");
-
-                if (!rennedorCoreResponse.Success)
-                    throw new Exception("Login failed");
-
+                // The credentials are kept even when the login fails, so that the job they start
+                // fails with "Login failed" and can be retried with them.
                 Username = username;
                 Password = password;
-                RennedorCoreSessionId = rennedorCoreResponse.SessionId;
+                var rennedorCoreResponse = Authenticate(username, password, "RENNEDOR.start");
+
+                if (rennedorCoreResponse.Success)
+                    RennedorCoreSessionId = rennedorCoreResponse.SessionId;
             }
         }
         #endregion .ctor
@@ -80,6 +80,7 @@ namespace RENNEDOR.Start.Models.RennedorCore
         /// <returns></returns>
         public async Task<string> GetUploadStatus(int id)
         {
+            ThrowIfNotSignedIn();
             string serviceUrl = ServerUrl + "transfer/Upload/" + id.ToString();
             using (WebClient client = new WebClient())
             {
@@ -97,6 +98,7 @@ namespace RENNEDOR.Start.Models.RennedorCore
         /// <param name="uploadModel">The model consisting of root path and files</param>
         public async Task<UploadResponse> UploadHeader(UploadHeaderModel uploadModel)
         {
+            ThrowIfNotSignedIn();
             using (var client = new WebClient())
             {
                 client.UseDefaultCredentials = true;
@@ -184,6 +186,7 @@ namespace RENNEDOR.Start.Models.RennedorCore
         /// </summary>
         public async Task DownloadFile(string slidePath, string relativeFilePath, string localSavePath, IProgress<long> progress, CancellationToken cancellationToken)
         {
+            ThrowIfNotSignedIn();
             string downloadUrl = $"{ServerUrl}transfer/Download?sessionId={RennedorCoreSessionId}&image={WebUtility.UrlEncode(slidePath)}&path={WebUtility.UrlEncode(relativeFilePath)}";
             string baseDirectory = Path.GetFullPath(string.IsNullOrEmpty(localSavePath) ? "." : localSavePath);
             string baseWithSeparator = baseDirectory.EndsWith(Path.DirectorySeparatorChar.ToString()) ? baseDirectory : baseDirectory + Path.DirectorySeparatorChar;
@@ -236,6 +239,7 @@ namespace RENNEDOR.Start.Models.RennedorCore
 
         public async Task<FileInfo[]> GetFilenames(string path)
         {
+            ThrowIfNotSignedIn();
             string serviceUrl = ServerUrl + "api/json/GetFilenames";
             using (WebClient client = new WebClient())
             {
@@ -250,6 +254,12 @@ namespace RENNEDOR.Start.Models.RennedorCore
         }
         #endregion public methods
         #region private methods
+        private void ThrowIfNotSignedIn()
+        {
+            if (string.IsNullOrEmpty(RennedorCoreSessionId))
+                throw new Exception("Login failed");
+        }
+
         /// <summary>
         /// Authenticates user with the RENNEDOR.core server and obtains the session ID
         /// </summary>

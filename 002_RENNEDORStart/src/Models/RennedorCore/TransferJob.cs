@@ -63,7 +63,7 @@ namespace RENNEDOR.Start.Models.RennedorCore
             var absPath = this.slideHelper.ToAbsolutePath(this.VirtualPath);
             // get filenames for this path first
             var filename = Path.GetFileName(this.DownloadPath);
-            var slidePath = this.DownloadPath.Replace(filename, string.Empty);
+            var slidePath = this.DownloadPath.ReplaceLastOccurrence(filename, string.Empty);
             var files = await this.Client.GetFilenames(this.DownloadPath);
             foreach (var f in files)
             {

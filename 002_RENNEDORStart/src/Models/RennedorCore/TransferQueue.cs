@@ -57,6 +57,7 @@ namespace RENNEDOR.Start.Models.RennedorCore
                         Id = Guid.NewGuid().ToString(),
                         UploadPath = uploadPath,
                         VirtualPath = virtualLocalPath,
+                        DownloadPath = downloadPath,
                         RennedorCoreUrl = client.ServerUrl,
                         Username = client.Username,
                         Password = client.Password,
@@ -91,6 +92,8 @@ namespace RENNEDOR.Start.Models.RennedorCore
                 this.SendStatus();
                 await Task.Delay(100);
             }
+            // a cancelled job ends before it is disposed
+            await Task.WhenAny(t);
             if (t.Status == TaskStatus.Faulted)
             {
                 lock (sync)
