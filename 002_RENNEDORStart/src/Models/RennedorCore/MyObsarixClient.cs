@@ -7,7 +7,10 @@ namespace RENNEDOR.Start.Models.RennedorCore
 {
     public static class MyObsarixClient
     {
-        public const string MyObsarixUrl = "https://myapi.obsarix.com/";
+        /// <summary>
+        /// The My Obsarix service; the environment variable MYOBSARIX_URL points it elsewhere.
+        /// </summary>
+        public static string MyObsarixUrl => Environment.GetEnvironmentVariable("MYOBSARIX_URL") ?? "https://myapi.obsarix.com/";
         public const string Caller = "RENNEDOR.start";
 
         /// <summary>
