@@ -222,10 +222,12 @@ namespace Dropbox.Api.Files
         public Task<DownloadResponse> DownloadAsync(string path, string rev = null, long rangeStart = 0, long rangeEnd = -1)
         {
             var metadata = this.GetMetadataAsync(path).Result.AsFile ?? throw new FileNotFoundException("path/not_file/", path);
-            var bytes = File.ReadAllBytes(this.LocalPath(path));
-            long end = rangeEnd < 0 ? bytes.Length - 1 : Math.Min(rangeEnd, bytes.Length - 1);
-            int count = (int)Math.Max(0, end - rangeStart + 1);
-            return Task.FromResult(new DownloadResponse(metadata, new MemoryStream(bytes, (int)Math.Min(rangeStart, bytes.Length), count, false)));
+            using var file = File.OpenRead(this.LocalPath(path));
+            long end = rangeEnd < 0 ? file.Length - 1 : Math.Min(rangeEnd, file.Length - 1);
+            var bytes = new byte[Math.Max(0, end - rangeStart + 1)];
+            file.Seek(rangeStart, SeekOrigin.Begin);
+            file.ReadExactly(bytes, 0, bytes.Length);
+            return Task.FromResult(new DownloadResponse(metadata, new MemoryStream(bytes, false)));
         }
     }
 }
