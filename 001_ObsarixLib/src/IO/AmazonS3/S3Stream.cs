@@ -89,7 +89,8 @@ namespace Obsarix.Lib.IO.AmazonS3
                 {
                     BucketName = this.BucketName,
                     Key = this.Path,
-                    ByteRange = new ByteRange(position, length)
+                    // S3's byte range includes its end; length is where the chunk ends
+                    ByteRange = new ByteRange(position, length - 1)
                 }))
                 {
                     byte[] read = new byte[10 * 1024];
