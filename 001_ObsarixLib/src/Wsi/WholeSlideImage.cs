@@ -104,6 +104,29 @@ namespace Obsarix.Lib.Wsi
         internal abstract byte[] GetDescription();
 
         /// <summary>
+        /// The description most readers give: the format, the size, the physical size and the
+        /// first 4 KB of the main file.
+        /// </summary>
+        protected byte[] DescriptionWithHead()
+        {
+            using (var ms = new MemoryStream())
+            using (var bw = new BinaryWriter(ms))
+            {
+                var format = System.Text.Encoding.UTF8.GetBytes(this.FileFormat);
+                ms.Write(format, 0, format.Length);
+                bw.Write(this.Width);
+                bw.Write(this.Height);
+                bw.Write(this.PhysicalSize);
+                using (var stream = this.Accessor.OpenRead(this.Accessor.Filename))
+                {
+                    var head = new byte[4096];
+                    ms.Write(head, 0, stream.Read(head, 0, head.Length));
+                }
+                return ms.ToArray();
+            }
+        }
+
+        /// <summary>
         /// True for readers whose ReadRegion already renders each requested channel through
         /// Channel.Render.
         /// </summary>

@@ -82,21 +82,7 @@ namespace Obsarix.Lib.Wsi.UnicTech
 
         internal override byte[] GetDescription()
         {
-            using (var ms = new MemoryStream())
-            using (var bw = new BinaryWriter(ms))
-            {
-                var format = Encoding.UTF8.GetBytes(this.FileFormat);
-                ms.Write(format, 0, format.Length);
-                bw.Write(this.Width);
-                bw.Write(this.Height);
-                bw.Write(this.PhysicalSize);
-                using (var stream = this.Accessor.OpenRead(this.Accessor.Filename))
-                {
-                    var head = new byte[4096];
-                    ms.Write(head, 0, stream.Read(head, 0, head.Length));
-                }
-                return ms.ToArray();
-            }
+            return this.DescriptionWithHead();
         }
 
         protected override void Dispose(bool freeManagedObjects)
