@@ -33,7 +33,7 @@ public class AnonymizeTests
         TestTiff.Write(source, TestTiff.Rgb(image, "slide"), TestTiff.Rgb(label, "label: patient 12345"));
         var file = Path.Combine(dir, "labelled.tif");
         TestTiff.Run("tiffcp", $"-c jpeg:95 -t -w 128 -l 128 {source} {file}");
-        var path = Uri.EscapeDataString(ServerFixture.VirtualPath(file));
+        var path = ServerFixture.Query(file);
         var tileBefore = await server.Client.GetByteArrayAsync($"/tile?pathOrUid={path}&x=0&y=0&z=1&format=png");
         var original = File.ReadAllBytes(file);
 

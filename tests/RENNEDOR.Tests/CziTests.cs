@@ -86,8 +86,6 @@ public class CziTests
         return ms.ToArray();
     }
 
-    private string VirtualPath(string file) => Uri.EscapeDataString(ServerFixture.VirtualPath(file));
-
     [Fact]
     public async Task MosaicWithAPyramidSubblock()
     {
@@ -98,19 +96,19 @@ public class CziTests
         var tiles = new[] { (0, 0), (400, 0), (0, 300), (400, 300) }.Select((p, i) => new Block(3, p.Item1, p.Item2, 400, 300, 400, 300, 0, Bgr(image, new Rectangle(p.Item1, p.Item2, 400, 300)), i));
         WriteCzi(file, Metadata(""), Jpeg(preview), tiles.Append(new Block(3, 0, 0, 800, 600, 400, 300, 0, Bgr(half, new Rectangle(0, 0, 400, 300)))).ToArray());
 
-        var info = JsonDocument.Parse(await server.Client.GetStringAsync($"/api/json/GetImageInfo?pathOrUid={VirtualPath(file)}")).RootElement;
+        var info = await server.Info(file);
         Assert.Equal(800, info.GetProperty("Width").GetInt64());
         Assert.Equal(600, info.GetProperty("Height").GetInt64());
         Assert.Equal(0.25, info.GetProperty("MicrometresPerPixelX").GetDouble(), 6);
         Assert.Contains("Thumbnail", info.GetProperty("AssociatedImageTypes").EnumerateArray().Select(e => e.GetString()));
 
-        using var full = await server.GetImage($"/tile?pathOrUid={VirtualPath(file)}&x=1&y=1&z=1&format=png");
+        using var full = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(file)}&x=1&y=1&z=1&format=png");
         Pixels.AssertEqual(image, full, new Rectangle(512, 512, 288, 88));
-        using var reduced = await server.GetImage($"/tile?pathOrUid={VirtualPath(file)}&x=0&y=0&z=0&format=png");
+        using var reduced = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(file)}&x=0&y=0&z=0&format=png");
         Pixels.AssertEqual(half, reduced);
-        using var region = await server.GetImage($"/region?pathOrUid={VirtualPath(file)}&x=300&y=200&width=300&height=200&scale=1&format=png");
+        using var region = await server.GetImage($"/region?pathOrUid={ServerFixture.Query(file)}&x=300&y=200&width=300&height=200&scale=1&format=png");
         Pixels.AssertEqual(image, region, new Rectangle(300, 200, 300, 200));
-        using var thumbnail = await server.GetImage($"/thumbnail?pathOrUid={VirtualPath(file)}");
+        using var thumbnail = await server.GetImage($"/thumbnail?pathOrUid={ServerFixture.Query(file)}");
         Assert.InRange(Pixels.MeanDifference(preview, thumbnail), 0, 4);
     }
 
@@ -124,11 +122,11 @@ public class CziTests
         using var preview = Pixels.Gradient(50, 40);
         WriteCzi(file, Metadata(channels), Jpeg(preview), new Block(1, 0, 0, 100, 80, 100, 80, 0, Plane((x, y) => x * 300)), new Block(1, 0, 0, 100, 80, 100, 80, 1, Plane((x, y) => y * 500)));
 
-        var info = JsonDocument.Parse(await server.Client.GetStringAsync($"/api/json/GetImageInfo?pathOrUid={VirtualPath(file)}")).RootElement;
+        var info = await server.Info(file);
         var names = info.GetProperty("TimeFrames")[0].GetProperty("Layers")[0].GetProperty("Channels").EnumerateArray().Select(c => c.GetProperty("Name").GetString() + ":" + c.GetProperty("Color").GetString());
         Assert.Equal(new[] { "DAPI:ff0000ff", "FITC:ff00ff00" }, names);
 
-        using var tile = await server.GetImage($"/tile?pathOrUid={VirtualPath(file)}&x=0&y=0&z=0&format=png&channels=0,1");
+        using var tile = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(file)}&x=0&y=0&z=0&format=png&channels=0,1");
         var read = Pixels.Read(tile);
         int Display(double v, double high) => (int)Math.Round(255 * Math.Clamp(v / 65535 / high, 0, 1));
         Assert.All(Enumerable.Range(0, 100 * 80), i => Assert.Equal(Display(i / 100 * 500, 1) << 8 | Display(i % 100 * 300, 0.5), read[i] & 0xFFFFFF));

@@ -92,8 +92,6 @@ public class DicomTests
             .Concat(files.Select(f => new Writer().Text(0x00041430, "CS", "STUDY").Text(0x00041500, "CS", f))).ToArray())
             .Save(path, ExplicitLittle);
 
-    private string VirtualPath(string file) => Uri.EscapeDataString(ServerFixture.VirtualPath(file));
-
     [Fact]
     public async Task DicomdirWithTwoLevelsAndALabel()
     {
@@ -106,22 +104,22 @@ public class DicomTests
         var root = Path.Combine(dir, "DICOMDIR");
         WriteDicomdir(root, "IMAGES\\L0", "IMAGES\\L1", "IMAGES\\LABEL");
 
-        var info = JsonDocument.Parse(await server.Client.GetStringAsync($"/api/json/GetImageInfo?pathOrUid={VirtualPath(root)}")).RootElement;
+        var info = await server.Info(root);
         Assert.Equal(1000, info.GetProperty("Width").GetInt64());
         Assert.Equal(700, info.GetProperty("Height").GetInt64());
         Assert.Equal(0.25, info.GetProperty("MicrometresPerPixelX").GetDouble(), 4);
         Assert.Equal(1, info.GetProperty("TimeFrames")[0].GetProperty("Layers").GetArrayLength());
 
-        using var full = await server.GetImage($"/tile?pathOrUid={VirtualPath(root)}&x=1&y=0&z=1&format=png");
+        using var full = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(root)}&x=1&y=0&z=1&format=png");
         Assert.InRange(Pixels.MeanDifference(image, full, new Rectangle(512, 0, 488, 512)), 0, 4);
-        using var reduced = await server.GetImage($"/tile?pathOrUid={VirtualPath(root)}&x=0&y=0&z=0&format=png");
+        using var reduced = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(root)}&x=0&y=0&z=0&format=png");
         Assert.InRange(Pixels.MeanDifference(Pixels.Half(image), reduced), 0, 4);
-        using var region = await server.GetImage($"/region?pathOrUid={VirtualPath(root)}&x=200&y=300&width=500&height=300&scale=1&format=png");
+        using var region = await server.GetImage($"/region?pathOrUid={ServerFixture.Query(root)}&x=200&y=300&width=500&height=300&scale=1&format=png");
         Assert.InRange(Pixels.MeanDifference(image, region, new Rectangle(200, 300, 500, 300)), 0, 4);
-        using var barcode = await server.GetImage($"/barcode?pathOrUid={VirtualPath(root)}");
+        using var barcode = await server.GetImage($"/barcode?pathOrUid={ServerFixture.Query(root)}");
         Assert.InRange(Pixels.MeanDifference(label, barcode), 0, 4);
 
-        var files = JsonDocument.Parse(await server.Client.GetStringAsync($"/api/json/EnumerateAllFilesForSlide?pathOrUid={VirtualPath(root)}")).RootElement.EnumerateArray().Select(e => e.GetString());
+        var files = (await server.Json($"/api/json/EnumerateAllFilesForSlide?pathOrUid={ServerFixture.Query(root)}")).EnumerateArray().Select(e => e.GetString());
         Assert.Equal(new[] { "DICOMDIR", "L0", "L1", "LABEL" }, files.Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
     }
 
@@ -140,10 +138,10 @@ public class DicomTests
             .Short(0x00280010, 32).Short(0x00280011, 64).Short(0x00280100, 8).Float(0x00480001, 0.032f).Float(0x00480002, 0.016f)
             .Sequence(0x00480105, path).Element(0x7FE00010, "OB", values).Save(file, ExplicitLittle);
 
-        var info = JsonDocument.Parse(await server.Client.GetStringAsync($"/api/json/GetImageInfo?pathOrUid={VirtualPath(file)}")).RootElement;
+        var info = await server.Info(file);
         Assert.Equal("DAPI", info.GetProperty("TimeFrames")[0].GetProperty("Layers")[0].GetProperty("Channels")[0].GetProperty("Name").GetString());
 
-        using var tile = await server.GetImage($"/tile?pathOrUid={VirtualPath(file)}&x=0&y=0&z=0&format=png&channels=0");
+        using var tile = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(file)}&x=0&y=0&z=0&format=png&channels=0");
         Assert.Equal(values.Take(64).Select(v => v * v / 255 << 16 | v * (255 - v) / 255), Pixels.Read(tile, new Rectangle(0, 0, 64, 1)).Select(p => p & 0xFFFFFF));
     }
 }

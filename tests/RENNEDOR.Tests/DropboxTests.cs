@@ -16,8 +16,6 @@ public class DropboxTests
         this.server = server;
     }
 
-    private async Task<JsonElement> Json(string url) => JsonDocument.Parse(await server.Client.GetStringAsync(url)).RootElement;
-
     [Fact]
     public async Task ConnectBrowseAndReadSlides()
     {
@@ -33,16 +31,16 @@ public class DropboxTests
         var index = await server.Client.GetStringAsync("/Home/Connect");
         Assert.Contains("Dropbox is connected", index);
         Assert.NotEmpty(JsonDocument.Parse(File.ReadAllText(Path.Combine(server.ContentRoot, "appsettings.json"))).RootElement.GetProperty("AppConfiguration").GetProperty("DropboxAccessToken").GetString());
-        Assert.Contains("Dropbox", (await Json("/api/json/GetRootDirectories")).EnumerateArray().Select(e => e.GetString()));
+        Assert.Contains("Dropbox", (await server.Json("/api/json/GetRootDirectories")).EnumerateArray().Select(e => e.GetString()));
 
-        Assert.Equal(new[] { "Dropbox/dz" }, (await Json("/api/json/GetDirectories?path=Dropbox")).EnumerateArray().Select(e => e.GetString()));
-        Assert.Equal(new[] { "Dropbox/dz/slide.dzi", "Dropbox/photo.jpg" }, (await Json("/api/json/GetFiles?path=Dropbox&scope=2")).EnumerateArray().Select(e => e.GetString()));
+        Assert.Equal(new[] { "Dropbox/dz" }, (await server.Json("/api/json/GetDirectories?path=Dropbox")).EnumerateArray().Select(e => e.GetString()));
+        Assert.Equal(new[] { "Dropbox/dz/slide.dzi", "Dropbox/photo.jpg" }, (await server.Json("/api/json/GetFiles?path=Dropbox&scope=2")).EnumerateArray().Select(e => e.GetString()));
 
         foreach (var (remote, copy) in new[] { ("Dropbox/dz/slide.dzi", Path.Combine(local, "dz", "slide.dzi")), ("Dropbox/photo.jpg", Path.Combine(local, "photo.jpg")) })
         {
             var here = Uri.EscapeDataString(ServerFixture.VirtualPath(copy));
-            var info = await Json($"/api/json/GetImageInfo?pathOrUid={remote}");
-            Assert.Equal((await Json($"/api/json/GetImageInfo?pathOrUid={here}")).GetProperty("Width").GetInt64(), info.GetProperty("Width").GetInt64());
+            var info = await server.Json($"/api/json/GetImageInfo?pathOrUid={remote}");
+            Assert.Equal((await server.Json($"/api/json/GetImageInfo?pathOrUid={here}")).GetProperty("Width").GetInt64(), info.GetProperty("Width").GetInt64());
             foreach (var query in new[] { "/tile?x=0&y=0&z=0&cache=false&format=png", "/region?x=100&y=50&width=150&height=100&scale=1&format=png" })
                 Assert.Equal(await server.Client.GetByteArrayAsync($"{query}&pathOrUid={here}"), await server.Client.GetByteArrayAsync($"{query}&pathOrUid={remote}"));
         }

@@ -46,8 +46,6 @@ public class Jpeg2000Tests
         File.WriteAllBytes(jp2, data.ToArray());
     }
 
-    private string VirtualPath(string file) => Uri.EscapeDataString(ServerFixture.VirtualPath(file));
-
     [Fact]
     public async Task TiledJp2AndCodestreamRenderTheirPixels()
     {
@@ -62,16 +60,16 @@ public class Jpeg2000Tests
 
         foreach (var file in new[] { jp2, j2k })
         {
-            var info = JsonDocument.Parse(await server.Client.GetStringAsync($"/api/json/GetImageInfo?pathOrUid={VirtualPath(file)}")).RootElement;
+            var info = await server.Info(file);
             Assert.Equal(600, info.GetProperty("Width").GetInt64());
             Assert.Equal(400, info.GetProperty("Height").GetInt64());
             Assert.Equal(file == jp2 ? 0.5 : 0, info.GetProperty("MicrometresPerPixelX").GetDouble(), 6);
 
-            using var full = await server.GetImage($"/tile?pathOrUid={VirtualPath(file)}&x=1&y=0&z=1&format=png");
+            using var full = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(file)}&x=1&y=0&z=1&format=png");
             Pixels.AssertEqual(image, full, new Rectangle(512, 0, 88, 400));
-            using var region = await server.GetImage($"/region?pathOrUid={VirtualPath(file)}&x=100&y=120&width=300&height=150&scale=1&format=png");
+            using var region = await server.GetImage($"/region?pathOrUid={ServerFixture.Query(file)}&x=100&y=120&width=300&height=150&scale=1&format=png");
             Pixels.AssertEqual(image, region, new Rectangle(100, 120, 300, 150));
-            using var reduced = await server.GetImage($"/tile?pathOrUid={VirtualPath(file)}&x=0&y=0&z=0&format=png");
+            using var reduced = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(file)}&x=0&y=0&z=0&format=png");
             Assert.Equal(new Size(300, 200), reduced.Size);
             Assert.InRange(Pixels.MeanDifference(Pixels.Half(image), reduced), 0, 2);
         }
@@ -95,7 +93,7 @@ public class Jpeg2000Tests
         var file = Path.Combine(dir, "grey.j2k");
         Compress(Path.Combine(dir, "grey.pgm"), file);
 
-        using var region = await server.GetImage($"/region?pathOrUid={VirtualPath(file)}&x=0&y=0&width={width}&height={height}&scale=1&format=png");
+        using var region = await server.GetImage($"/region?pathOrUid={ServerFixture.Query(file)}&x=0&y=0&width={width}&height={height}&scale=1&format=png");
         Assert.Equal(samples.Select(v => v >> 8), Pixels.Read(region).Select(p => p & 255));
     }
 }

@@ -21,8 +21,6 @@ public class MenariniTests
         dir = Directory.CreateDirectory(Path.Combine(server.Slides, "menarini")).FullName;
     }
 
-    private string VirtualPath(string file) => Uri.EscapeDataString(ServerFixture.VirtualPath(file));
-
     /// <summary>The main header file: size, magnification and the pyramid file's name.</summary>
     private static byte[] Header(int width, int height, int magnification, string pyramid)
     {
@@ -62,14 +60,14 @@ public class MenariniTests
 
         foreach (var file in new[] { tar, zip })
         {
-            var info = JsonDocument.Parse(await server.Client.GetStringAsync($"/api/json/GetImageInfo?pathOrUid={VirtualPath(file)}")).RootElement;
+            var info = await server.Info(file);
             Assert.Equal(600, info.GetProperty("Width").GetInt64());
             Assert.Equal(0.5, info.GetProperty("MicrometresPerPixelX").GetDouble(), 6);
             Assert.Equal(new[] { "Thumbnail" }, info.GetProperty("AssociatedImageTypes").EnumerateArray().Select(e => e.GetString()));
 
-            using var tile = await server.GetImage($"/tile?pathOrUid={VirtualPath(file)}&x=1&y=0&z=1&format=png");
+            using var tile = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(file)}&x=1&y=0&z=1&format=png");
             Pixels.AssertEqual(image, tile, new Rectangle(512, 0, 88, 400));
-            using var thumbnail = await server.GetImage($"/thumbnail?pathOrUid={VirtualPath(file)}");
+            using var thumbnail = await server.GetImage($"/thumbnail?pathOrUid={ServerFixture.Query(file)}");
             Assert.InRange(Pixels.MeanDifference(preview, thumbnail), 0, 4);
         }
     }
@@ -93,14 +91,14 @@ public class MenariniTests
         File.WriteAllText(file, ini.ToString());
         File.WriteAllText(Path.Combine(dir, "settings.ini"), "[General]\nName=not a slide\n");
 
-        var info = JsonDocument.Parse(await server.Client.GetStringAsync($"/api/json/GetImageInfo?pathOrUid={VirtualPath(file)}")).RootElement;
+        var info = await server.Info(file);
         Assert.Equal(130, info.GetProperty("Width").GetInt64());
         Assert.Equal(50, info.GetProperty("Height").GetInt64());
-        var files = JsonDocument.Parse(await server.Client.GetStringAsync($"/api/json/GetFiles?path={VirtualPath(dir)}&scope=0")).RootElement.EnumerateArray().Select(e => e.GetString());
+        var files = (await server.Json($"/api/json/GetFiles?path={ServerFixture.Query(dir)}&scope=0")).EnumerateArray().Select(e => e.GetString());
         Assert.Contains(ServerFixture.VirtualPath(file), files);
         Assert.DoesNotContain(files, f => f.EndsWith("settings.ini"));
 
-        using var region = await server.GetImage($"/region?pathOrUid={VirtualPath(file)}&x=30&y=15&width=80&height=30&scale=1&format=png");
+        using var region = await server.GetImage($"/region?pathOrUid={ServerFixture.Query(file)}&x=30&y=15&width=80&height=30&scale=1&format=png");
         Pixels.AssertEqual(image, region, new Rectangle(30, 15, 80, 30));
     }
 }

@@ -69,7 +69,7 @@ public class OirTests
         WriteOir(file, 64, 32, ids, (x, y, z, c) => (ushort)(1000 * (c == 1 ? y : z == 0 ? x : 63 - x) + 300));
         int Grey(int v) => Convert.ToByte(255 * (v / 65536.0));
 
-        var info = JsonDocument.Parse(await server.Client.GetStringAsync($"/api/json/GetImageInfo?pathOrUid={Uri.EscapeDataString(ServerFixture.VirtualPath(file))}")).RootElement;
+        var info = await server.Info(file);
         Assert.Equal(64, info.GetProperty("Width").GetInt64());
         Assert.Equal(0.25, info.GetProperty("MicrometresPerPixelX").GetDouble(), 6);
         var layers = info.GetProperty("TimeFrames")[0].GetProperty("Layers");
@@ -77,7 +77,7 @@ public class OirTests
         Assert.Equal(new[] { "Alexa488:ff00ff00", "Cy5:ffff0000" }, layers[0].GetProperty("Channels").EnumerateArray().Select(c => c.GetProperty("Name").GetString() + ":" + c.GetProperty("Color").GetString()));
         Assert.Contains(info.GetProperty("MetaData").EnumerateArray(), m => m.GetProperty("Name").GetString() == "imageDefinition/width" && m.GetProperty("Value").GetString() == "64");
 
-        var tile = $"/tile?pathOrUid={Uri.EscapeDataString(ServerFixture.VirtualPath(file))}&x=0&y=0&z=0&format=png";
+        var tile = $"/tile?pathOrUid={ServerFixture.Query(file)}&x=0&y=0&z=0&format=png";
         var x = Enumerable.Range(0, 64).ToArray();
         using (var both = await server.GetImage(tile + "&channels=0,1"))
             Assert.Equal(x.Select(v => Grey(1000 * 5 + 300) << 16 | Grey(1000 * v + 300) << 8), Pixels.Read(both, new Rectangle(0, 5, 64, 1)).Select(p => p & 0xFFFFFF));

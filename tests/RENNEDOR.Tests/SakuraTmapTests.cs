@@ -20,10 +20,6 @@ public class SakuraTmapTests
         dir = Directory.CreateDirectory(Path.Combine(server.Slides, "sakuratmap")).FullName;
     }
 
-    private string VirtualPath(string file) => Uri.EscapeDataString(ServerFixture.VirtualPath(file));
-
-    private async Task<JsonElement> Info(string file) => JsonDocument.Parse(await server.Client.GetStringAsync($"/api/json/GetImageInfo?pathOrUid={VirtualPath(file)}")).RootElement;
-
     private byte[] Jpeg(Bitmap image, bool grey)
     {
         var path = Path.Combine(dir, "tile.jpg");
@@ -57,16 +53,16 @@ public class SakuraTmapTests
                     }
         }
 
-        var info = await Info(file);
+        var info = await server.Info(file);
         Assert.Equal(1024, info.GetProperty("Width").GetInt64());
         Assert.Equal(512, info.GetProperty("Height").GetInt64());
         Assert.Equal(2, info.GetProperty("TimeFrames")[0].GetProperty("Layers").GetArrayLength());
 
-        using var full = await server.GetImage($"/tile?pathOrUid={VirtualPath(file)}&x=1&y=0&z=1&format=png");
+        using var full = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(file)}&x=1&y=0&z=1&format=png");
         Assert.InRange(Pixels.MeanDifference(plane0, full, new Rectangle(512, 0, 512, 512)), 0, 3);
-        using var reduced = await server.GetImage($"/tile?pathOrUid={VirtualPath(file)}&x=0&y=0&z=0&format=png");
+        using var reduced = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(file)}&x=0&y=0&z=0&format=png");
         Assert.InRange(Pixels.MeanDifference(Pixels.Half(plane0), reduced), 0, 3);
-        using var second = await server.GetImage($"/tile?pathOrUid={VirtualPath(file)}&x=0&y=0&z=1&layer=1&format=png");
+        using var second = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(file)}&x=0&y=0&z=1&layer=1&format=png");
         Assert.InRange(Pixels.MeanDifference(plane1, second, new Rectangle(0, 0, 512, 512)), 0, 3);
     }
 
@@ -104,13 +100,13 @@ public class SakuraTmapTests
             foreach (var j in jpegs) w.Write(j);
         }
 
-        var info = await Info(file);
+        var info = await server.Info(file);
         Assert.Equal(1024, info.GetProperty("Width").GetInt64());
         Assert.Equal(1, info.GetProperty("MaxZoomLevel").GetInt32());
 
-        using var full = await server.GetImage($"/tile?pathOrUid={VirtualPath(file)}&x=1&y=0&z=1&format=png");
+        using var full = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(file)}&x=1&y=0&z=1&format=png");
         Assert.InRange(Pixels.MeanDifference(image, full, new Rectangle(512, 0, 512, 512)), 0, 3);
-        using var overview = await server.GetImage($"/tile?pathOrUid={VirtualPath(file)}&x=0&y=0&z=0&format=png");
+        using var overview = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(file)}&x=0&y=0&z=0&format=png");
         Assert.InRange(Pixels.MeanDifference(Pixels.Half(image), overview), 0, 4);
     }
 }

@@ -18,10 +18,6 @@ public class TiffFamilyTests
         dir = Directory.CreateDirectory(Path.Combine(server.Slides, "tifffamily")).FullName;
     }
 
-    private string VirtualPath(string file) => Uri.EscapeDataString(ServerFixture.VirtualPath(file));
-
-    private async Task<JsonElement> Get(string url) => JsonDocument.Parse(await server.Client.GetStringAsync(url)).RootElement;
-
     /// <summary>Two samples a pixel: a value from (x, y, plane) for each.</summary>
     private static TestTiff.Page TwoSamples(int width, int height, int plane, TestTiff.Extra[] extras = null, int subfileType = 0) =>
         new(width, height, 2, Enumerable.Range(0, width * height).SelectMany(i => new[] { (byte)(i % width + plane * 40), (byte)(i / width + plane * 40) }).ToArray(), null, subfileType, 0, extras);
@@ -48,16 +44,16 @@ public class TiffFamilyTests
         var thumb = TwoSamples(16, 12, 0, subfileType: 1);
         TestTiff.Write(file, TwoSamples(64, 48, 0, new[] { new TestTiff.Extra(34412, 1, Info) }), thumb, TwoSamples(64, 48, 1), thumb, TwoSamples(64, 48, 2), thumb);
 
-        var info = await Get($"/api/json/GetImageInfo?pathOrUid={VirtualPath(file)}");
+        var info = await server.Info(file);
         Assert.Equal(64, info.GetProperty("Width").GetInt64());
         Assert.Equal(0.5, info.GetProperty("MicrometresPerPixelX").GetDouble(), 6);
         var layers = info.GetProperty("TimeFrames")[0].GetProperty("Layers");
         Assert.Equal(3, layers.GetArrayLength());
         Assert.Equal(new[] { "Ch1:ffff0000", "Ch2:ff00ff00" }, layers[0].GetProperty("Channels").EnumerateArray().Select(c => c.GetProperty("Name").GetString() + ":" + c.GetProperty("Color").GetString()));
 
-        using var tile = await server.GetImage($"/tile?pathOrUid={VirtualPath(file)}&x=0&y=0&z=0&format=png&channels=1&layer=2");
+        using var tile = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(file)}&x=0&y=0&z=0&format=png&channels=1&layer=2");
         Assert.Equal(Enumerable.Range(0, 48).Select(y => (y + 80) << 8), Pixels.Read(tile, new Rectangle(5, 0, 1, 48)).Select(p => p & 0xFFFFFF));
-        using var red = await server.GetImage($"/tile?pathOrUid={VirtualPath(file)}&x=0&y=0&z=0&format=png&channels=0&layer=1");
+        using var red = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(file)}&x=0&y=0&z=0&format=png&channels=0&layer=1");
         Assert.Equal(Enumerable.Range(0, 64).Select(x => (x + 40) << 16), Pixels.Read(red, new Rectangle(0, 7, 64, 1)).Select(p => p & 0xFFFFFF));
     }
 
@@ -69,11 +65,11 @@ public class TiffFamilyTests
         var file = Path.Combine(dir, "nikon.tif");
         TestTiff.Write(file, new TestTiff.Page(50, 40, 2, pixels, Extras: new[] { new TestTiff.Extra(65330, 7, _ => new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }) }, Bits: 16));
 
-        var channels = (await Get($"/api/json/GetImageInfo?pathOrUid={VirtualPath(file)}")).GetProperty("TimeFrames")[0].GetProperty("Layers")[0].GetProperty("Channels");
+        var channels = (await server.Info(file)).GetProperty("TimeFrames")[0].GetProperty("Layers")[0].GetProperty("Channels");
         Assert.Equal(new[] { "ff00ff00", "ffff0000" }, channels.EnumerateArray().Select(c => c.GetProperty("Color").GetString()));
 
         // channel 0 is the last sample (y, drawn green), channel 1 the first (x, drawn red)
-        using var both = await server.GetImage($"/tile?pathOrUid={VirtualPath(file)}&x=0&y=0&z=0&format=png&channels=0,1");
+        using var both = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(file)}&x=0&y=0&z=0&format=png&channels=0,1");
         var read = Pixels.Read(both, new Rectangle(0, 0, 49, 40));
         Assert.All(Enumerable.Range(0, 49 * 40), i => Assert.Equal((i % 49) << 16 | (i / 49) << 8, read[i] & 0xFFFFFF));
     }
@@ -118,21 +114,21 @@ public class TiffFamilyTests
         var ets = Path.Combine(vsiDir, "_slide_", "stack1", "frame_t.ets");
         WriteEts(ets, image, 256);
 
-        var info = await Get($"/api/json/GetImageInfo?pathOrUid={VirtualPath(vsi)}");
+        var info = await server.Info(vsi);
         Assert.Equal(1024, info.GetProperty("Width").GetInt64());
         Assert.Equal(1, info.GetProperty("MaxZoomLevel").GetInt32());
 
-        using var full = await server.GetImage($"/tile?pathOrUid={VirtualPath(vsi)}&x=1&y=1&z=1&format=png");
+        using var full = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(vsi)}&x=1&y=1&z=1&format=png");
         Assert.InRange(Pixels.MeanDifference(image, full, new Rectangle(512, 512, 512, 512)), 0, 3);
-        using var reduced = await server.GetImage($"/tile?pathOrUid={VirtualPath(vsi)}&x=0&y=0&z=0&format=png");
+        using var reduced = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(vsi)}&x=0&y=0&z=0&format=png");
         Assert.InRange(Pixels.MeanDifference(Pixels.Half(image), reduced), 0, 3);
-        using var barcode = await server.GetImage($"/barcode?pathOrUid={VirtualPath(vsi)}");
+        using var barcode = await server.GetImage($"/barcode?pathOrUid={ServerFixture.Query(vsi)}");
         Assert.Equal(label.Size, barcode.Size);
 
-        var files = (await Get($"/api/json/EnumerateAllFilesForSlide?pathOrUid={VirtualPath(vsi)}")).EnumerateArray().Select(e => e.GetString());
+        var files = (await server.Json($"/api/json/EnumerateAllFilesForSlide?pathOrUid={ServerFixture.Query(vsi)}")).EnumerateArray().Select(e => e.GetString());
         Assert.Equal(new[] { ServerFixture.VirtualPath(vsi), ServerFixture.VirtualPath(ets) }, files);
-        var folder = VirtualPath(vsiDir);
-        Assert.Equal(new[] { ServerFixture.VirtualPath(vsi) }, (await Get($"/api/json/GetFiles?path={folder}&scope=2")).EnumerateArray().Select(e => e.GetString()));
-        Assert.Empty((await Get($"/api/json/GetDirectories?path={folder}")).EnumerateArray());
+        var folder = ServerFixture.Query(vsiDir);
+        Assert.Equal(new[] { ServerFixture.VirtualPath(vsi) }, (await server.Json($"/api/json/GetFiles?path={folder}&scope=2")).EnumerateArray().Select(e => e.GetString()));
+        Assert.Empty((await server.Json($"/api/json/GetDirectories?path={folder}")).EnumerateArray());
     }
 }

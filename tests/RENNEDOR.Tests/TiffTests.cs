@@ -18,11 +18,6 @@ public class TiffTests
         dir = Directory.CreateDirectory(Path.Combine(server.Slides, "tiff")).FullName;
     }
 
-    private string VirtualPath(string file) => Uri.EscapeDataString(ServerFixture.VirtualPath(file));
-
-    private async Task<JsonElement> Info(string file) =>
-        JsonDocument.Parse(await server.Client.GetStringAsync($"/api/json/GetImageInfo?pathOrUid={VirtualPath(file)}")).RootElement;
-
     [Fact]
     public async Task TiledJpegPyramidWithALabel()
     {
@@ -33,19 +28,19 @@ public class TiffTests
         var file = Path.Combine(dir, "pyramid.tif");
         TestTiff.Run("tiffcp", $"-c jpeg:95 -t -w 256 -l 256 {source} {file}");
 
-        var info = await Info(file);
+        var info = await server.Info(file);
         Assert.Equal(1000, info.GetProperty("Width").GetInt64());
         Assert.Equal(1, info.GetProperty("MaxZoomLevel").GetInt32());
         Assert.Equal(0.25, info.GetProperty("MicrometresPerPixelX").GetDouble(), 6);
         Assert.Equal(new[] { "Barcode" }, info.GetProperty("AssociatedImageTypes").EnumerateArray().Select(e => e.GetString()));
 
-        using var full = await server.GetImage($"/tile?pathOrUid={VirtualPath(file)}&x=1&y=1&z=1&format=png");
+        using var full = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(file)}&x=1&y=1&z=1&format=png");
         Assert.InRange(Pixels.MeanDifference(image, full, new Rectangle(512, 512, 488, 188)), 0, 3);
-        using var reduced = await server.GetImage($"/tile?pathOrUid={VirtualPath(file)}&x=0&y=0&z=0&format=png");
+        using var reduced = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(file)}&x=0&y=0&z=0&format=png");
         Assert.InRange(Pixels.MeanDifference(Pixels.Half(image), reduced), 0, 3);
-        using var region = await server.GetImage($"/region?pathOrUid={VirtualPath(file)}&x=300&y=200&width=400&height=300&scale=1&format=png");
+        using var region = await server.GetImage($"/region?pathOrUid={ServerFixture.Query(file)}&x=300&y=200&width=400&height=300&scale=1&format=png");
         Assert.InRange(Pixels.MeanDifference(image, region, new Rectangle(300, 200, 400, 300)), 0, 3);
-        using var barcode = await server.GetImage($"/barcode?pathOrUid={VirtualPath(file)}");
+        using var barcode = await server.GetImage($"/barcode?pathOrUid={ServerFixture.Query(file)}");
         Assert.Equal(label.Size, barcode.Size);
         Assert.InRange(Pixels.MeanDifference(label, barcode), 0, 4);
     }
@@ -60,7 +55,7 @@ public class TiffTests
         {
             var file = Path.Combine(dir, name + ".tif");
             TestTiff.Run("tiffcp", $"{options} {source} {file}");
-            using var region = await server.GetImage($"/region?pathOrUid={VirtualPath(file)}&x=0&y=0&width=300&height=200&scale=1&format=png");
+            using var region = await server.GetImage($"/region?pathOrUid={ServerFixture.Query(file)}&x=0&y=0&width=300&height=200&scale=1&format=png");
             Pixels.AssertEqual(image, region);
         }
     }
@@ -78,13 +73,13 @@ public class TiffTests
         var file = Path.Combine(dir, "planes.ome.tif");
         TestTiff.Write(file, Grey(300, 200, (x, y) => x % 256, xml), Grey(300, 200, (x, y) => y % 256), Grey(300, 200, (x, y) => 255 - x % 256), Grey(300, 200, (x, y) => 128));
 
-        var info = await Info(file);
+        var info = await server.Info(file);
         var channels = info.GetProperty("TimeFrames")[0].GetProperty("Layers")[0].GetProperty("Channels");
         Assert.Equal(new[] { "DAPI", "FITC" }, channels.EnumerateArray().Select(c => c.GetProperty("Name").GetString()));
         Assert.Equal(new[] { "ff0000ff", "ff00ff00" }, channels.EnumerateArray().Select(c => c.GetProperty("Color").GetString()));
         Assert.Equal(2, info.GetProperty("TimeFrames")[0].GetProperty("Layers").GetArrayLength());
 
-        var tile = $"/tile?pathOrUid={VirtualPath(file)}&x=0&y=0&z=0&format=png";
+        var tile = $"/tile?pathOrUid={ServerFixture.Query(file)}&x=0&y=0&z=0&format=png";
         int[] Columns(Bitmap b) => Pixels.Read(b, new Rectangle(0, 10, 256, 1));
         var x = Enumerable.Range(0, 256).ToArray();
         using (var both = await server.GetImage(tile + "&channels=0,1"))
@@ -110,7 +105,7 @@ public class TiffTests
         TestTiff.Write(first, Grey(64, 32, (x, y) => 200, xml));
         TestTiff.Write(Path.Combine(dir, "set-b.ome.tif"), Grey(64, 32, (x, y) => 100, string.Format(OmeHead, "urn:uuid:b") + "<BinaryOnly MetadataFile=\"set-a.ome.tif\" UUID=\"urn:uuid:a\"/></OME>"));
 
-        using var tile = await server.GetImage($"/tile?pathOrUid={VirtualPath(first)}&x=0&y=0&z=0&format=png&channels=0,1");
+        using var tile = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(first)}&x=0&y=0&z=0&format=png&channels=0,1");
         Assert.Equal(unchecked((int)0xFFC86400), Pixels.Read(tile)[0]);
     }
 }

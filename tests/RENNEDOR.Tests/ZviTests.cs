@@ -58,8 +58,6 @@ public class ZviTests
         Stream(image.CreateStorage("Scaling"), Tagged(1, "Scaling", 1, mpp, 76));
     }
 
-    private string VirtualPath(string file) => Uri.EscapeDataString(ServerFixture.VirtualPath(file));
-
     [Fact]
     public async Task FluorescenceChannelsAndPlanes()
     {
@@ -69,16 +67,16 @@ public class ZviTests
             new Item(40, 30, 3, Plane(0), 0, 0, 0, "DAPI", 0xFF0000), new Item(40, 30, 3, Plane(1), 0, 1, 0, "FITC", 0x00FF00),
             new Item(40, 30, 3, Plane(2), 1, 0, 0, "DAPI", 0xFF0000), new Item(40, 30, 3, Plane(3), 1, 1, 0, "FITC", 0x00FF00));
 
-        var info = JsonDocument.Parse(await server.Client.GetStringAsync($"/api/json/GetImageInfo?pathOrUid={VirtualPath(file)}")).RootElement;
+        var info = await server.Info(file);
         Assert.Equal(0.2, info.GetProperty("MicrometresPerPixelX").GetDouble(), 6);
         var layers = info.GetProperty("TimeFrames")[0].GetProperty("Layers");
         Assert.Equal(2, layers.GetArrayLength());
         Assert.Equal(new[] { "DAPI:ff0000ff", "FITC:ff00ff00" }, layers[0].GetProperty("Channels").EnumerateArray().Select(c => c.GetProperty("Name").GetString() + ":" + c.GetProperty("Color").GetString()));
 
         var x = Enumerable.Range(0, 40).ToArray();
-        using var blue = await server.GetImage($"/tile?pathOrUid={VirtualPath(file)}&x=0&y=0&z=0&format=png&channels=0&layer=1");
+        using var blue = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(file)}&x=0&y=0&z=0&format=png&channels=0&layer=1");
         Assert.Equal(x.Select(v => v * 5 + 2), Pixels.Read(blue, new Rectangle(0, 3, 40, 1)).Select(p => p & 0xFFFFFF));
-        using var both = await server.GetImage($"/tile?pathOrUid={VirtualPath(file)}&x=0&y=0&z=0&format=png&channels=0,1");
+        using var both = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(file)}&x=0&y=0&z=0&format=png&channels=0,1");
         Assert.Equal(x.Select(v => (v * 5 + 1) << 8 | v * 5), Pixels.Read(both, new Rectangle(0, 3, 40, 1)).Select(p => p & 0xFFFFFF));
     }
 
@@ -90,7 +88,7 @@ public class ZviTests
         var file = Path.Combine(server.Slides, "brightfield.zvi");
         WriteZvi(file, 48, 32, 0.5, new Item(48, 32, 1, bgr, 0, 0, 0));
 
-        using var tile = await server.GetImage($"/tile?pathOrUid={VirtualPath(file)}&x=0&y=0&z=0&format=png");
+        using var tile = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(file)}&x=0&y=0&z=0&format=png");
         Pixels.AssertEqual(image, tile);
     }
 }
