@@ -259,9 +259,24 @@ namespace Obsarix.Lib.Wsi.Ome
                 }
 
                 // use the stride to get the current index in time Z and channel dimensions
-                z = (z + (idx - ifd0) / zStride) % OmeMetadata.SizeZ;
-                t = (t + (idx - ifd0) / tStride) % OmeMetadata.SizeT;
-                c = (c + (idx - ifd0) / cStride) % OmeMetadata.SizeC;
+                for (var j = 0; j < idx - ifd0; j++)
+                {
+                    if ((j + 1) % zStride == 0)
+                    {
+                        z++;
+                        z %= OmeMetadata.SizeZ;
+                    }
+                    if ((j + 1) % tStride == 0)
+                    {
+                        t++;
+                        t %= OmeMetadata.SizeT;
+                    }
+                    if ((j + 1) % cStride == 0)
+                    {
+                        c++;
+                        c %= OmeMetadata.SizeC;
+                    }
+                }
 
                 directory.IsLittleEndian = tiffData.IsLittleEndian;
                 directory.ChannelIndex = c;
