@@ -94,6 +94,9 @@ public class MenariniTests
         var info = await server.Info(file);
         Assert.Equal(130, info.GetProperty("Width").GetInt64());
         Assert.Equal(50, info.GetProperty("Height").GetInt64());
+        var own = Enumerable.Range(0, 6).Select(i => Path.Combine(dir, $"tile{i}.raw")).Prepend(file).ToList();
+        Assert.Equal(own.Select(ServerFixture.VirtualPath), (await server.Json($"/api/json/EnumerateAllFilesForSlide?pathOrUid={ServerFixture.Query(file)}")).EnumerateArray().Select(e => e.GetString()));
+        Assert.Equal(own.Sum(f => new FileInfo(f).Length), info.GetProperty("PhysicalSize").GetInt64());
         var files = (await server.Json($"/api/json/GetFiles?path={ServerFixture.Query(dir)}&scope=0")).EnumerateArray().Select(e => e.GetString());
         Assert.Contains(ServerFixture.VirtualPath(file), files);
         Assert.DoesNotContain(files, f => f.EndsWith("settings.ini"));

@@ -119,8 +119,11 @@ public class ServerTests
         Assert.Matches("^[0-9a-f]{64}$", fingerprint);
         Assert.Equal(fingerprint, (await Json($"/api/json/GetFingerprint?pathOrUid={uid}")).GetString());
 
+        // the slide's files: the .dzi, every tile under its _files folder and the .mpp.xml
         var files = (await Json($"/api/json/EnumerateAllFilesForSlide?pathOrUid={Path_}")).EnumerateArray().Select(e => e.GetString());
-        Assert.Contains(ServerFixture.VirtualPath(slide), files);
+        var own = Directory.GetFiles(Path.ChangeExtension(slide, null) + "_files", "*", SearchOption.AllDirectories).Append(slide).Append(Path.ChangeExtension(slide, ".mpp.xml")).ToList();
+        Assert.Equal(own.Select(ServerFixture.VirtualPath).Order(), files.Order());
+        Assert.Equal(own.Sum(f => new FileInfo(f).Length), info.GetProperty("PhysicalSize").GetInt64());
     }
 
     [Fact]
@@ -164,6 +167,11 @@ public class ServerTests
         using var edge = await server.GetImage($"/region?pathOrUid={Path_}&x=900&y=0&width=200&height=10&scale=1&format=png");
         Pixels.AssertEqual(source, edge.Clone(new Rectangle(0, 0, 100, 10), edge.PixelFormat), new Rectangle(900, 0, 100, 10));
         Assert.Equal(Color.White.ToArgb(), edge.GetPixel(150, 5).ToArgb());
+
+        // scale 2 draws the full-resolution level, each pixel twice in each direction
+        using var twice = await server.GetImage($"/region?pathOrUid={Path_}&x=230&y=240&width=50&height=40&scale=2&format=png");
+        var area = Pixels.Read(source, new Rectangle(230, 240, 50, 40));
+        Assert.Equal(Enumerable.Range(0, 100 * 80).Select(i => area[i / 200 * 50 + i % 100 / 2] & 0xFFFFFF), Pixels.Read(twice).Select(p => p & 0xFFFFFF));
 
         using var bar = await server.GetImage($"/region?pathOrUid={Path_}&x=0&y=0&width=1000&height=700&scale=0.5&drawScaleBar=true&drawFilename=1&format=png");
         Assert.Equal(Color.Black.ToArgb(), bar.GetPixel(12, 342).ToArgb());

@@ -63,30 +63,29 @@ public class TransferTests : IAsyncLifetime
 
     private IEnumerable<JsonElement> Jobs => status.ValueKind == JsonValueKind.Object ? status.GetProperty("jobs").EnumerateArray().ToList() : new List<JsonElement>();
 
-    private string WriteVsi()
+    /// <summary>Whether the folder holds every file of the slides folder, byte for byte.</summary>
+    private bool HoldsTheSlide(string folder)
     {
-        var vsi = Path.Combine(dir, "slides", "slide.vsi");
-        Directory.CreateDirectory(Path.GetDirectoryName(vsi));
-        TestTiff.Write(vsi, TestTiff.Rgb(Pixels.Gradient(64, 64), "overview"));
-        TiffFamilyTests.WriteEts(Path.Combine(dir, "slides", "_slide_", "stack1", "frame_t.ets"), Pixels.Gradient(256, 256), 256);
-        return vsi;
+        var slides = Path.Combine(dir, "slides");
+        return Directory.GetFiles(slides, "*", SearchOption.AllDirectories).All(f =>
+        {
+            var copy = Path.Combine(folder, Path.GetRelativePath(slides, f));
+            return File.Exists(copy) && File.ReadAllBytes(copy).AsSpan().SequenceEqual(File.ReadAllBytes(f));
+        });
     }
 
     [Fact]
     public async Task UploadAndDownloadASlide()
     {
         Assert.Contains("signalr.min.js", await server.Client.GetStringAsync("/Home/Transfer"));
-        var vsi = WriteVsi();
-        await hub.InvokeAsync("Add", Model(vsi, "cases/one"));
-        var uploaded = Path.Combine(storage, "cases", "one", "_slide_", "stack1", "frame_t.ets");
-        await Until(() => File.Exists(uploaded) && new FileInfo(uploaded).Length == new FileInfo(Path.Combine(dir, "slides", "_slide_", "stack1", "frame_t.ets")).Length);
-        Assert.Equal(File.ReadAllBytes(vsi), File.ReadAllBytes(Path.Combine(storage, "cases", "one", "slide.vsi")));
+        var dzi = Path.Combine(dir, "slides", "s1.dzi");
+        ServerTests.WriteDeepZoom(dzi, Pixels.Gradient(300, 200), 128, 1, 0.5);
+        await hub.InvokeAsync("Add", Model(dzi, "cases/one"));
+        await Until(() => HoldsTheSlide(Path.Combine(storage, "cases", "one")));
 
         var back = Directory.CreateDirectory(Path.Combine(dir, "back")).FullName;
-        await hub.InvokeAsync("AddDownload", Model(back, download: "cases/one/slide.vsi"));
-        var downloaded = Path.Combine(back, "_slide_", "stack1", "frame_t.ets");
-        await Until(() => File.Exists(downloaded) && new FileInfo(downloaded).Length == new FileInfo(uploaded).Length);
-        Assert.Equal(File.ReadAllBytes(vsi), File.ReadAllBytes(Path.Combine(back, "slide.vsi")));
+        await hub.InvokeAsync("AddDownload", Model(back, download: "cases/one/s1.dzi"));
+        await Until(() => HoldsTheSlide(back));
     }
 
     [Fact]

@@ -145,9 +145,24 @@ namespace Obsarix.Lib.Wsi
             return this.Accessor.GetLastModifiedDate(this.Accessor.Filename);
         }
 
+        /// <summary>
+        /// The slide's files: the main file and the files under its companion folders, such as a
+        /// Deep Zoom image's tiles.
+        /// </summary>
         public virtual string[] GetFileNames()
         {
-            return new[] { this.Accessor.Filename };
+            var files = new List<string> { this.Accessor.Filename };
+            foreach (var directory in WsiManager.GetCompanionDirectories(this.Accessor.Filename))
+            {
+                try
+                {
+                    files.AddRange(this.Accessor.EnumerateFiles(directory, SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal));
+                }
+                catch (DirectoryNotFoundException)
+                {
+                }
+            }
+            return files.ToArray();
         }
 
         public virtual Task<Image> ReadAssociatedImage(AssociatedImageType imageType)

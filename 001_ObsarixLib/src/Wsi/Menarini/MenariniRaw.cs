@@ -93,6 +93,13 @@ namespace Obsarix.Lib.Wsi.Menarini
             this.Compression = Defines.Tiled;
         }
 
+        public override string[] GetFileNames()
+        {
+            // the descriptor and every tile it names
+            return base.GetFileNames().Concat(Enumerable.Range(0, this.Rows * this.Columns)
+                .Select(i => Path.Combine(Path.GetDirectoryName(this.Accessor.Filename), this.SectionValues[string.Format(Defines.IndividualTileSections, i)][Defines.Wet__RGB]))).ToArray();
+        }
+
         internal override async Task<Bitmap> ReadRegion(int z, int zi, ChannelRenderOption[] channels, long x, long y, long w, long h, double scaleFactor)
         {
             Point _startTile = new Point((int)Math.Floor((double)x / (this.TileSize - this.Overlap)), (int)Math.Floor((double)y / (this.TileHeight - this.Overlap)));

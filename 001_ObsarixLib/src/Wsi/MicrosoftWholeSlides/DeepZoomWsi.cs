@@ -81,6 +81,7 @@ namespace Obsarix.Lib.Wsi.MicrosoftWholeSlides
         {
             var result = new List<string> { Path.Combine(Path.GetDirectoryName(Accessor.Filename), Path.GetFileNameWithoutExtension(Accessor.Filename) + ".dzc") };
             result.AddRange(base.GetFileNames());
+            result.Add(Path.Combine(Path.GetDirectoryName(Accessor.Filename), Path.GetFileNameWithoutExtension(Accessor.Filename) + ".mpp.xml"));
 
             return result.ToArray();
         }
@@ -89,8 +90,8 @@ namespace Obsarix.Lib.Wsi.MicrosoftWholeSlides
         {
             // Picks the coarsest level that still has at least the requested resolution; scale
             // 0.25 on that 3000-pixel image gives level 10, and zoom then becomes 4
-            // full-resolution pixels per tile pixel.
-            var pyramidLevel = (int)System.Math.Ceiling(maximumPyramidLevel - System.Math.Log(1 / scale, 2));
+            // full-resolution pixels per tile pixel; a scale above 1 takes the full-resolution level.
+            var pyramidLevel = System.Math.Min(maximumPyramidLevel, (int)System.Math.Ceiling(maximumPyramidLevel - System.Math.Log(1 / scale, 2)));
             var zoom = System.Math.Pow(2, maximumPyramidLevel - pyramidLevel); // Zoom level in the current image
 
             // Tile indices are found by converting full-resolution coordinates to level pixels

@@ -96,11 +96,6 @@ namespace Obsarix.Lib.Wsi.Olympus
             layer.Channels.AddRange(this.m_channels);
         }
 
-        public override string[] GetFileNames()
-        {
-            return base.GetFileNames().Concat(this.m_stackFiles).ToArray();
-        }
-
         internal override Task<Bitmap> ReadRegion(int timeframe, int layer, ChannelRenderOption[] channelRenderOptions, long x, long y, long width, long height, double scale)
         {
             if (this.m_reader == null)
