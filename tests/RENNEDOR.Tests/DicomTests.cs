@@ -66,8 +66,9 @@ public class DicomTests
 
     private const string JpegBaseline = "1.2.840.10008.1.2.4.50", ExplicitLittle = "1.2.840.10008.1.2.1";
 
-    /// <summary>An image of tiles of 256 as JPEG frames; imageType names it VOLUME or LABEL.</summary>
-    private static void WriteImage(string path, Bitmap image, string imageType, double widthInMm)
+    /// <summary>An image of tiles of 256 as JPEG frames; imageType names it VOLUME or LABEL; total,
+    /// when given, is the size the header states.</summary>
+    private static void WriteImage(string path, Bitmap image, string imageType, double widthInMm, Size? total = null)
     {
         var frames = new List<byte[]>();
         for (int y = 0; y < image.Height; y += 256)
@@ -83,7 +84,7 @@ public class DicomTests
             .Short(0x00280002, 3).Text(0x00280004, "CS", "YBR_FULL_422").Text(0x00280008, "IS", frames.Count.ToString())
             .Short(0x00280010, 256).Short(0x00280011, 256).Short(0x00280100, 8)
             .Float(0x00480001, (float)widthInMm).Float(0x00480002, (float)(widthInMm * image.Height / image.Width))
-            .Long(0x00480006, (uint)image.Width).Long(0x00480007, (uint)image.Height)
+            .Long(0x00480006, (uint)(total ?? image.Size).Width).Long(0x00480007, (uint)(total ?? image.Size).Height)
             .Encapsulated(frames).Save(path, JpegBaseline);
     }
 
@@ -121,6 +122,20 @@ public class DicomTests
 
         var files = (await server.Json($"/api/json/EnumerateAllFilesForSlide?pathOrUid={ServerFixture.Query(root)}")).EnumerateArray().Select(e => e.GetString());
         Assert.Equal(new[] { "DICOMDIR", "L0", "L1", "LABEL" }, files.Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
+    }
+
+    [Fact]
+    public async Task TheLabelOfALargeSlideAtItsOwnSize()
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(server.Slides, "dicomlarge")).FullName;
+        using var label = Pixels.Gradient(300, 120);
+        WriteImage(Path.Combine(dir, "L0"), Pixels.Gradient(256, 256), "VOLUME", 10, new Size(40000, 30000));
+        WriteImage(Path.Combine(dir, "LABEL"), label, "LABEL", 0.25);
+        var root = Path.Combine(dir, "DICOMDIR");
+        WriteDicomdir(root, "L0", "LABEL");
+
+        using var barcode = await server.GetImage($"/barcode?pathOrUid={ServerFixture.Query(root)}");
+        Assert.InRange(Pixels.MeanDifference(label, barcode), 0, 4);
     }
 
     [Fact]

@@ -74,6 +74,24 @@ public class TiffFamilyTests
         Assert.All(Enumerable.Range(0, 49 * 40), i => Assert.Equal((i % 49) << 16 | (i / 49) << 8, read[i] & 0xFFFFFF));
     }
 
+    [Fact]
+    public async Task NikonTiffOfThreeEightBitSamples()
+    {
+        var file = Path.Combine(dir, "nikon8.tif");
+        var pixels = Enumerable.Repeat(new byte[] { 60, 50, 40 }, 20 * 10).SelectMany(b => b).ToArray();
+        TestTiff.Write(file, new TestTiff.Page(20, 10, 3, pixels, Extras: new[] { new TestTiff.Extra(65330, 7, _ => new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }) }));
+
+        // channel c is sample 2 - c, drawn in blue, green and red
+        var tile = $"/tile?pathOrUid={ServerFixture.Query(file)}&x=0&y=0&z=0&format=png&channels=";
+        foreach (var (channel, value) in new[] { (0, 40), (1, 50 << 8), (2, 60 << 16) })
+        {
+            using var one = await server.GetImage(tile + channel);
+            Assert.All(Pixels.Read(one, new Rectangle(0, 0, 19, 10)), p => Assert.Equal(value, p & 0xFFFFFF));
+        }
+        using var all = await server.GetImage(tile + "0,1,2");
+        Assert.All(Pixels.Read(all, new Rectangle(0, 0, 19, 10)), p => Assert.Equal(0x3C3228, p & 0xFFFFFF));
+    }
+
     /// <summary>An ETS stack of JPEG tiles: a full-resolution level and the halved ones.</summary>
     public static void WriteEts(string path, Bitmap image, int tile)
     {

@@ -108,4 +108,41 @@ public class TiffTests
         using var tile = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(first)}&x=0&y=0&z=0&format=png&channels=0,1");
         Assert.Equal(unchecked((int)0xFFC86400), Pixels.Read(tile)[0]);
     }
+
+    /// <summary>A grey page's IFD at a position of the file, its pixels after it.</summary>
+    private static byte[] Ifd(long at, TestTiff.Page page)
+    {
+        var tags = new (ushort Tag, ushort Type, uint Value)[] { (256, 4, (uint)page.Width), (257, 4, (uint)page.Height), (258, 3, 8), (259, 3, 1), (262, 3, 1), (273, 4, (uint)at + 114), (277, 3, 1), (278, 4, (uint)page.Height), (279, 4, (uint)page.Pixels.Length) };
+        var ms = new MemoryStream();
+        var w = new BinaryWriter(ms);
+        w.Write((ushort)tags.Length);
+        foreach (var t in tags) { w.Write(t.Tag); w.Write(t.Type); w.Write(1u); w.Write(t.Value); }
+        w.Write(0u);
+        w.Write(page.Pixels);
+        return ms.ToArray();
+    }
+
+    [Fact]
+    public async Task OmeTiffPyramidOfUnevenLevels()
+    {
+        // left of column 500 dark, right of it light; SubIFD levels 501 and 251 pixels wide
+        TestTiff.Page Level(int width, int height, int boundary, string xml = null) => Grey(width, height, (x, y) => x < boundary ? 40 : 200, xml);
+        var xml = string.Format(OmeHead, "urn:uuid:p") + "<Image ID=\"Image:0\"><Pixels ID=\"Pixels:0\" DimensionOrder=\"XYCZT\" Type=\"uint8\" SizeX=\"1001\" SizeY=\"751\" SizeZ=\"1\" SizeC=\"1\" SizeT=\"1\">" +
+            "<Channel ID=\"Channel:0:0\" Name=\"Grey\"/><TiffData IFD=\"0\" PlaneCount=\"1\"/></Pixels></Image></OME>";
+        var subIfds = new TestTiff.Extra(330, 4, at =>
+        {
+            var first = Ifd(at + 8, Level(501, 376, 250));
+            var second = Ifd(at + 8 + first.Length, Level(251, 188, 125));
+            return BitConverter.GetBytes((uint)(at + 8)).Concat(BitConverter.GetBytes((uint)(at + 8 + first.Length))).Concat(first).Concat(second).ToArray();
+        }, 2);
+        var file = Path.Combine(dir, "uneven.ome.tif");
+        TestTiff.Write(file, Level(1001, 751, 500, xml) with { Extras = new[] { subIfds } });
+
+        foreach (var scale in new[] { 1, 0.5, 0.25 })
+        {
+            using var region = await server.GetImage($"/region?pathOrUid={ServerFixture.Query(file)}&x=0&y=0&width=1000&height=8&scale={scale}&format=png");
+            int width = (int)(1000 * scale), boundary = (int)(500 * scale);
+            Assert.Equal(Enumerable.Range(0, width).Select(x => x < boundary ? 40 : 200), Pixels.Read(region, new Rectangle(0, 1, width, 1)).Select(p => p & 255));
+        }
+    }
 }

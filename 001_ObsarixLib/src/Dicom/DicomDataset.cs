@@ -294,7 +294,7 @@ namespace Obsarix.Lib.Dicom
 
 			var data = img.LockBits(new Rectangle(0, 0, img.Width, img.Height), ImageLockMode.WriteOnly, img.PixelFormat);
 
-			await directory.Label.ReadRegion(data, null, 0, 0, 0, 0, directory.Width, directory.Height, directory.Width, directory.Height);
+			await directory.Label.ReadRegion(data, null, 0, 0, 0, 0, directory.Label.Width, directory.Label.Height, directory.Label.Width, directory.Label.Height);
 
 			img.UnlockBits(data);
 

@@ -155,10 +155,10 @@ namespace Obsarix.Lib.Wsi.Nikon
                             }
                             else
                             {
-                                // rgb
+                                // the channel's own sample of several, as grey
                                 dataScan0[p] = stripBytes[s];
-                                dataScan0[p + 1] = stripBytes[s + 1];
-                                dataScan0[p + 2] = stripBytes[s + 2];
+                                dataScan0[p + 1] = stripBytes[s];
+                                dataScan0[p + 2] = stripBytes[s];
                             }
                         }
                         else if (this.BitsPerSample[0] == 16)

@@ -130,7 +130,7 @@ namespace Obsarix.Lib.Wsi.Ome
                             var directory = ParseDirectory(reader, index);
                             directory.IsLittleEndian = LittleEndian;
 
-                            directory.DownsampleFactor = ifds[i].Width / directory.Width;
+                            directory.DownsampleFactor = (double)ifds[i].Width / directory.Width;
                             directory.ChannelIndex = ifds[i].ChannelIndex;
                             directory.TimeFrameIndex = ifds[i].TimeFrameIndex;
                             directory.Layers = ifds[i].Layers;
