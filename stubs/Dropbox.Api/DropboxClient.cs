@@ -136,6 +136,12 @@ namespace Dropbox.Api.Files
         public ulong Size { get; }
 
         public DateTime ServerModified { get; }
+
+        /// <summary>
+        /// The revision: the folder keeps no history, so it is made of the time and size of the
+        /// file's last change.
+        /// </summary>
+        public string Rev => $"{this.ServerModified.Ticks:x}{this.Size:x}";
     }
 
     public class ListFolderResult
@@ -217,17 +223,16 @@ namespace Dropbox.Api.Files
         }
 
         /// <summary>
-        /// Downloads a file, or the bytes rangeStart to rangeEnd (inclusive) of it.
+        /// Downloads a file, at the revision given if any; only the current one is kept.
         /// </summary>
-        public Task<DownloadResponse> DownloadAsync(string path, string rev = null, long rangeStart = 0, long rangeEnd = -1)
+        public Task<DownloadResponse> DownloadAsync(string path, string rev = null)
         {
             var metadata = this.GetMetadataAsync(path).Result.AsFile ?? throw new FileNotFoundException("path/not_file/", path);
-            using var file = File.OpenRead(this.LocalPath(path));
-            long end = rangeEnd < 0 ? file.Length - 1 : Math.Min(rangeEnd, file.Length - 1);
-            var bytes = new byte[Math.Max(0, end - rangeStart + 1)];
-            file.Seek(rangeStart, SeekOrigin.Begin);
-            file.ReadExactly(bytes, 0, bytes.Length);
-            return Task.FromResult(new DownloadResponse(metadata, new MemoryStream(bytes, false)));
+            if (rev != null && rev != metadata.Rev)
+            {
+                throw new FileNotFoundException("path/not_found/", path + "@" + rev);
+            }
+            return Task.FromResult(new DownloadResponse(metadata, new MemoryStream(File.ReadAllBytes(this.LocalPath(path)), false)));
         }
     }
 }

@@ -23,8 +23,8 @@ public class DropboxTests
         var local = Directory.CreateDirectory(Path.Combine(server.Slides, "dropboxcopy")).FullName;
         foreach (var folder in new[] { account, local })
         {
-            ServerTests.WriteDeepZoom(Path.Combine(folder, "dz", "slide.dzi"), Pixels.Pattern(700, 600), 256, 1, 0.5);
-            JpegTests.WriteJpeg(Path.Combine(folder, "photo.jpg"), Pixels.Gradient(300, 200), false);
+            ServerTests.WriteDeepZoom(Path.Combine(folder, "Inner", "deep.dzi"), Pixels.Pattern(700, 600), 256, 1, 0.5, "jpg");
+            JpegTests.WriteJpeg(Path.Combine(folder, "Quad.jpg"), Pixels.Gradient(300, 200), false);
         }
         Environment.SetEnvironmentVariable("DROPBOX_STANDIN_ROOT", account);
 
@@ -33,10 +33,13 @@ public class DropboxTests
         Assert.NotEmpty(JsonDocument.Parse(File.ReadAllText(Path.Combine(server.ContentRoot, "appsettings.json"))).RootElement.GetProperty("AppConfiguration").GetProperty("DropboxAccessToken").GetString());
         Assert.Contains("Dropbox", (await server.Json("/api/json/GetRootDirectories")).EnumerateArray().Select(e => e.GetString()));
 
-        Assert.Equal(new[] { "Dropbox/dz" }, (await server.Json("/api/json/GetDirectories?path=Dropbox")).EnumerateArray().Select(e => e.GetString()));
-        Assert.Equal(new[] { "Dropbox/dz/slide.dzi", "Dropbox/photo.jpg" }, (await server.Json("/api/json/GetFiles?path=Dropbox&scope=2")).EnumerateArray().Select(e => e.GetString()));
+        // the slides and none of the Deep Zoom slide's tiles, as for the computer's drives
+        Assert.Equal(new[] { "Dropbox/inner" }, (await server.Json("/api/json/GetDirectories?path=Dropbox")).EnumerateArray().Select(e => e.GetString()));
+        Assert.Equal(new[] { "Dropbox/quad.jpg" }, (await server.Json("/api/json/GetFiles?path=Dropbox&scope=0")).EnumerateArray().Select(e => e.GetString()));
+        foreach (var scope in new[] { 1, 2 })
+            Assert.Equal(new[] { "Dropbox/inner/deep.dzi", "Dropbox/quad.jpg" }, (await server.Json($"/api/json/GetFiles?path=Dropbox&scope={scope}")).EnumerateArray().Select(e => e.GetString()).Order());
 
-        foreach (var (remote, copy) in new[] { ("Dropbox/dz/slide.dzi", Path.Combine(local, "dz", "slide.dzi")), ("Dropbox/photo.jpg", Path.Combine(local, "photo.jpg")) })
+        foreach (var (remote, copy) in new[] { ("Dropbox/Inner/deep.dzi", Path.Combine(local, "Inner", "deep.dzi")), ("Dropbox/Quad.jpg", Path.Combine(local, "Quad.jpg")) })
         {
             var here = Uri.EscapeDataString(ServerFixture.VirtualPath(copy));
             var info = await server.Json($"/api/json/GetImageInfo?pathOrUid={remote}");
@@ -45,11 +48,11 @@ public class DropboxTests
                 Assert.Equal(await server.Client.GetByteArrayAsync($"{query}&pathOrUid={here}"), await server.Client.GetByteArrayAsync($"{query}&pathOrUid={remote}"));
         }
 
-        // the chunks read are kept: a changed file is still read as it was
-        var tile = await server.Client.GetByteArrayAsync("/tile?x=0&y=0&z=0&cache=false&format=png&pathOrUid=Dropbox/photo.jpg");
-        var photo = Path.Combine(account, "photo.jpg");
-        var bytes = File.ReadAllBytes(photo);
-        File.WriteAllBytes(photo, bytes.Select((b, i) => i > 1000 && i < bytes.Length - 2 ? (byte)(b ^ 0x55) : b).ToArray());
-        Assert.Equal(tile, await server.Client.GetByteArrayAsync("/tile?x=0&y=0&z=0&cache=false&format=png&pathOrUid=Dropbox/photo.jpg"));
+        // a file replaced on Dropbox is read anew, not from the old file's chunks
+        var tile = "/tile?x=0&y=0&z=0&cache=false&format=png&pathOrUid=";
+        await server.Client.GetByteArrayAsync(tile + "Dropbox/Quad.jpg");
+        JpegTests.WriteJpeg(Path.Combine(account, "Quad.jpg"), Pixels.Pattern(300, 200), false);
+        JpegTests.WriteJpeg(Path.Combine(local, "Quad.jpg"), Pixels.Pattern(300, 200), false);
+        Assert.Equal(await server.Client.GetByteArrayAsync(tile + ServerFixture.Query(Path.Combine(local, "Quad.jpg"))), await server.Client.GetByteArrayAsync(tile + "Dropbox/Quad.jpg"));
     }
 }

@@ -26,8 +26,8 @@ public class ServerTests
             WriteDeepZoom(slide, source, 256, 1, 0.25);
     }
 
-    /// <summary>A Deep Zoom slide: the .dzi, its _files levels of PNG tiles, and the .mpp.xml.</summary>
-    public static void WriteDeepZoom(string path, Bitmap image, int tileSize, int overlap, double mpp)
+    /// <summary>A Deep Zoom slide: the .dzi, its _files levels of PNG (or JPEG) tiles, and the .mpp.xml.</summary>
+    public static void WriteDeepZoom(string path, Bitmap image, int tileSize, int overlap, double mpp, string format = "png")
     {
         var dir = Path.GetDirectoryName(path);
         var name = Path.GetFileNameWithoutExtension(path);
@@ -42,11 +42,11 @@ public class ServerTests
                     int x0 = Math.Max(0, col * tileSize - overlap), y0 = Math.Max(0, row * tileSize - overlap);
                     int x1 = Math.Min(level.Width, (col + 1) * tileSize + overlap), y1 = Math.Min(level.Height, (row + 1) * tileSize + overlap);
                     using var tile = level.Clone(new Rectangle(x0, y0, x1 - x0, y1 - y0), level.PixelFormat);
-                    tile.Save(Path.Combine(levelDir, $"{col}_{row}.png"), System.Drawing.Imaging.ImageFormat.Png);
+                    tile.Save(Path.Combine(levelDir, $"{col}_{row}.{format}"), format == "png" ? System.Drawing.Imaging.ImageFormat.Png : System.Drawing.Imaging.ImageFormat.Jpeg);
                 }
             level = Pixels.Half(level);
         }
-        File.WriteAllText(path, $"<Image xmlns=\"http://schemas.microsoft.com/deepzoom/2008\" TileSize=\"{tileSize}\" Overlap=\"{overlap}\" Format=\"png\"><Size Width=\"{image.Width}\" Height=\"{image.Height}\"/></Image>");
+        File.WriteAllText(path, $"<Image xmlns=\"http://schemas.microsoft.com/deepzoom/2008\" TileSize=\"{tileSize}\" Overlap=\"{overlap}\" Format=\"{format}\"><Size Width=\"{image.Width}\" Height=\"{image.Height}\"/></Image>");
         File.WriteAllText(Path.Combine(dir, name + ".mpp.xml"),
             $"<Parameters><Parameter><Name>Microns per pixel X</Name><Value>{mpp}</Value></Parameter><Parameter><Name>Microns per pixel Y</Name><Value>{mpp}</Value></Parameter></Parameters>");
     }

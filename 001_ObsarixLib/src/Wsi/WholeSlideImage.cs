@@ -274,11 +274,25 @@ namespace Obsarix.Lib.Wsi
         }
 
         /// <summary>
-        /// Keeps the files that a reader in the factory opens.
+        /// Keeps the files that a reader in the factory opens, less those under a folder that
+        /// belongs to a slide among the files, such as a Deep Zoom image's tiles.
         /// </summary>
         public static List<string> FilterFiles(IEnumerable<string> files, IWsiAccessor folderAccessor)
         {
-            return files.Where(f => WsiManager.IsSlideFile(f, folderAccessor)).ToList();
+            var list = files.ToList();
+            var companions = new HashSet<string>(list.SelectMany(WsiManager.GetCompanionDirectories), StringComparer.OrdinalIgnoreCase);
+            bool InCompanion(string f)
+            {
+                for (var d = Path.GetDirectoryName(f); !string.IsNullOrEmpty(d); d = Path.GetDirectoryName(d))
+                {
+                    if (companions.Contains(d))
+                    {
+                        return true;
+                    }
+                }
+                return false;
+            }
+            return list.Where(f => !InCompanion(f) && WsiManager.IsSlideFile(f, folderAccessor)).ToList();
         }
     }
 }

@@ -9,7 +9,8 @@ namespace Obsarix.Lib.IO.Dropbox
 {
     /// <summary>
     /// Reads slides from a Dropbox account: each file opens as a chunked stream whose chunks are
-    /// downloaded by byte range and cached under the cache path. Dropbox files are read only.
+    /// cut from the file's revision, downloaded once under the cache path. Dropbox files are read
+    /// only.
     /// </summary>
     public class DropboxAccessor : StreamAccessor
     {
@@ -48,7 +49,7 @@ namespace Obsarix.Lib.IO.Dropbox
         public override Stream OpenRead(string path)
         {
             var metadata = this.GetFileMetadata(path) ?? throw new FileNotFoundException("Not a file", path);
-            return new DropboxStream(this, ToDropboxPath(path), (long)metadata.Size);
+            return new DropboxStream(this, ToDropboxPath(path), (long)metadata.Size, metadata.Rev);
         }
 
         public override Stream OpenWrite(string path)
@@ -95,21 +96,42 @@ namespace Obsarix.Lib.IO.Dropbox
         private class DropboxStream : HttpStream
         {
             private DropboxAccessor m_accessor;
+            private string m_rev;
 
-            public DropboxStream(DropboxAccessor accessor, string path, long length) : base(path, length, accessor.m_chunkSize, accessor.CachePath, accessor.m_keyPrefix)
+            public DropboxStream(DropboxAccessor accessor, string path, long length, string rev) : base(path, length, accessor.m_chunkSize, accessor.CachePath, accessor.m_keyPrefix)
             {
                 this.m_accessor = accessor;
+                this.m_rev = rev;
             }
 
+            /// <summary>
+            /// Dropbox downloads whole files: the revision is downloaded once beside its chunks,
+            /// and each chunk is cut from it.
+            /// </summary>
             internal override async Task<bool> Cache(string path, long position, long length, CancellationToken cancellationToken)
             {
+                var whole = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(path), "file");
+                if (!File.Exists(whole))
+                {
+                    var download = whole + Guid.NewGuid().ToString("N");
+                    using (var client = this.m_accessor.CreateClient())
+                    using (var response = await client.Files.DownloadAsync(this.Path, this.m_rev))
+                    using (var content = await response.GetContentAsStreamAsync())
+                    using (var file = new FileStream(download, FileMode.Create, FileAccess.Write))
+                    {
+                        await content.CopyToAsync(file, cancellationToken);
+                    }
+                    File.Move(download, whole, true);
+                }
+
                 var temporary = path + Guid.NewGuid().ToString("N");
-                using (var client = this.m_accessor.CreateClient())
-                using (var response = await client.Files.DownloadAsync(this.Path, rangeStart: position, rangeEnd: length - 1))
-                using (var content = await response.GetContentAsStreamAsync())
+                using (var source = new FileStream(whole, FileMode.Open, FileAccess.Read, FileShare.Read))
                 using (var file = new FileStream(temporary, FileMode.Create, FileAccess.Write))
                 {
-                    await content.CopyToAsync(file, cancellationToken);
+                    var bytes = new byte[length - position];
+                    source.Seek(position, SeekOrigin.Begin);
+                    source.ReadExactly(bytes);
+                    await file.WriteAsync(bytes, cancellationToken);
                 }
                 File.Move(temporary, path);
                 return true;
@@ -117,7 +139,7 @@ namespace Obsarix.Lib.IO.Dropbox
 
             internal override string GetUrlForPath()
             {
-                return "dropbox:" + this.Path.ToLowerInvariant();
+                return "dropbox:" + this.Path.ToLowerInvariant() + "?rev=" + this.m_rev;
             }
         }
     }
