@@ -280,19 +280,8 @@ namespace Obsarix.Lib.Wsi
         public static List<string> FilterFiles(IEnumerable<string> files, IWsiAccessor folderAccessor)
         {
             var list = files.ToList();
-            var companions = new HashSet<string>(list.SelectMany(WsiManager.GetCompanionDirectories), StringComparer.OrdinalIgnoreCase);
-            bool InCompanion(string f)
-            {
-                for (var d = Path.GetDirectoryName(f); !string.IsNullOrEmpty(d); d = Path.GetDirectoryName(d))
-                {
-                    if (companions.Contains(d))
-                    {
-                        return true;
-                    }
-                }
-                return false;
-            }
-            return list.Where(f => !InCompanion(f) && WsiManager.IsSlideFile(f, folderAccessor)).ToList();
+            var companions = list.SelectMany(WsiManager.GetCompanionDirectories).Select(d => Path.TrimEndingDirectorySeparator(d) + Path.DirectorySeparatorChar).ToList();
+            return list.Where(f => !companions.Any(c => f.StartsWith(c, StringComparison.OrdinalIgnoreCase)) && WsiManager.IsSlideFile(f, folderAccessor)).ToList();
         }
     }
 }
