@@ -188,8 +188,8 @@ namespace RENNEDOR.Start
             app.UseRouting();
 
             app.UseCors("Public");
-            app.UseAuthorization();
             app.UseAuthentication();
+            app.UseAuthorization();
 
             app.UseEndpoints(endpoints =>
             {

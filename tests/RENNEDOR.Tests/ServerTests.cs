@@ -84,6 +84,8 @@ public class ServerTests
         Assert.Contains("Root", (await Json("/api/json/GetRootDirectories")).EnumerateArray().Select(e => e.GetString()));
         var folder = Uri.EscapeDataString(ServerFixture.VirtualPath(Path.GetDirectoryName(slide)));
         File.WriteAllText(Path.Combine(Path.GetDirectoryName(slide), "notes.txt"), "not a slide");
+        // a hidden folder is not searched
+        JpegTests.WriteJpeg(Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(slide), ".hidden")).FullName, "h.jpg"), Pixels.Gradient(8, 8), false);
 
         var dirs = (await Json($"/api/json/GetDirectories?path={folder}")).EnumerateArray().Select(e => e.GetString()).ToList();
         Assert.DoesNotContain(dirs, d => d.EndsWith("slide_files"));
@@ -214,6 +216,11 @@ public class ServerTests
 
         var missingToken = await server.Client.PostAsync("/Home/AddDomain", new FormUrlEncodedContent(new Dictionary<string, string> { ["Method"] = "https://", ["Domain"] = "x.test" }));
         Assert.Equal(HttpStatusCode.BadRequest, missingToken.StatusCode);
+        var allowedWithoutToken = await server.Client.PostAsync("/Home/AddAllowedDomain", new FormUrlEncodedContent(new Dictionary<string, string> { ["host"] = "https://x.test" }));
+        Assert.Equal(HttpStatusCode.BadRequest, allowedWithoutToken.StatusCode);
+        var allowed = await server.Client.PostAsync("/Home/AddAllowedDomain", new FormUrlEncodedContent(new Dictionary<string, string> { ["host"] = "https://x.test", ["__RequestVerificationToken"] = token }));
+        Assert.True(JsonDocument.Parse(await allowed.Content.ReadAsStringAsync()).RootElement.GetProperty("Success").GetBoolean());
+        Assert.True(await Allowed("https://x.test"));
     }
 
     private async Task<bool> Allowed(string origin)

@@ -80,6 +80,7 @@ public class TransferTests : IAsyncLifetime
         Assert.Contains("signalr.min.js", await server.Client.GetStringAsync("/Home/Transfer"));
         var dzi = Path.Combine(dir, "slides", "s1.dzi");
         ServerTests.WriteDeepZoom(dzi, Pixels.Gradient(300, 200), 128, 1, 0.5);
+        File.WriteAllBytes(Path.Combine(dir, "slides", "s1_files", "empty"), Array.Empty<byte>());
         await hub.InvokeAsync("Add", Model(dzi, "cases/one"));
         await Until(() => HoldsTheSlide(Path.Combine(storage, "cases", "one")));
 

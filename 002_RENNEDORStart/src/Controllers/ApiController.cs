@@ -929,7 +929,7 @@ namespace RENNEDOR.Start.Controllers
 			var host = "connectivity-check.example";
 
 			var result = false;
-			var p = new Ping();
+			using var p = new Ping();
 
 			try
 			{

@@ -187,6 +187,7 @@ namespace RENNEDOR.Start.Controllers
 
         [EnableCors("Private")]
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public JsonResult AddAllowedDomain(string host)
         {
             ResultViewModel result;

@@ -307,14 +307,14 @@ namespace RENNEDOR.Start.Controllers
                 throw new ArgumentException(string.Format("Expected {0} but got {1}", channels.Length, colors.Length));
 
             // Without clipping values each channel keeps only its index, color and gamma. A
-            // missing color becomes -1, and a missing gamma array leaves Gamma null.
+            // missing or empty color array gives -1, and a missing or empty gamma array leaves Gamma null.
             if ((channelClipping == null) || (channelClipping.Length == 0))
             {
                 return channels.Select((i, index) => new ChannelRenderOption
                 {
                     Index = i,
-                    Color = (colors != null) ? colors[index] : -1,
-                    Gamma = gammas?[index]
+                    Color = (colors?.Length > 0) ? colors[index] : -1,
+                    Gamma = (gammas?.Length > 0) ? gammas[index] : null
                 }).ToArray();
             }
 
@@ -331,9 +331,9 @@ namespace RENNEDOR.Start.Controllers
                 all[i / 2] = new ChannelRenderOption
                 {
                     Index = channels[i / 2],
-                    Gamma = gammas?[i / 2],
+                    Gamma = (gammas?.Length > 0) ? gammas[i / 2] : null,
                     Clipping = new ChannelRenderOption.ChannelClipping(Clamp(channelClipping[i], 0, 100) / 100, Clamp(channelClipping[i + 1], 0, 100) / 100),
-                    Color = (colors != null) ? colors[i / 2] : -1
+                    Color = (colors?.Length > 0) ? colors[i / 2] : -1
                 };
             }
 

@@ -29,6 +29,9 @@ namespace RENNEDOR.Start.Models
                 case ErrorCode.ImageNotFound:
                     this.Message = "Image not found";
                     break;
+                case ErrorCode.ImageNotReadable:
+                    this.Message = "Image not readable";
+                    break;
                 case ErrorCode.InvalidArguments:
                     this.Message = "Arguments are invalid";
                     break;
@@ -43,6 +46,15 @@ namespace RENNEDOR.Start.Models
                     break;
                 case ErrorCode.PasswordValidationFailed:
                     this.Message = "Password validation failed";
+                    break;
+                case ErrorCode.FormNotFound:
+                    this.Message = "Form not found";
+                    break;
+                case ErrorCode.SaveFormDefinitionError:
+                    this.Message = "Saving the form definition failed";
+                    break;
+                case ErrorCode.DeleteFormDefinitionError:
+                    this.Message = "Deleting the form definition failed";
                     break;
                 case ErrorCode.AccessDenied:
                     this.Message = "Access was denied";

@@ -25,8 +25,9 @@ namespace RENNEDOR.Start.Models
                 var parsedValue = valueProviderResult.FirstValue.Split(',').Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
                 bindingContext.Result = ModelBindingResult.Success(parsedValue);
             }
-            catch (FormatException)
+            catch (FormatException e)
             {
+                bindingContext.ModelState.TryAddModelError(modelName, e.Message);
             }
 
             return Task.CompletedTask;

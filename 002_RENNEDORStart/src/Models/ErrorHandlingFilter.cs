@@ -17,7 +17,7 @@ namespace RENNEDOR.Start.Models
         {
             Log.Logger.Error(context.Exception, "Unhandled exception");
 
-            return base.OnExceptionAsync(context);
+            return Task.CompletedTask;
         }
     }
 }

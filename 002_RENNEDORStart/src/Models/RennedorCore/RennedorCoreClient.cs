@@ -155,7 +155,7 @@ namespace RENNEDOR.Start.Models.RennedorCore
                 var uri = new Uri(uploadUrl);
 
                 // read from the filesystem in 1MB chunks
-                var bufferSize = Convert.ToInt32(Math.Min(stream.Length, 1024 * 1024));
+                var bufferSize = Convert.ToInt32(Math.Clamp(stream.Length, 1, 1024 * 1024));
                 using (var streamContent = new StreamContent(stream, bufferSize))
                 {
                     using (var content = new MultipartFormDataContent())
@@ -224,7 +224,8 @@ namespace RENNEDOR.Start.Models.RennedorCore
                             do
                             {
                                 var read = await contentStream.ReadAsync(buffer, 0, buffer.Length);
-                                if (read == 0 || cancellationToken.IsCancellationRequested)
+                                cancellationToken.ThrowIfCancellationRequested();
+                                if (read == 0)
                                     break;
                                 await fileStream.WriteAsync(buffer, 0, read);
                                 totalRead += read;

@@ -61,10 +61,10 @@ namespace RENNEDOR.Start.Models.RootDirectories
                 case SearchScope.Base:
                     return Directory.EnumerateFiles(absolutePath).ToList();
                 // Lists the base folder's files plus the files directly inside each immediate
-                // subfolder.
+                // subfolder that is neither hidden nor a system folder.
                 case SearchScope.OneLevel:
                     var baseDirectoryFiles = Directory.EnumerateFiles(absolutePath).ToList();
-                    var directories = Directory.EnumerateDirectories(absolutePath);
+                    var directories = GetDirectories(virtualPath);
                     var filesInNestedDirectories = directories.SelectMany(d => Directory.EnumerateFiles(d)).ToList();
 
                     return baseDirectoryFiles.Concat(filesInNestedDirectories);
@@ -77,13 +77,15 @@ namespace RENNEDOR.Start.Models.RootDirectories
 
         /// <summary>
         /// Runs lazily as an iterator, depth first. It yields the filtered slide files of this
-        /// folder before recursing into folders that are kept after filtering.
+        /// folder before recursing into folders that are kept after filtering (hidden and system
+        /// folders are skipped).
         /// </summary>
         public IEnumerable<string> GetFilesRecursively(string absolutePath)
         {
             var allFiles = Directory.EnumerateFiles(absolutePath);
 
-            var directories = Directory.EnumerateDirectories(absolutePath);
+            var directories = new DirectoryInfo(absolutePath).EnumerateDirectories().Where(info =>
+                                    (info.Attributes & (FileAttributes.Hidden | FileAttributes.System)) == 0).Select(info => info.FullName);
             directories = WholeSlideImage.FilterDirectories(directories, allFiles);
 
             var acc = new FileSystemAccessor(string.Empty){ Filename = absolutePath };
