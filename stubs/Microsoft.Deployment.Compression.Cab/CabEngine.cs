@@ -1,7 +1,6 @@
 // Stand-in for Microsoft.Deployment.Compression.Cab (the WiX DTF cabinet library, not served by
 // the package registry): the CabEngine members MenariniGxp calls. It lists and unpacks the entries
-// of the archive in a stream: a Cabinet file (MSCF; folders stored or MSZIP-compressed) or, since
-// MenariniGxp sends ZIP archives here, a ZIP archive.
+// of the Cabinet file (MSCF; folders stored or MSZIP-compressed) in a stream.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -45,15 +44,11 @@ namespace Microsoft.Deployment.Compression.Cab
         /// </summary>
         public IList<CabFileInfo> GetFileInfo(Stream stream)
         {
-            if (IsCabinet(stream))
+            if (!IsCabinet(stream))
             {
-                return Cabinet.Read(stream).Files.Select(f => new CabFileInfo(f.Name, f.Length)).ToList();
+                throw new InvalidDataException("Not a cabinet file");
             }
-            stream.Position = 0;
-            using (var zip = new ZipArchive(stream, ZipArchiveMode.Read, true))
-            {
-                return zip.Entries.Where(e => !e.FullName.EndsWith("/")).Select(e => new CabFileInfo(e.FullName, e.Length)).ToList();
-            }
+            return Cabinet.Read(stream).Files.Select(f => new CabFileInfo(f.Name, f.Length)).ToList();
         }
 
         /// <summary>
@@ -61,22 +56,14 @@ namespace Microsoft.Deployment.Compression.Cab
         /// </summary>
         public Stream Unpack(Stream stream, string fileName)
         {
-            if (IsCabinet(stream))
+            if (!IsCabinet(stream))
             {
-                var cabinet = Cabinet.Read(stream);
-                var file = cabinet.Files.FirstOrDefault(f => f.Name == fileName) ?? throw new FileNotFoundException("Not in the cabinet", fileName);
-                var folder = cabinet.Unpack(stream, file.Folder);
-                return new MemoryStream(folder, (int)file.Offset, (int)file.Length, false);
+                throw new InvalidDataException("Not a cabinet file");
             }
-            stream.Position = 0;
-            using (var zip = new ZipArchive(stream, ZipArchiveMode.Read, true))
-            using (var entry = (zip.GetEntry(fileName) ?? throw new FileNotFoundException("Not in the archive", fileName)).Open())
-            {
-                var result = new MemoryStream();
-                entry.CopyTo(result);
-                result.Position = 0;
-                return result;
-            }
+            var cabinet = Cabinet.Read(stream);
+            var file = cabinet.Files.FirstOrDefault(f => f.Name == fileName) ?? throw new FileNotFoundException("Not in the cabinet", fileName);
+            var folder = cabinet.Unpack(stream, file.Folder);
+            return new MemoryStream(folder, (int)file.Offset, (int)file.Length, false);
         }
 
         public void Dispose()

@@ -40,6 +40,11 @@ public class S3Tests
             // a second read of a range comes from the chunks kept: the object is gone from S3
             await client.DeleteObjectAsync(bucket, "cases/photo.jpg");
             Assert.Equal(bytes.Skip(4000).Take(300), Read(4000, 300));
+
+            // an object shorter than its stated length is not cached short: the read fails
+            await client.PutObjectAsync(new PutObjectRequest { BucketName = bucket, Key = "cases/short.jpg", InputStream = new MemoryStream(bytes, 0, 100) });
+            using var shorter = new S3Stream("cases/short.jpg", 200, bucket, "testing", "testing", config, 4096, Path.Combine(dir, "cache"), "s3-");
+            Assert.ThrowsAny<IOException>(() => shorter.Read(new byte[200], 0, 200));
         }
         finally
         {

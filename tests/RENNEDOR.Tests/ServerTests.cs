@@ -191,6 +191,10 @@ public class ServerTests
         var stretched = expected.Select(p => Math.Min((p >> 16) & 255, 128) * 255 / 128).ToArray();
         Assert.Equal(stretched, Pixels.Read(clipped).Select(p => p & 255));
 
+        // an empty clipping window gives black, not an error
+        using var closed = await server.GetImage(area + "&channels=0&channelClipping=50,50");
+        Assert.All(Pixels.Read(closed), p => Assert.Equal(0, p & 255));
+
         using var gamma = await server.GetImage(area + "&channels=0&gamma=2");
         Assert.Equal(expected.Select(p => (int)Math.Round(255 * Math.Pow(((p >> 8) & 255) / 255.0, 0.5))), Pixels.Read(gamma).Select(p => (p >> 8) & 255));
     }

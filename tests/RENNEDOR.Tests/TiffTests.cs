@@ -128,7 +128,7 @@ public class TiffTests
         // left of column 500 dark, right of it light; SubIFD levels 501 and 251 pixels wide
         TestTiff.Page Level(int width, int height, int boundary, string xml = null) => Grey(width, height, (x, y) => x < boundary ? 40 : 200, xml);
         var xml = string.Format(OmeHead, "urn:uuid:p") + "<Image ID=\"Image:0\"><Pixels ID=\"Pixels:0\" DimensionOrder=\"XYCZT\" Type=\"uint8\" SizeX=\"1001\" SizeY=\"751\" SizeZ=\"1\" SizeC=\"1\" SizeT=\"1\">" +
-            "<Channel ID=\"Channel:0:0\" Name=\"Grey\"/><TiffData IFD=\"0\" PlaneCount=\"1\"/></Pixels></Image></OME>";
+            "<Channel ID=\"Channel:0:0\" Name=\"Grey\"/><TiffData/></Pixels></Image></OME>";
         var subIfds = new TestTiff.Extra(330, 4, at =>
         {
             var first = Ifd(at + 8, Level(501, 376, 250));

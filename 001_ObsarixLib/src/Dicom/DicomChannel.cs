@@ -37,7 +37,8 @@ namespace Obsarix.Lib.Dicom
             ushort red = this.RedTable[value];
             ushort green = this.GreenTable[value];
             ushort blue = this.BlueTable[value];
-            return System.Drawing.Color.FromArgb(red, green, blue);
+            // Entries of 16 bits (the descriptor's third value) are scaled to bytes.
+            return System.Drawing.Color.FromArgb(red >> (this.RedDescriptor[2] - 8), green >> (this.GreenDescriptor[2] - 8), blue >> (this.BlueDescriptor[2] - 8));
         }
 
     }

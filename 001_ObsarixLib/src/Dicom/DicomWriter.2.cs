@@ -42,7 +42,7 @@ namespace Obsarix.Lib.Dicom
         private async Task WriteFileMetaInformation(BinaryWriter bw, DateTime seriesDate, int width, int height,
             int left, int top, int imageWidth, int imageHeight, double magnification, string patient, string studyId, int index, bool writeUID = true, double scanDuration = 0)
         {
-            var sopInstance = "";
+            var sopInstance = GenerateUid();
 
             await WriteFileMetaInformationForDicomDir(bw, seriesDate, width, height,
               left, top, imageWidth, imageHeight, magnification, patient, studyId, index, writeUID, scanDuration);

@@ -49,7 +49,7 @@ namespace Obsarix.Lib.Dicom
             WriteTag(writer, (ushort)8, (ushort)80);
             await WriteAsync(writer, "AperioExportedDicom", DataElement.StringTypeId);  
             WriteTag(writer, (ushort)8, (ushort)96);
-            await WriteAsync(writer, "TILED_FULL", DataElement.CodeStringTypeId);
+            await WriteAsync(writer, "SM", DataElement.CodeStringTypeId);
             WriteTag(writer, (ushort)8, (ushort)112);
             await WriteAsync(writer, "DERIVED", DataElement.LongStringTypeId);
             WriteTag(writer, (ushort)8, (ushort)144);
@@ -58,11 +58,11 @@ namespace Obsarix.Lib.Dicom
             // The offset is taken for today's date in the local time zone, not for the date passed
             // in.
             var now = TimeZoneInfo.Local.GetUtcOffset(DateTime.Today);
-            await WriteAsync(writer, string.Concat(now.Hours.ToString(CultureInfo.InvariantCulture), now.Minutes.ToString(CultureInfo.InvariantCulture)), DataElement.StringTypeId);    // Timezone Offset
+            await WriteAsync(writer, (now < TimeSpan.Zero ? "-" : "+") + now.ToString("hhmm", CultureInfo.InvariantCulture), DataElement.StringTypeId);    // Timezone Offset
             WriteTag(writer, (ushort)8, (ushort)4240);
             await WriteAsync(writer, "DICOM4LIB", DataElement.LongStringTypeId);
             WriteTag(writer, (ushort)8, (ushort)37382);
-            await WriteAsync(writer, "SM", DataElement.CodeStringTypeId);
+            await WriteAsync(writer, "TILED_FULL", DataElement.CodeStringTypeId);
             WriteTag(writer, (ushort)16, (ushort)16);
             await WriteAsync(writer, "ORIGINAL", DataElement.CodeStringTypeId);
             WriteTag(writer, (ushort)16, (ushort)32);

@@ -118,8 +118,8 @@ namespace Obsarix.Lib.Dicom
                         {
                             await A(bwi, frameNumber);
                             // Positions in source pixels are converted to millimetres, and the
-                            // matrix positions are 1-based in the scaled image.
-                            await A(bwi, px * dsx.MicrometresPerPixelX / scale / 1000d, py * dsx.MicrometresPerPixelY / scale / 1000d, zOffset, Convert.ToInt32(px * scale) + 1, Convert.ToInt32(py * scale) + 1);
+                            // matrix positions are 1-based in the scaled, exported image.
+                            await A(bwi, px * dsx.MicrometresPerPixelX / 1000d, py * dsx.MicrometresPerPixelY / 1000d, zOffset, Convert.ToInt32((px - x) * scale) + 1, Convert.ToInt32((py - y) * scale) + 1);
 
                             // Each item is preceded only by its length, so the items must be read
                             // in the same order as the frame numbers, row by row.
@@ -216,8 +216,9 @@ namespace Obsarix.Lib.Dicom
                     {
 
                         // Record the offset before the item tag is written, because offsets point
-                        // at item starts. This cast throws once the pixel data passes 4 GiB.
-                        tbL[TileIndex] = Convert.ToUInt32(bw.BaseStream.Position - posDimOffTbL);
+                        // at item starts, counted from the first tile's item tag after the table.
+                        // This cast throws once the pixel data passes 4 GiB.
+                        tbL[TileIndex] = Convert.ToUInt32(bw.BaseStream.Position - posDimOffTbL - levelTiles * 4);
                         A(bw, DataElement.ElementTag.Item);
 
                         // Edge tiles are clipped to the slide bounds and render smaller than a
@@ -250,8 +251,7 @@ namespace Obsarix.Lib.Dicom
             H(bw);
 
             // Rewind to the start of the offset table and fill in the reserved zeros. Each entry
-            // is the distance from the first byte after the table item's length to that tile's
-            // item tag. The stream must be seekable, and the stream position is left at the end of
+            // is the distance from the first tile's item tag to that tile's item tag. The stream must be seekable, and the stream position is left at the end of
             // the table, not at the end of the data.
             bw.BaseStream.Seek(posDimOffTbL, SeekOrigin.Begin);
             for (var i = 0; i < levelTiles; i++)

@@ -39,7 +39,9 @@ namespace Obsarix.Lib.Dicom
             uint value;
             using (MemoryStream memoryStream = A(expfig))
             {
-                value = Convert.ToUInt32(disBinWriteF.BaseStream.Position - position);
+                // The frame's offset is counted from the first fragment's item tag, which follows
+                // the entry, so the single frame's offset is 0.
+                value = Convert.ToUInt32(disBinWriteF.BaseStream.Position - position - 4);
                 A(disBinWriteF, DataElement.ElementTag.Item);
                 // The item length is the byte count of the whole compressed image, written before
                 // its data.

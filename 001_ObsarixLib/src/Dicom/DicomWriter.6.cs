@@ -25,7 +25,7 @@ namespace Obsarix.Lib.Dicom
         private async Task WriteTimeStamp(BinaryWriter writer, DateTime time)
         {
             // This format always gives 14 characters, an even count, so no pad byte is ever added.
-            await Write(writer, time.ToString("yyyyMMddHHmmss"), "DA");
+            await Write(writer, time.ToString("yyyyMMddHHmmss"), "DT");
         }
 
         private async Task WriteSpecimenDescriptionSequence(BinaryWriter writer)
@@ -149,14 +149,14 @@ namespace Obsarix.Lib.Dicom
             writer.Write((ushort)(valueBytes.Length + valueBytes.Length % 2));
 
             var paddedSpace = valueBytes.Length % 2 == 1;
+            await writer.BaseStream.WriteAsync(valueBytes, 0, valueBytes.Length);
             if (paddedSpace)
             {
-                // needs 0-padding for UIDs
+                // needs trailing 0-padding for UIDs
                 if (vr == "UI")
-                    writer.Write((byte)0x30);
+                    writer.Write((byte)0);
             }
 
-            await writer.BaseStream.WriteAsync(valueBytes, 0, valueBytes.Length);
             // Values that are not of type UI get a trailing space as their pad byte.
             if (paddedSpace && vr != "UI")
             {

@@ -167,9 +167,14 @@ namespace Obsarix.Lib.Wsi
             // layout; the input is unlocked again after rendering.
             BitmapData inputLockData = input.LockBits(new Rectangle(0, 0, input.Width, input.Height), ImageLockMode.ReadOnly, output.PixelFormat);
 
-            Render(inputLockData, output, renderOptions);
-
-            input.UnlockBits(inputLockData);
+            try
+            {
+                Render(inputLockData, output, renderOptions);
+            }
+            finally
+            {
+                input.UnlockBits(inputLockData);
+            }
         }
 
         /// <summary>
@@ -239,9 +244,8 @@ namespace Obsarix.Lib.Wsi
                     max = System.Convert.ToByte(renderOptions.Clipping.Max * 255);
 
                     // Stretches the clip window to the full range; with Min 0.2 and Max 0.6 the
-                    // window is 51..153, so 102 maps to 127. Min and Max must differ, or this
-                    // divides by zero.
-                    currentR = (Math.Min(Math.Max((int)min, currentR), (int)max) - min) * 255 / (max - min);
+                    // window is 51..153, so 102 maps to 127. Equal Min and Max give 0.
+                    currentR = (Math.Min(Math.Max((int)min, currentR), (int)max) - min) * 255 / Math.Max(1, max - min);
                     // After clipping, all three components carry the red intensity, which gives a
                     // grey level.
                     currentG = currentR;

@@ -259,7 +259,7 @@ namespace Obsarix.Lib.Wsi
                     {
                         // The region is converted back into source pixels by dividing by the unit
                         // ratio before it is requested.
-                        Bitmap tile = await Config.WholeSlideImageSources[intersection.WsiIndex].ReadRegion(timeframe, layer,
+                        using Bitmap tile = await Config.WholeSlideImageSources[intersection.WsiIndex].ReadRegion(timeframe, layer,
                             slotToOptionMap.ToArray(),
                             Convert.ToInt64(leftU / xUnits),
                             Convert.ToInt64(topU / yUnits),
@@ -303,8 +303,8 @@ namespace Obsarix.Lib.Wsi
 
         /// <summary>
         /// Lays out the sources in reading order. Horizontal layout fills rows left to right, while
-        /// any other layout fills columns top to bottom. Each line holds round(count/rows) items,
-        /// with at least 1.
+        /// any other layout fills columns top to bottom. Each line holds count/rows items rounded
+        /// up, with at least 1.
         /// </summary>
         private void CreateTileArrangement()
         {
@@ -321,9 +321,8 @@ namespace Obsarix.Lib.Wsi
             MicrometresPerPixelX = mpp_x;
             MicrometresPerPixelY = mpp_y;
 
-            // With 5 sources and 2 rows, 2.5 rounds to 2 by banker's rounding, which gives 3 lines
-            // rather than 2.
-            int itemsPerRow = Convert.ToInt32(Math.Round((double)Config.WholeSlideImageSources.Count() / (double)Config.CollectionRows));
+            // Rounded up, so there are no more lines than rows: 5 sources in 2 rows give 3 a line.
+            int itemsPerRow = Convert.ToInt32(Math.Ceiling((double)Config.WholeSlideImageSources.Count() / (double)Config.CollectionRows));
             itemsPerRow = Math.Max(1, itemsPerRow);
 
             long curX = 0;

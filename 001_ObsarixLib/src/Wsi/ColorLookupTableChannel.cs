@@ -50,9 +50,8 @@ namespace Obsarix.Lib.Wsi
             int green = this.GreenTable[value];
             int blue = this.BlueTable[value];
 
-            // FromArgb throws if a table entry exceeds 255, so 16-bit table values must already be
-            // scaled to bytes.
-            return System.Drawing.Color.FromArgb(red, green, blue);
+            // Entries of 16 bits (the descriptor's third value) are scaled to bytes.
+            return System.Drawing.Color.FromArgb(red >> (this.RedDescriptor[2] - 8), green >> (this.GreenDescriptor[2] - 8), blue >> (this.BlueDescriptor[2] - 8));
         }
 
         public unsafe override void Render(BitmapData input, BitmapData output, ChannelRenderOption renderOptions)
@@ -121,8 +120,8 @@ namespace Obsarix.Lib.Wsi
                     var low = Convert.ToByte(renderOptions.Clipping.Min * byte.MaxValue);
                     var high = Convert.ToByte(renderOptions.Clipping.Max * byte.MaxValue);
                     // Stretches the red byte from [low, high] to [0, 255]; e.g. low 51, high 204,
-                    // r 127 gives 126. Equal low and high divide by zero.
-                    r = (((Math.Min(Math.Max(low, r), high)) - low) * 255) / (high - low);
+                    // r 127 gives 126. Equal low and high give 0.
+                    r = (((Math.Min(Math.Max(low, r), high)) - low) * 255) / Math.Max(1, high - low);
                     // After clipping, green and blue copy red, so the output becomes greyscale.
                     g = r;
                     b = r;

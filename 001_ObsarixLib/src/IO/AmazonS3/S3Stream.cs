@@ -106,8 +106,7 @@ namespace Obsarix.Lib.IO.AmazonS3
                         nRead = await res.ResponseStream.ReadAsync(read, 0, read.Length, cancellationToken);
                         await fs.WriteAsync(read, 0, nRead);
 
-                        // A response that ends early stops the loop, so the cached file can hold
-                        // fewer than totalSize bytes.
+                        // A response that ends early stops the loop; the file is then not cached.
                         if (nRead == 0)
                         {
                             break;
@@ -121,9 +120,15 @@ namespace Obsarix.Lib.IO.AmazonS3
                 }
             }
 
+            if (new FileInfo(tempCache).Length < Math.Min(length, this.Length) - position)
+            {
+                File.Delete(tempCache);
+                return false;
+            }
+
             // The range appears at path only once fully written, so readers never see a partial
-            // cache file.
-            File.Move(tempCache, path);
+            // cache file; a concurrent fetch of the same range may have put it there first.
+            File.Move(tempCache, path, true);
 
             return true;
         }

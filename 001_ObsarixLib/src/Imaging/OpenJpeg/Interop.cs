@@ -111,7 +111,7 @@ namespace Obsarix.Lib.Imaging.OpenJpeg
         [DllImport(WindowsX64Library, EntryPoint = "opj_stream_create_file_stream", CallingConvention = NativeCallingConvention, CharSet = CharSet.Ansi)]
         internal static extern IntPtr StreamCreateFileStreamWin64([MarshalAs(UnmanagedType.LPStr)] string fileName, long bufferSize, int isInput);
         [DllImport(WindowsX86Library, EntryPoint = "opj_stream_create_file_stream", CallingConvention = NativeCallingConvention, CharSet = CharSet.Ansi)]
-        internal static extern IntPtr StreamCreateFileStreamWin32([MarshalAs(UnmanagedType.LPStr)] string fileName, long bufferSize, int isInput);
+        internal static extern IntPtr StreamCreateFileStreamWin32([MarshalAs(UnmanagedType.LPStr)] string fileName, nuint bufferSize, int isInput);
         /// <summary>
         /// The native side takes an int flag, so the bool is narrowed here to exactly 1 or 0.
         /// </summary>
@@ -123,7 +123,7 @@ namespace Obsarix.Lib.Imaging.OpenJpeg
                 {
                     return StreamCreateFileStreamWin64(fileName, bufferSize, isInput ? 1 : 0);
                 }
-                return StreamCreateFileStreamWin32(fileName, bufferSize, isInput ? 1 : 0);
+                return StreamCreateFileStreamWin32(fileName, (nuint)bufferSize, isInput ? 1 : 0);
             }
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {

@@ -121,9 +121,11 @@ namespace Obsarix.Lib.Imaging.OpenJpeg
 
             var readBytes = new byte[nbytes];
 
-            ps.ReadExactly(readBytes, 0, readBytes.Length);
-            Marshal.Copy(readBytes, 0, buffer, readBytes.Length);
-            return nbytes;
+            // A short read is repeated; a stream that ends early gives what it has (an exception
+            // must not cross the native decoder).
+            nbytes = ps.ReadAtLeast(readBytes, readBytes.Length, false);
+            Marshal.Copy(readBytes, 0, buffer, (int)nbytes);
+            return nbytes > 0 ? nbytes : -1;
         }
 
         /// <summary>

@@ -53,10 +53,10 @@ namespace Obsarix.Lib.Wsi.Jpeg
             TileWidth = j2kImg.Width;
             TileHeight = j2kImg.Height;
 
-            // Checked only after the file is closed, so Dispose here has no decoder state to
-            // release.
+            // The decoder handle is closed before the exception leaves the constructor.
             if (Width <= 0 || Height <= 0)
             {
+                Obsarix.Lib.Imaging.Jpeg2K.CloseFile(ref j2kImg);
                 this.Dispose();
                 throw new InvalidDimensionsException();
             }

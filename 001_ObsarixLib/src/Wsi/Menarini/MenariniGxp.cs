@@ -32,8 +32,8 @@ namespace Obsarix.Lib.Wsi.Menarini
                 stream.Read(buffer, 0, buffer.Length);
                 var s = System.Text.Encoding.ASCII.GetString(buffer);
 
-                // Only the first four bytes decide the container: "ADF" is opened as a generic
-                // archive, a ZIP local-header signature goes the CAB route.
+                // Only the first four bytes decide the container: "ADF" (a tar) and a ZIP
+                // local-header signature are both opened as generic archives.
                 if (s.StartsWith("ADF"))
                 {
                     imageFormat = ImageFormat.ADF;
@@ -225,7 +225,7 @@ namespace Obsarix.Lib.Wsi.Menarini
 
                 using (Stream inputStream = (Accessor as StreamAccessor).OpenRead(Accessor.Filename))
                 {
-                    if (imageFormat == ImageFormat.ADF)
+                    if (imageFormat == ImageFormat.ADF || imageFormat == ImageFormat.PK0)
                     {
                         using (var archive = ArchiveFactory.Open(inputStream))
                         {

@@ -36,7 +36,8 @@ namespace Obsarix.Lib.Wsi.Nikon
             {
                 Bitmap result;
                 
-                var zoomFactor = (double)scaledWidth / (double)width;
+                // the strips hold level pixels, so the zoom is from the level to the output
+                var zoomFactor = (double)scaledWidth * this.DownsampleFactor / (double)width;
 
                 // get the rect in the downsampled level reserved for this region
                 var outX = Convert.ToInt32(x / this.DownsampleFactor);
@@ -44,7 +45,7 @@ namespace Obsarix.Lib.Wsi.Nikon
 
                 // Get the strips we need to load
                 var firstStrip = (int)(y / this.RowsPerStrip);
-                var lastStrip = (int)((y + height - 1) / this.RowsPerStrip);
+                var lastStrip = (int)Math.Min((y + Convert.ToInt32(height / this.DownsampleFactor) - 1) / this.RowsPerStrip, this.StripOffsets.Length - 1);
 
                 // setup result bitmap
                 result = new Bitmap(scaledWidth, scaledHeight, PixelFormat.Format32bppPArgb);

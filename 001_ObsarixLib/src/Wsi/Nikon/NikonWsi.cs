@@ -107,7 +107,7 @@ namespace Obsarix.Lib.Wsi.Nikon
 
             int zLayers = 1;
 
-            if (this.MetaData.ContainsKey(le.sl.Fr()) && int.TryParse(this.MetaData[le.sl.Fr()], out zLayers) && zLayers <= 0)
+            if (this.MetaData.ContainsKey(le.sl.Fr()) && (!int.TryParse(this.MetaData[le.sl.Fr()], out zLayers) || zLayers <= 0))
             {
                 zLayers = 1;
             }
@@ -499,7 +499,7 @@ namespace Obsarix.Lib.Wsi.Nikon
 
                     for (int j = 0; j < chans.Length; j++)
                     {
-                        var samplesPerPixel = ((ND2Channel)this.TimeFrames[timeFrame].Layers[zLayer].Channels[j]).SamplesPerPixel;
+                        var samplesPerPixel = ((ND2Channel)this.TimeFrames[timeFrame].Layers[zLayer].Channels[chans[j].Index]).SamplesPerPixel;
 
                         var readSize = Convert.ToInt64(Math.Ceiling((samplesPerPixel * BitsPerPixel) / 8.0));
 

@@ -542,7 +542,7 @@ namespace Obsarix.Lib.Wsi.Olympus
                 }
 
                 byte[] imageData = new byte[block.DataSize];
-                await reader.BaseStream.ReadAsync(imageData, 0, imageData.Length);
+                await reader.BaseStream.ReadExactlyAsync(imageData, 0, imageData.Length);
 
                 if (compression == CompressionType.Raw)
                     return ConvertImageRawToBitmap(imageData, displayLimits);

@@ -174,8 +174,8 @@ namespace Obsarix.Lib.Wsi.Olympus
                     {
                         layer.Channels.Add(new Channel()
                         {
-                            Name = this.mChannel[k].Name,
-                            Color = this.mChannel[k].Color != 0 ? this.mChannel[k].Color : -1
+                            Name = this.mChannel[k % this.mChannel.Count].Name,
+                            Color = this.mChannel[k % this.mChannel.Count].Color != 0 ? this.mChannel[k % this.mChannel.Count].Color : -1
                         });
                     }
                 }
@@ -247,7 +247,7 @@ namespace Obsarix.Lib.Wsi.Olympus
                 this.mMinIndexY = 0;
             }
             this.mCollection = Resources.WsiContextInfoResources.DefaultCollection;
-            if (this.mNumberOfLayers == 1 || this.mNumberOfTimeFrames == 1)
+            if (this.mNumberOfLayers == 1 || this.mNumberOfTimeFrames == 1 || this.mDescription == null)
             {
                 this.mCollection += Resources.WsiContextInfoResources.SingleImage;
             }
@@ -309,7 +309,8 @@ namespace Obsarix.Lib.Wsi.Olympus
                     String desc = r.ReadNullTerminatedString(length, System.Text.Encoding.UTF8);
                     if (!desc.StartsWith(Resources.WsiContextInfoResources.XmlHeader))
                     {
-                        r.BaseStream.Seek(pos1 - 2, SeekOrigin.Begin);
+                        // the search goes on past this header's first byte
+                        r.BaseStream.Seek(pos1 + 1, SeekOrigin.Begin);
                     }
                     else
                     {
@@ -660,7 +661,7 @@ namespace Obsarix.Lib.Wsi.Olympus
                         XmlNode bitsPerPixel = dimensions.SelectSingleNode(Resources.WsiContextInfoResources.BitsPerPixel, ns);
 
                         ch.Bytes = int.TryParse(bytesPerPixel?.InnerText, out var intResult) ? (int?)intResult : null;
-                        ch.BitsPerPixel = int.TryParse(bitsPerPixel.InnerText, out intResult) ? (int?)intResult : null;
+                        ch.BitsPerPixel = int.TryParse(bitsPerPixel?.InnerText, out intResult) ? (int?)intResult : null;
                     }
 
                     XmlNode meters = nd.SelectSingleNode(Resources.WsiContextInfoResources.Distance, ns);
@@ -786,8 +787,9 @@ namespace Obsarix.Lib.Wsi.Olympus
 
                 XmlNodeList channelScanInfo = msd.SelectNodes(Resources.WsiContextInfoResources.ChannelScanInfo, ns);
 
-                // remove empty acquisition info
-                this.mChannel = this.mChannel.Where(FilterChannelsWithoutScanInfo).ToList();
+                // remove empty acquisition info, once the pixel blocks are known
+                if (this.mPixelBlocks.Count > 0)
+                    this.mChannel = this.mChannel.Where(FilterChannelsWithoutScanInfo).ToList();
 
                 bool isSimpleImage = this.mChannel.Count == 0;
                 if (channelScanInfo != null && channelScanInfo.Count > 0)
@@ -835,7 +837,7 @@ namespace Obsarix.Lib.Wsi.Olympus
                 }
             }
 
-            String axisCode = root.Attributes[Resources.WsiContextInfoResources.AxisCode].Value;
+            String axisCode = root.Attributes[Resources.WsiContextInfoResources.AxisCode]?.Value;
             if (axisCode != null && !axisCode.EndsWith(Resources.WsiContextInfoResources.CodeType))
             {
                 return;

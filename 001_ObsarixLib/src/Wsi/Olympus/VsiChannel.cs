@@ -46,7 +46,7 @@ namespace Obsarix.Lib.Wsi.Olympus
 				for (int j = 0; j < 256; j++)
 				{
 					colorLUT[j] = prevColor;
-					prevColor = System.Drawing.Color.FromArgb(Convert.ToInt32(Math.Min(255, Math.Round(prevColor.R + cR))), Convert.ToInt32(Math.Min(255, Math.Round(prevColor.G + cG))), Convert.ToInt32(Math.Min(255, Math.Round(prevColor.B + cB))));
+					prevColor = System.Drawing.Color.FromArgb(Convert.ToInt32(Math.Min(255, Math.Round((j + 1) * cR))), Convert.ToInt32(Math.Min(255, Math.Round((j + 1) * cG))), Convert.ToInt32(Math.Min(255, Math.Round((j + 1) * cB))));
 				}
 			};
 
@@ -75,7 +75,7 @@ namespace Obsarix.Lib.Wsi.Olympus
 					byte min = Convert.ToByte(renderOption.Clipping.Min * 255);
 					byte max = Convert.ToByte(renderOption.Clipping.Max * 255);
 
-					luminance = (Math.Min(Math.Max(min, luminance), max) - min) * 255 / (max - min);
+					luminance = (Math.Min(Math.Max(min, luminance), max) - min) * 255 / Math.Max(1, max - min);
 				};
 
 				if (renderOption.Gamma.HasValue)

@@ -203,7 +203,7 @@ namespace Obsarix.Lib.Wsi.Ome
             var manager = new XmlNamespaceManager(doc.NameTable);
             var ns = doc.DocumentElement.GetAttribute("xmlns");
             manager.AddNamespace("ome", ns);
-            return doc.DocumentElement.Attributes["UUID"].Value;
+            return doc.DocumentElement.Attributes["UUID"]?.Value ?? string.Empty;
         }
 
         /// <summary>
@@ -316,8 +316,8 @@ namespace Obsarix.Lib.Wsi.Ome
                 var firstC = int.Parse(dataNode.Attributes["FirstC"]?.Value ?? "0");
                 var firstT = int.Parse(dataNode.Attributes["FirstT"]?.Value ?? "0");
                 var firstZ = int.Parse(dataNode.Attributes["FirstZ"]?.Value ?? "0");
-                var planeCont = int.Parse(dataNode.Attributes["PlaneCount"].Value);
-                var ifd = int.Parse(dataNode.Attributes["IFD"].Value);
+                var planeCont = int.Parse(dataNode.Attributes["PlaneCount"]?.Value ?? "1");
+                var ifd = int.Parse(dataNode.Attributes["IFD"]?.Value ?? "0");
                 var filename = dataNode.SelectSingleNode("ome:UUID", manager)?.Attributes["FileName"]?.Value ?? string.Empty;
                 var uuid = dataNode.SelectSingleNode("ome:UUID", manager)?.InnerText ?? string.Empty;
 

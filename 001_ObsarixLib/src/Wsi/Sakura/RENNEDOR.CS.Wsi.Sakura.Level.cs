@@ -124,11 +124,11 @@ namespace Obsarix.Lib.Wsi.Sakura
             var border = Convert.ToInt32(factor / 2);
 
             for (int col = Convert.ToInt32(Math.Floor((double)regionInLevelSpace.X / TileSize));
-                col <= Convert.ToInt32(Math.Floor((double)(regionInLevelSpace.Right - 1) / TileSize));
+                col <= Math.Min(m_tileCountX - 1, Convert.ToInt32(Math.Floor((double)(regionInLevelSpace.Right - 1) / TileSize)));
                 col++)
             {
                 for (int row = Convert.ToInt32(Math.Floor((double)regionInLevelSpace.Y / TileSize));
-                    row <= Convert.ToInt32(Math.Floor((double)(regionInLevelSpace.Bottom - 1) / TileSize));
+                    row <= Math.Min(m_tileCountY - 1, Convert.ToInt32(Math.Floor((double)(regionInLevelSpace.Bottom - 1) / TileSize)));
                     row++)
                 {
                     var layer_offset = m_tileCountX * m_tileCountY * ChannelCount * layer;

@@ -63,9 +63,8 @@ namespace Obsarix.Lib.Wsi.UnicTech
 				var destWidth = Convert.ToInt32(mMaxSourceTileWidth * scale);
 				var destHeight = Convert.ToInt32(mMaxSourceTileHeight * scale);
 
-				// FirstOrDefault returns null when no tile has Zoom 1, and ReadTile is then called
-				// on null.
-				using (var bitmap = await Tiles.FirstOrDefault(a => a.Zoom == 1).ReadTile(br))
+				// FirstOrDefault returns null when no tile has Zoom 1, and nothing is drawn then.
+				using (var bitmap = await (Tiles.FirstOrDefault(a => a.Zoom == 1)?.ReadTile(br) ?? Task.FromResult<System.Drawing.Bitmap>(null)))
 				{
 					if (bitmap != null)
 						RENNEDOR.Imaging.FasterBitmaps.Copy(bitmap, surface, destX, destY, destWidth, destHeight, false);

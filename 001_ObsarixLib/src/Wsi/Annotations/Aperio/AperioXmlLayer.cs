@@ -19,7 +19,6 @@ namespace Obsarix.Lib.Wsi.Annotations.Aperio
 
         public AperioXmlLayer(Stream stream, string name) : base(name)
         {
-            // ReadData yields null rather than an empty array when the file holds no regions.
             shapes = ReadData(stream);
         }
 
@@ -160,9 +159,9 @@ namespace Obsarix.Lib.Wsi.Annotations.Aperio
 					var area = 0d;
 					var length = 0d;
 					// A missing or unparsable measure leaves 0.
-					if (double.TryParse(region.Attribute(LookupTableLoader.StringAt896())?.Value, out double measure))
+					if (double.TryParse(region.Attribute(LookupTableLoader.StringAt896())?.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double measure))
                         area = measure;
-                    if (double.TryParse(region.Attribute(LookupTableLoader.StringAt897())?.Value, out measure))
+                    if (double.TryParse(region.Attribute(LookupTableLoader.StringAt897())?.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out measure))
                         length = measure;
                     var notes = region.Attribute(LookupTableLoader.cN())?.Value;
                     list.Add(new ExportAnnotationShape()
@@ -179,8 +178,7 @@ namespace Obsarix.Lib.Wsi.Annotations.Aperio
                     });
                 }
             }
-            // Callers get null, not an empty array, when nothing was read.
-            return list.Count > 0 ? list.ToArray() : null;
+            return list.ToArray();
         }
 
         /// <summary>

@@ -127,7 +127,7 @@ namespace Obsarix.Lib.Wsi.Annotations.IndicaLabs
                         // them. Negative regions come last and fill with IndianRed, which
                         // MakeTransparent then clears, leaving holes.
                         gbmp.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
-                        foreach (var region in groupedRegions.OrderBy(x => x.NegativeROA))
+                        foreach (var region in groupedRegions.Where(x => x.Visible).OrderBy(x => x.NegativeROA))
                         {
                             region.Render(gbmp, scale);
                         }
@@ -153,10 +153,10 @@ namespace Obsarix.Lib.Wsi.Annotations.IndicaLabs
                 {
                     IndicaLabsRectangleRegion castedregion = region as IndicaLabsRectangleRegion;
                     List<Point> newpoints = new List<Point>();
-                    newpoints.Add(new Point(castedregion.Rectangle.Top, castedregion.Rectangle.Left));
-                    newpoints.Add(new Point(castedregion.Rectangle.Bottom, castedregion.Rectangle.Left));
-                    newpoints.Add(new Point(castedregion.Rectangle.Bottom, castedregion.Rectangle.Right));
-                    newpoints.Add(new Point(castedregion.Rectangle.Top, castedregion.Rectangle.Right));
+                    newpoints.Add(new Point(castedregion.Rectangle.Left, castedregion.Rectangle.Top));
+                    newpoints.Add(new Point(castedregion.Rectangle.Left, castedregion.Rectangle.Bottom));
+                    newpoints.Add(new Point(castedregion.Rectangle.Right, castedregion.Rectangle.Bottom));
+                    newpoints.Add(new Point(castedregion.Rectangle.Right, castedregion.Rectangle.Top));
                     points = newpoints;
                 }
 

@@ -67,10 +67,13 @@ namespace Obsarix.Lib.Wsi.Annotations.IndicaLabs
         #region Render
         /// <summary>
         /// DrawLines does not join the last vertex back to the first, so the outline stays open.
+        /// A region of fewer than two vertices is not drawn.
         /// </summary>
         public virtual void Render(Graphics g, float scale)
         {
             var points = Vertices.ToArray();
+            if (points.Length < 2)
+                return;
             using (var br = GetBrush())
             {
                 g.FillPolygon(br, points);

@@ -159,13 +159,14 @@ namespace Obsarix.Lib.Wsi.Annotations.Visiopharm
                 }
                 else if (ea.ShapeType == ExportAnnotationShape.ExportShapeType.Ellipse)
                 {
-                    // The first two points are treated as opposite corners of the bounding box, so
-                    // an ellipse needs at least two points.
+                    // Points 0 and 2 of a four-corner box, or the two points of a two-point one,
+                    // are opposite corners of the bounding box.
+                    int opposite = points.Count > 2 ? 2 : 1;
                     RectangleF r = new RectangleF(
-                        Math.Min(points[0].X, points[1].X),
-                        Math.Min(points[0].Y, points[1].Y),
-                        Math.Abs(points[1].X - points[0].X),
-                        Math.Abs(points[1].Y - points[0].Y)
+                        Math.Min(points[0].X, points[opposite].X),
+                        Math.Min(points[0].Y, points[opposite].Y),
+                        Math.Abs(points[opposite].X - points[0].X),
+                        Math.Abs(points[opposite].Y - points[0].Y)
                     );
                     double x = r.X + r.Width / 2d;
                     double y = r.Y + r.Height / 2d;

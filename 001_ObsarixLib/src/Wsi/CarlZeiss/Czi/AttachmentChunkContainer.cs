@@ -38,6 +38,10 @@ namespace Obsarix.Lib.Wsi.CarlZeiss.Czi
 					MaskBytes = new byte[bitmapAttachmentBytesheader.Length - 16];
 					Array.Copy(bitmapAttachmentBytesheader, 16, MaskBytes, 0, MaskBytes.Length);
 				}
+				else // another chunk's payload is skipped
+				{
+					br.BaseStream.Position += dataSize;
+				}
 
 			}
 		}
