@@ -144,41 +144,28 @@ public class DicomTests
         var dir = Directory.CreateDirectory(Path.Combine(server.Slides, "dicompalette")).FullName;
         var values = Enumerable.Range(0, 64 * 32).Select(i => (byte)(i % 64 * 4)).ToArray();
         var lut = Enumerable.Range(0, 256).ToArray();
-        var path = new Writer().Text(0x00480106, "SH", "DAPI")
-            .Short(0x00281101, 256, 0, 8).Short(0x00281102, 256, 0, 8).Short(0x00281103, 256, 0, 8)
-            .Short(0x00281201, lut.Select(v => (ushort)v).ToArray()).Short(0x00281202, lut.Select(v => (ushort)0).ToArray()).Short(0x00281203, lut.Select(v => (ushort)(255 - v)).ToArray());
-        var file = Path.Combine(dir, "fluorescence.dcm");
-        new Writer().Text(0x00080008, "CS", "DERIVED\\PRIMARY\\VOLUME\\NONE").Text(0x0020000E, "UI", "9.8.7")
-            .Short(0x00280002, 1).Text(0x00280004, "CS", "PALETTE COLOR").Text(0x00280008, "IS", "1")
-            .Short(0x00280010, 32).Short(0x00280011, 64).Short(0x00280100, 8).Float(0x00480001, 0.032f).Float(0x00480002, 0.016f)
-            .Sequence(0x00480105, path).Element(0x7FE00010, "OB", values).Save(file, ExplicitLittle);
+        // tables of 8-bit and of 16-bit entries give the same colours
+        foreach (var bits in new ushort[] { 8, 16 })
+        {
+            int unit = bits == 16 ? 257 : 1;
+            var path = new Writer().Text(0x00480106, "SH", "DAPI")
+                .Short(0x00281101, 256, 0, bits).Short(0x00281102, 256, 0, bits).Short(0x00281103, 256, 0, bits)
+                .Short(0x00281201, lut.Select(v => (ushort)(v * unit)).ToArray()).Short(0x00281202, lut.Select(v => (ushort)0).ToArray()).Short(0x00281203, lut.Select(v => (ushort)((255 - v) * unit)).ToArray());
+            var file = Path.Combine(dir, $"fluorescence{bits}.dcm");
+            new Writer().Text(0x00080008, "CS", "DERIVED\\PRIMARY\\VOLUME\\NONE").Text(0x0020000E, "UI", "9.8.7")
+                .Short(0x00280002, 1).Text(0x00280004, "CS", "PALETTE COLOR").Text(0x00280008, "IS", "1")
+                .Short(0x00280010, 32).Short(0x00280011, 64).Short(0x00280100, 8).Float(0x00480001, 0.032f).Float(0x00480002, 0.016f)
+                .Sequence(0x00480105, path).Element(0x7FE00010, "OB", values).Save(file, ExplicitLittle);
 
-        var info = await server.Info(file);
-        Assert.Equal("DAPI", info.GetProperty("TimeFrames")[0].GetProperty("Layers")[0].GetProperty("Channels")[0].GetProperty("Name").GetString());
+            var info = await server.Info(file);
+            Assert.Equal("DAPI", info.GetProperty("TimeFrames")[0].GetProperty("Layers")[0].GetProperty("Channels")[0].GetProperty("Name").GetString());
 
-        using var tile = await server.GetImage($"/tile?pathOrUid={ServerFixture.Query(file)}&x=0&y=0&z=0&format=png&channels=0");
-        Assert.Equal(values.Take(64).Select(v => v * v / 255 << 16 | v * (255 - v) / 255), Pixels.Read(tile, new Rectangle(0, 0, 64, 1)).Select(p => p & 0xFFFFFF));
-    }
-
-    [Fact]
-    public async Task PaletteOfSixteenBitEntriesAndAnEmptyClippingWindow()
-    {
-        var dir = Directory.CreateDirectory(Path.Combine(server.Slides, "dicompalette16")).FullName;
-        var values = Enumerable.Range(0, 64 * 32).Select(i => (byte)(i % 64 * 4)).ToArray();
-        var lut = Enumerable.Range(0, 256).ToArray();
-        var path = new Writer().Text(0x00480106, "SH", "DAPI")
-            .Short(0x00281101, 256, 0, 16).Short(0x00281102, 256, 0, 16).Short(0x00281103, 256, 0, 16)
-            .Short(0x00281201, lut.Select(v => (ushort)(v * 257)).ToArray()).Short(0x00281202, lut.Select(v => (ushort)0).ToArray()).Short(0x00281203, lut.Select(v => (ushort)((255 - v) * 257)).ToArray());
-        var file = Path.Combine(dir, "fluorescence.dcm");
-        new Writer().Text(0x00080008, "CS", "DERIVED\\PRIMARY\\VOLUME\\NONE").Text(0x0020000E, "UI", "9.8.7")
-            .Short(0x00280002, 1).Text(0x00280004, "CS", "PALETTE COLOR").Text(0x00280008, "IS", "1")
-            .Short(0x00280010, 32).Short(0x00280011, 64).Short(0x00280100, 8).Float(0x00480001, 0.032f).Float(0x00480002, 0.016f)
-            .Sequence(0x00480105, path).Element(0x7FE00010, "OB", values).Save(file, ExplicitLittle);
-
-        var tile = $"/tile?pathOrUid={ServerFixture.Query(file)}&x=0&y=0&z=0&format=png&channels=0";
-        using (var coloured = await server.GetImage(tile))
-            Assert.Equal(values.Take(64).Select(v => v * v / 255 << 16 | v * (255 - v) / 255), Pixels.Read(coloured, new Rectangle(0, 0, 64, 1)).Select(p => p & 0xFFFFFF));
-        using (var closed = await server.GetImage(tile + "&channelClipping=50,50"))
-            Assert.All(Pixels.Read(closed), p => Assert.Equal(0, p & 0xFFFFFF));
+            var tile = $"/tile?pathOrUid={ServerFixture.Query(file)}&x=0&y=0&z=0&format=png&channels=0";
+            using (var coloured = await server.GetImage(tile))
+                Assert.Equal(values.Take(64).Select(v => v * v / 255 << 16 | v * (255 - v) / 255), Pixels.Read(coloured, new Rectangle(0, 0, 64, 1)).Select(p => p & 0xFFFFFF));
+            // an empty clipping window gives black, not an error
+            using (var closed = await server.GetImage(tile + "&channelClipping=50,50"))
+                Assert.All(Pixels.Read(closed), p => Assert.Equal(0, p & 0xFFFFFF));
+        }
     }
 }
