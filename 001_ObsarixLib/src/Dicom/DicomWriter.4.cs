@@ -251,7 +251,8 @@ namespace Obsarix.Lib.Dicom
             H(bw);
 
             // Rewind to the start of the offset table and fill in the reserved zeros. Each entry
-            // is the distance from the first tile's item tag to that tile's item tag. The stream must be seekable, and the stream position is left at the end of
+            // is the distance from the first tile's item tag to that tile's item tag. The stream
+            // must be seekable, and the stream position is left at the end of
             // the table, not at the end of the data.
             bw.BaseStream.Seek(posDimOffTbL, SeekOrigin.Begin);
             for (var i = 0; i < levelTiles; i++)

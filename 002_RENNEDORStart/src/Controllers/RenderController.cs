@@ -307,7 +307,8 @@ namespace RENNEDOR.Start.Controllers
                 throw new ArgumentException(string.Format("Expected {0} but got {1}", channels.Length, colors.Length));
 
             // Without clipping values each channel keeps only its index, color and gamma. A
-            // missing or empty color array gives -1, and a missing or empty gamma array leaves Gamma null.
+            // missing or empty color array gives -1, and a missing or empty gamma array leaves
+            // Gamma null.
             if ((channelClipping == null) || (channelClipping.Length == 0))
             {
                 return channels.Select((i, index) => new ChannelRenderOption
