@@ -8,7 +8,6 @@ using System.Text;
 using Obsarix.Lib.Imaging;
 using static Obsarix.Lib.Imaging.OpenJpeg.Interop;
 using Obsarix.Lib.Wsi;
-using ri = Obsarix.Lib.Imaging.OpenJpeg.Interop.CodecFormat;
 
 namespace Obsarix.Lib.Imaging.OpenJpeg
 {
@@ -22,7 +21,7 @@ namespace Obsarix.Lib.Imaging.OpenJpeg
         private Stream ps;
         private long startOffset;
         private long dlp;
-        private ri ms;
+        private CodecFormat ms;
         private WsiColorSpace QM;
 
         // The native stream and codec keep only pointers to these delegates, so they live as long
@@ -35,7 +34,7 @@ namespace Obsarix.Lib.Imaging.OpenJpeg
         private string lastError;
 
 
-        public OpenJpegStreamSource(Stream stream, ri parameters, WsiColorSpace colorSpace) {
+        public OpenJpegStreamSource(Stream stream, CodecFormat parameters, WsiColorSpace colorSpace) {
             ps = stream;
             startOffset = 0L;
             dlp = ps.Length;
@@ -51,20 +50,20 @@ namespace Obsarix.Lib.Imaging.OpenJpeg
         /// <summary>
         /// The codec of a file by its first bytes: a JP2 signature box, or else a bare codestream.
         /// </summary>
-        public static ri DetectCodec(Stream stream)
+        public static CodecFormat DetectCodec(Stream stream)
         {
             var head = new byte[12];
             var position = stream.Position;
             int read = stream.Read(head, 0, head.Length);
             stream.Position = position;
-            return read == 12 && Encoding.ASCII.GetString(head, 4, 4) == "jP  " ? ri.Jp2 : ri.J2k;
+            return read == 12 && Encoding.ASCII.GetString(head, 4, 4) == "jP  " ? CodecFormat.Jp2 : CodecFormat.J2k;
         }
 
         /// <summary>
         /// The window starts at the stream's current position, so the caller positions the stream
         /// before constructing this.
         /// </summary>
-        public OpenJpegStreamSource(Stream stream, ri parameters, WsiColorSpace colorSpace, long length)
+        public OpenJpegStreamSource(Stream stream, CodecFormat parameters, WsiColorSpace colorSpace, long length)
             : this(stream, parameters, colorSpace) {
             startOffset = ps.Position;
             dlp = length;

@@ -2,8 +2,7 @@ using Obsarix.Lib.IO;
 using Obsarix.Lib.Imaging.JpegLossless;
 using Obsarix.Lib.Imaging.OpenJpeg;
 using CodecFormat = Obsarix.Lib.Imaging.OpenJpeg.Interop.CodecFormat;
-using pbi = Obsarix.Lib.Imaging;
-using Smasher = Obsarix.Lib.Imaging.FasterBitmaps;
+using Obsarix.Lib.Imaging;
 
 using System;
 using System.Collections.Generic;
@@ -186,7 +185,7 @@ namespace Obsarix.Lib.Wsi.Olympus
                     using (var image1 = await ReadRegion(br, mask, bgColor, layer, x, y, regionWidth, regionHeight, destWidth, destHeight, displayLimits))
                     {
                         if (channel.Brightfield)
-                            Smasher.Copy(image1, data, 0, 0);
+                            FasterBitmaps.Copy(image1, data, 0, 0);
                         else
                             channel.Render(image1, data, option);
                     }
@@ -529,7 +528,7 @@ namespace Obsarix.Lib.Wsi.Olympus
 
                 if (compression == CompressionType.JPEG2000)
                 {
-                    var imageFile = new OpenJpegStreamSource(reader.BaseStream, CodecFormat.J2k, pbi.WsiColorSpace.Rgb, block.DataSize);
+                    var imageFile = new OpenJpegStreamSource(reader.BaseStream, CodecFormat.J2k, WsiColorSpace.Rgb, block.DataSize);
                     if (colorSpace == ColorSpaceType.Grayscale && bitsPerPixel == 16 && displayLimits != null)
                         return ConvertImageRawToBitmap(imageFile.Decode(0, 0, this.Block1Width, this.Block1Height, 0, unsigned), displayLimits);
 
@@ -624,7 +623,7 @@ namespace Obsarix.Lib.Wsi.Olympus
                         using (Bitmap decodedBlock = (Bitmap)await resLayer.ReadBlock(br, blockX, blockY, displayLimits))
                         {
                             if (decodedBlock != null)
-                                Smasher.Copy(decodedBlock,
+                                FasterBitmaps.Copy(decodedBlock,
                                 map,
                                 Convert.ToInt32(Math.Ceiling((rectangleBlock.X - regionX) * overlayRatio)),
                                 Convert.ToInt32(Math.Ceiling((rectangleBlock.Y - regionY) * overlayRatio)),

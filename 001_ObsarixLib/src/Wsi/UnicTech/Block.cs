@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using System.Drawing.Imaging;
 using System.Linq;
 using System.Threading.Tasks;
-using RENNEDOR = Obsarix.Lib;
+using Obsarix.Lib.IO;
+using Obsarix.Lib.Imaging;
 
 namespace Obsarix.Lib.Wsi.UnicTech
 {
@@ -52,7 +53,7 @@ namespace Obsarix.Lib.Wsi.UnicTech
 
 		public List<TileInfo> Tiles { get; set; } = new List<TileInfo>(24);
 
-		public async Task Render(RENNEDOR.IO.ExtendedBinaryReader br, BitmapData surface, long x, long y, long width, long height, double scale)
+		public async Task Render(ExtendedBinaryReader br, BitmapData surface, long x, long y, long width, long height, double scale)
 		{
 			// Picks whichever of full size (1.0) or quarter size (0.25) the scale is nearer; at
 			// 0.6 the distances are 0.4 and 0.35, so the overview path runs.
@@ -67,7 +68,7 @@ namespace Obsarix.Lib.Wsi.UnicTech
 				using (var bitmap = await (Tiles.FirstOrDefault(a => a.Zoom == 1)?.ReadTile(br) ?? Task.FromResult<System.Drawing.Bitmap>(null)))
 				{
 					if (bitmap != null)
-						RENNEDOR.Imaging.FasterBitmaps.Copy(bitmap, surface, destX, destY, destWidth, destHeight, false);
+						FasterBitmaps.Copy(bitmap, surface, destX, destY, destWidth, destHeight, false);
 				}
 			}
 			else
@@ -82,7 +83,7 @@ namespace Obsarix.Lib.Wsi.UnicTech
 					using (var bitmap = await tile.ReadTile(br))
 					{
 						if (bitmap != null)
-							RENNEDOR.Imaging.FasterBitmaps.Copy(bitmap, surface, destX, destY, destWidth, destHeight, false);
+							FasterBitmaps.Copy(bitmap, surface, destX, destY, destWidth, destHeight, false);
 					}
 				}
 			}
