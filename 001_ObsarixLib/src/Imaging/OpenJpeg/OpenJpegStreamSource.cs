@@ -13,16 +13,16 @@ namespace Obsarix.Lib.Imaging.OpenJpeg
 {
     /// <summary>
     /// Decodes a JPEG 2000 codestream or JP2 file through OpenJPEG. The decoder is given a window
-    /// of a stream that starts at startOffset and is dlp bytes long; every read, skip and seek is
+    /// of a stream that starts at startOffset and is length bytes long; every read, skip and seek is
     /// kept inside that window.
     /// </summary>
     internal class OpenJpegStreamSource
     {
-        private Stream ps;
+        private Stream source;
         private long startOffset;
-        private long dlp;
-        private CodecFormat ms;
-        private WsiColorSpace QM;
+        private long length;
+        private CodecFormat codecFormat;
+        private WsiColorSpace colorSpace;
 
         // The native stream and codec keep only pointers to these delegates, so they live as long
         // as this object.
@@ -34,12 +34,12 @@ namespace Obsarix.Lib.Imaging.OpenJpeg
         private string lastError;
 
 
-        public OpenJpegStreamSource(Stream stream, CodecFormat parameters, WsiColorSpace colorSpace) {
-            ps = stream;
+        public OpenJpegStreamSource(Stream stream, CodecFormat codecFormat, WsiColorSpace colorSpace) {
+            source = stream;
             startOffset = 0L;
-            dlp = ps.Length;
-            ms = parameters;
-            QM = colorSpace;
+            length = source.Length;
+            this.codecFormat = codecFormat;
+            this.colorSpace = colorSpace;
             readCallback = ReadLong;
             skipCallback = Skip;
             seekCallback = Seek;
@@ -63,10 +63,10 @@ namespace Obsarix.Lib.Imaging.OpenJpeg
         /// The window starts at the stream's current position, so the caller positions the stream
         /// before constructing this.
         /// </summary>
-        public OpenJpegStreamSource(Stream stream, CodecFormat parameters, WsiColorSpace colorSpace, long length)
-            : this(stream, parameters, colorSpace) {
-            startOffset = ps.Position;
-            dlp = length;
+        public OpenJpegStreamSource(Stream stream, CodecFormat codecFormat, WsiColorSpace colorSpace, long length)
+            : this(stream, codecFormat, colorSpace) {
+            startOffset = source.Position;
+            this.length = length;
         }
         private static T Clamp<T>(T value, T min, T max) where T: IComparable<T> {
             if (value.CompareTo(min) < 0) {
@@ -86,23 +86,23 @@ namespace Obsarix.Lib.Imaging.OpenJpeg
         }
 
         private long Skip(long count, IntPtr userData) {
-            var startPosition = ps.Position;
+            var startPosition = source.Position;
             // The target is clamped to the window, so an overlong skip stops at the window's end.
             // A skip of 0 returns 0.
-            ps.Seek(Clamp<long>(ps.Position + count, startOffset, startOffset + dlp), SeekOrigin.Begin);
+            source.Seek(Clamp<long>(source.Position + count, startOffset, startOffset + length), SeekOrigin.Begin);
             // A nonzero skip that could not move signals -1 rather than 0.
-            if (count != 0 && ps.Position == startPosition) {
+            if (count != 0 && source.Position == startPosition) {
                 return -1L;
             }
-            return ps.Position - startPosition;
+            return source.Position - startPosition;
         }
         private int Seek(long offset, IntPtr userData) {
             offset += startOffset;
             // Offsets are relative to the window. Seeking exactly to its end is allowed.
-            if (offset < startOffset || offset > startOffset + dlp) {
+            if (offset < startOffset || offset > startOffset + length) {
                 return 0;
             }
-            ps.Seek(offset, SeekOrigin.Begin);
+            source.Seek(offset, SeekOrigin.Begin);
             return 1;
         }
 
@@ -113,7 +113,7 @@ namespace Obsarix.Lib.Imaging.OpenJpeg
         private long ReadLong(IntPtr buffer, int count, IntPtr userData) {
             // Asking for 100 bytes with 40 left in the window yields 40; with 0 left it returns
             // -1.
-            var nbytes = Math.Min(count, dlp + startOffset - ps.Position);
+            var nbytes = Math.Min(count, length + startOffset - source.Position);
             if (nbytes <= 0) {
                 return -1;
             }
@@ -122,7 +122,7 @@ namespace Obsarix.Lib.Imaging.OpenJpeg
 
             // A short read is repeated; a stream that ends early gives what it has (an exception
             // must not cross the native decoder).
-            nbytes = ps.ReadAtLeast(readBytes, readBytes.Length, false);
+            nbytes = source.ReadAtLeast(readBytes, readBytes.Length, false);
             Marshal.Copy(readBytes, 0, buffer, (int)nbytes);
             return nbytes > 0 ? nbytes : -1;
         }
@@ -132,7 +132,7 @@ namespace Obsarix.Lib.Imaging.OpenJpeg
         /// codec and stream are destroyed afterwards.
         /// </summary>
         private unsafe T Run<T>(Func<IntPtr, IntPtr, IntPtr, T> action) {
-            ps.Seek(startOffset, SeekOrigin.Begin);
+            source.Seek(startOffset, SeekOrigin.Begin);
             lastError = null;
             var stream = StreamCreate(1024 * 1024, 1);
             var codec = IntPtr.Zero;
@@ -141,8 +141,8 @@ namespace Obsarix.Lib.Imaging.OpenJpeg
                 StreamSetReadFunction(stream, readCallback);
                 StreamSetSkipFunction(stream, skipCallback);
                 StreamSetSeekFunction(stream, seekCallback);
-                StreamSetUserDataLength(stream, (ulong)dlp);
-                codec = CreateDecompress(ms);
+                StreamSetUserDataLength(stream, (ulong)length);
+                codec = CreateDecompress(codecFormat);
                 SetErrorHandler(codec, errorCallback, IntPtr.Zero);
                 SetWarningHandler(codec, warningCallback, IntPtr.Zero);
                 DecompressParameters parameters;
@@ -246,7 +246,7 @@ namespace Obsarix.Lib.Imaging.OpenJpeg
             int count = (int)image->ComponentCount;
             int width = (int)components[0].Width, height = (int)components[0].Height;
             bool color = count >= 3;
-            bool ycc = color && (image->ColorSpace == ColorSpace.Sycc || (QM == WsiColorSpace.YCbCr && image->ColorSpace != ColorSpace.Srgb));
+            bool ycc = color && (image->ColorSpace == ColorSpace.Sycc || (colorSpace == WsiColorSpace.YCbCr && image->ColorSpace != ColorSpace.Srgb));
 
             var bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb);
             var data = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, bitmap.PixelFormat);
