@@ -150,7 +150,7 @@ namespace Obsarix.Lib.Anonymization
         {
             // Each chunk opens its own stream, so several chunks may target the same file and each
             // is written in place.
-            foreach (ByteChunk chunk in wsi.wu)
+            foreach (ByteChunk chunk in wsi.ByteChunks)
             {
                 // The backup is made before the file is opened for writing, so it holds the bytes
                 // as they are before this chunk is changed.

@@ -89,7 +89,7 @@ namespace Obsarix.Lib.Wsi
         /// The byte ranges of the slide's files that hold identifying data (label and macro images,
         /// their texts), which the Anonymizer blanks; empty when the reader knows of none.
         /// </summary>
-        internal List<ByteChunk> wu { get { return this.m_byteChunks; } }
+        internal List<ByteChunk> ByteChunks { get { return this.m_byteChunks; } }
 
         /// <summary>
         /// Reads the level-0 region (x, y, width, height) of a time frame and layer, scaled by

@@ -65,7 +65,7 @@ namespace Obsarix.Lib.Wsi.GenericTiff
                 bool jpeg = directory.Compression == TiffCompression.Jpeg || directory.Compression == TiffCompression.JpegTechnote2;
                 for (int i = 0; offsets != null && i < offsets.Length; i++)
                 {
-                    this.wu.Add(new ByteChunk
+                    this.ByteChunks.Add(new ByteChunk
                     {
                         File = file,
                         Offset = offsets[i],
@@ -79,7 +79,7 @@ namespace Obsarix.Lib.Wsi.GenericTiff
                 if (description != null && description.Count > (this.BigTiff ? 8 : 4))
                 {
                     // the text, without its closing NUL
-                    this.wu.Add(new ByteChunk { File = file, Offset = description.Offset, Length = description.Count - 1, Type = ByteChunk.ChunkType.AsciiText });
+                    this.ByteChunks.Add(new ByteChunk { File = file, Offset = description.Offset, Length = description.Count - 1, Type = ByteChunk.ChunkType.AsciiText });
                 }
             }
         }

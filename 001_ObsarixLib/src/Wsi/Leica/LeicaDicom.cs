@@ -70,7 +70,7 @@ namespace Obsarix.Lib.Wsi.Leica
             // the label's frames, for the Anonymizer
             foreach (var label in this.Dataset.Directories.Select(d => d.Label).Where(l => l != null && !this.Dataset.Directories.Any(d => d.Layers.Contains(l))))
             {
-                this.wu.AddRange(label.Frames.Select(f => new ByteChunk { File = label.Path, Offset = f.Offset, Length = f.Length, Type = label.Compression == DicomCompression.Jpeg ? ByteChunk.ChunkType.JpegImage : ByteChunk.ChunkType.ColoredImage }));
+                this.ByteChunks.AddRange(label.Frames.Select(f => new ByteChunk { File = label.Path, Offset = f.Offset, Length = f.Length, Type = label.Compression == DicomCompression.Jpeg ? ByteChunk.ChunkType.JpegImage : ByteChunk.ChunkType.ColoredImage }));
             }
         }
 

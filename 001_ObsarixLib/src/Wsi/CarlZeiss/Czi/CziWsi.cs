@@ -82,7 +82,7 @@ namespace Obsarix.Lib.Wsi.CarlZeiss.Czi
                             // the label's JPEG, after the segment and attachment headers, for the Anonymizer
                             long position = stream.Position;
                             stream.Seek(entry.FilePosition + 32, SeekOrigin.Begin);
-                            this.wu.Add(new ByteChunk { File = accessor.Filename, Offset = entry.FilePosition + 32 + 256, Length = br.ReadInt32(), Type = ByteChunk.ChunkType.JpegImage });
+                            this.ByteChunks.Add(new ByteChunk { File = accessor.Filename, Offset = entry.FilePosition + 32 + 256, Length = br.ReadInt32(), Type = ByteChunk.ChunkType.JpegImage });
                             stream.Seek(position, SeekOrigin.Begin);
                         }
                         else if (entry.Name == "SlidePreview" || entry.Name == "Thumbnail")
