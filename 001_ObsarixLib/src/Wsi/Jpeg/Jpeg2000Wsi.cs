@@ -34,9 +34,9 @@ namespace Obsarix.Lib.Wsi.Jpeg
             }
 
             // Is the file actually there?
-            if (!((IO.StreamAccessor)Accessor!).FileExists(Accessor.Filename!)) throw new UnrecognizedFormatException(Accessor.Filename);
+            if (!Accessor.FileExists(Accessor.Filename)) throw new UnrecognizedFormatException(Accessor.Filename);
 
-            var j2kImg = Obsarix.Lib.Imaging.Jpeg2K.OpenFile(Accessor.Filename!);
+            var j2kImg = Obsarix.Lib.Imaging.Jpeg2K.OpenFile(Accessor.Filename);
 
             // Size and tile grid are read before the Tiles calls below, which overwrite Width and
             // Height on the handle with the size of tile 0.
@@ -73,7 +73,7 @@ namespace Obsarix.Lib.Wsi.Jpeg
             ch.Color = Color.White.ToArgb() | (255 << 24);
             layer.Channels.Add(ch);
 
-            using (var stream = ((IO.StreamAccessor)Accessor).OpenRead(Accessor.Filename))
+            using (var stream = Accessor.OpenRead(Accessor.Filename))
             {
                 MicrometresPerPixelX = MicrometresPerPixelY = Imaging.Jp2Utilities.ReadResolution(stream) ?? 0;
             }
@@ -103,7 +103,7 @@ namespace Obsarix.Lib.Wsi.Jpeg
                 Convert.ToInt32(Math.Floor((double)(y - 1 + height) / TileHeight))
             );
 
-            var j2kImg = Obsarix.Lib.Imaging.Jpeg2K.OpenFile(Accessor.Filename!);
+            var j2kImg = Obsarix.Lib.Imaging.Jpeg2K.OpenFile(Accessor.Filename);
             try
             {
                 // Picks the reduction level nearest to 1/zoom as a power of two; zoom 0.25 gives
@@ -183,7 +183,7 @@ namespace Obsarix.Lib.Wsi.Jpeg
                     bw.Write(TileHeight);
                     bw.Write(PhysicalSize);
 
-                    using (var r = (Accessor as Obsarix.Lib.IO.StreamAccessor)!.OpenRead(Accessor.Filename!))
+                    using (var r = Accessor.OpenRead(Accessor.Filename))
                     {
                         // read a chunk (if the file's header is bigger than 1024 bytes,
                         // we don't care; it will just be cut off

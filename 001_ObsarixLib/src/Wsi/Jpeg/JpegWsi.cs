@@ -92,7 +92,7 @@ namespace Obsarix.Lib.Wsi.Jpeg
                     bw.Write(PhysicalSize);
 
                     // file's header
-                    using (var r = (Accessor as Obsarix.Lib.IO.StreamAccessor).OpenRead(this.Accessor.Filename))
+                    using (var r = Accessor.OpenRead(this.Accessor.Filename))
                     {
                         // read a chunk (if the file's header is bigger than 1024 bytes,
                         // we don't care; it will just be cut off
@@ -136,7 +136,7 @@ namespace Obsarix.Lib.Wsi.Jpeg
             byte* bmpPtr = (byte*)bmpData.Scan0.ToPointer();
             #endregion
             #region Open the file from disk
-            using (Stream stream = (Accessor as Obsarix.Lib.IO.StreamAccessor).OpenRead(this.Accessor.Filename!))//using statement causes Dispose() to be called on the stream object. This closes the stream and releases all system resources.
+            using (Stream stream = Accessor.OpenRead(this.Accessor.Filename))//using statement causes Dispose() to be called on the stream object. This closes the stream and releases all system resources.
             {
                 var dinfo = new BitMiracle.LibJpeg.Classic.jpeg_decompress_struct(new BitMiracle.LibJpeg.Classic.jpeg_error_mgr());
                 dinfo.jpeg_stdio_src(stream);
@@ -206,7 +206,7 @@ namespace Obsarix.Lib.Wsi.Jpeg
 
             var res = new Bitmap(effectiveWidth, effectiveHeigth, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
 
-            using (var stream = (Accessor as Obsarix.Lib.IO.StreamAccessor).OpenRead(this.Accessor.Filename!))
+            using (var stream = Accessor.OpenRead(this.Accessor.Filename))
             {
                 var decoder = new JpegLSDecoder(stream);
 
@@ -231,7 +231,7 @@ namespace Obsarix.Lib.Wsi.Jpeg
             // then throws InvalidDimensionsException.
             w = h = 0;
             BitMiracle.LibJpeg.Classic.jpeg_decompress_struct? dinfo = null;
-            using (Stream stream = (Accessor as Obsarix.Lib.IO.StreamAccessor).OpenRead(this.Accessor.Filename!))//using statement causes Dispose() to be called on the stream object. This closes the stream and releases all system resources.
+            using (Stream stream = Accessor.OpenRead(this.Accessor.Filename))//using statement causes Dispose() to be called on the stream object. This closes the stream and releases all system resources.
             {
                 //preload the jpeg image to make sure it contains relevant data (eg dimensions)
                 try

@@ -33,7 +33,7 @@ namespace Obsarix.Lib.Wsi.Jpeg
                     bw.Write(PhysicalSize);
 
                     // file's header
-                    using (var r = (Accessor as Obsarix.Lib.IO.StreamAccessor).OpenRead(this.Accessor.Filename))
+                    using (var r = Accessor.OpenRead(this.Accessor.Filename))
                     {
                         // read a chunk (if the file's header is bigger than 1024 bytes,
                         // we don't care; it will just be cut off
@@ -53,7 +53,7 @@ namespace Obsarix.Lib.Wsi.Jpeg
         internal override Task<Bitmap> ReadRegion(int layer, int timeframe, ChannelRenderOption[] channelRenderOptions, long x, long y, long width, long height, double zoom)
         {
             // nothing for now ...
-            using (Stream stream = (Accessor as Obsarix.Lib.IO.StreamAccessor).OpenRead(this.Accessor.Filename!))
+            using (Stream stream = Accessor.OpenRead(this.Accessor.Filename))
             {
                 return Task.FromResult<Bitmap>(null);
             }

@@ -61,7 +61,7 @@ namespace Obsarix.Lib.Wsi.Jpeg
         {
             var res = await Task.Run(() =>
             {
-                using (var fileStream = (Accessor as IO.StreamAccessor).OpenRead(Accessor.Filename!))
+                using (var fileStream = Accessor.OpenRead(Accessor.Filename))
                 {
                     var reader = new OpenJpegStreamSource(
                             fileStream,
@@ -110,7 +110,7 @@ namespace Obsarix.Lib.Wsi.Jpeg
                     bw.Write(PhysicalSize);
 
                     // file's header
-                    using (var r = (Accessor as Obsarix.Lib.IO.StreamAccessor)!.OpenRead(Accessor.Filename!))
+                    using (var r = Accessor.OpenRead(Accessor.Filename))
                     {
                         // read a chunk (if the file's header is bigger than 4096 bytes,
                         // we don't care; it will just be cut off

@@ -24,7 +24,7 @@ namespace Obsarix.Lib.Wsi.Leica
 
         public LeicaDicom(StreamAccessor accessor) : base(accessor)
         {
-            this.Dataset = new DicomDataset((object)this.Accessor as StreamAccessor);
+            this.Dataset = new DicomDataset(this.Accessor);
             this.FileFormat = Defines.Leica_ScanScopeXML;
 
             switch (this.Dataset.Compression)
@@ -120,7 +120,7 @@ namespace Obsarix.Lib.Wsi.Leica
                     _writer.Write(this.Height);
                     _writer.Write(this.PhysicalSize);
 
-                    using (Stream _imageStream = ((StreamAccessor)(object)Accessor).OpenRead(Accessor.Filename))
+                    using (Stream _imageStream = Accessor.OpenRead(Accessor.Filename))
                     {
                         _signature = new byte[Math.Min(4096, _imageStream.Length)];
                         _imageStream.Read(_signature, 0, (int)_signature.Length);

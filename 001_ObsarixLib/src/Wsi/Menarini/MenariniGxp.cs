@@ -216,14 +216,14 @@ namespace Obsarix.Lib.Wsi.Menarini
                 // on the first extraction; before that the archive is always opened.
                 if (!string.IsNullOrEmpty(overrideFilename))
                 {
-                    extractedFilename = GetOutputFileName((Accessor as StreamAccessor).CachePath, filename);
+                    extractedFilename = GetOutputFileName(Accessor.CachePath, filename);
                     if (File.Exists(extractedFilename))
                     {
                         return extractedFilename;
                     }
                 }
 
-                using (Stream inputStream = (Accessor as StreamAccessor).OpenRead(Accessor.Filename))
+                using (Stream inputStream = Accessor.OpenRead(Accessor.Filename))
                 {
                     if (imageFormat == ImageFormat.ADF || imageFormat == ImageFormat.PK0)
                     {
@@ -267,7 +267,7 @@ namespace Obsarix.Lib.Wsi.Menarini
 
         private string GetZipOrCabArchivedFile(IArchiveEntry entry)
         {
-            string extractedFilename = GetOutputFileName((Accessor as StreamAccessor).CachePath, entry.Key);
+            string extractedFilename = GetOutputFileName(Accessor.CachePath, entry.Key);
             // An existing cache file is reused as is, without checking it against the archive.
             if (!File.Exists(extractedFilename))
             {
@@ -279,7 +279,7 @@ namespace Obsarix.Lib.Wsi.Menarini
 
         private string GetCabOrZipArchivedFile(Stream stream, CabEngine engine, string filename)
         {
-            string extractedFilename = GetOutputFileName((Accessor as StreamAccessor).CachePath, filename);
+            string extractedFilename = GetOutputFileName(Accessor.CachePath, filename);
             if (!File.Exists(extractedFilename))
             {
                 using (Stream source = engine.Unpack(stream, filename))
@@ -304,7 +304,7 @@ namespace Obsarix.Lib.Wsi.Menarini
             // entry's bare name, so entries from different slides rarely collide in the shared
             // folder; string hash values can differ between process runs, so cached files may not
             // be found again after a restart.
-            var outputName = (Accessor as StreamAccessor).Filename.GetHashCode().ToString() + "_" + overrideFilename + "_" + Path.GetFileName(filename);
+            var outputName = Accessor.Filename.GetHashCode().ToString() + "_" + overrideFilename + "_" + Path.GetFileName(filename);
             // Every character invalid in a file name is replaced with '_' so the combined name can
             // be created on disk.
             foreach (var invalidChar in Path.GetInvalidFileNameChars())

@@ -32,7 +32,7 @@ namespace Obsarix.Lib.Wsi.Menarini
         {
             this.BackgroundColor = Color.White;
 
-            if (!((StreamAccessor)(object)Accessor).FileExists(Accessor.Filename))
+            if (!Accessor.FileExists(Accessor.Filename))
                 throw new UnrecognizedFormatException(Accessor.Filename);
 
             using (Stream _stream = accessor.OpenRead(Accessor.Filename))
@@ -123,8 +123,8 @@ namespace Obsarix.Lib.Wsi.Menarini
                     string filename = this.SectionValues[string.Format(Defines.IndividualTileSections, _tileIndex)][Defines.Wet__RGB];
 
                     string path = Path.Combine(Path.GetDirectoryName(this.Accessor.Filename), filename);
-                    if (!((StreamAccessor)(object)Accessor).FileExists(path)) throw new WsiException(Strings.DataCorrupted);
-                    using (Stream _tileStream = ((StreamAccessor)(object)Accessor).OpenRead(path))
+                    if (!Accessor.FileExists(path)) throw new WsiException(Strings.DataCorrupted);
+                    using (Stream _tileStream = Accessor.OpenRead(path))
                     {
                         byte[] imageData = new byte[_tileStream.Length];
                         _tileStream.Read(imageData, 0, (int)_tileStream.Length);
@@ -172,10 +172,10 @@ namespace Obsarix.Lib.Wsi.Menarini
                     string _filename = this.SectionValues[string.Format(Defines.IndividualTileSections, _col)][Defines.Wet__RGB];
                     string _path = Path.Combine(Path.GetDirectoryName(this.Accessor.Filename), _filename);
 
-                    if (!((StreamAccessor)(object)Accessor).FileExists(_path))
+                    if (!Accessor.FileExists(_path))
                         throw new WsiException(Strings.DataCorrupted);
 
-                    using (Stream _tileStream = ((StreamAccessor)(object)Accessor).OpenRead(_path))
+                    using (Stream _tileStream = Accessor.OpenRead(_path))
                     {
 
                         _signature = new byte[Math.Min(4096, _tileStream.Length)];

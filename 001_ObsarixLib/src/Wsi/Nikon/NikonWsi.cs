@@ -127,7 +127,7 @@ namespace Obsarix.Lib.Wsi.Nikon
         {
             var channelList = new List<Channel>();
 
-            using (Stream wsiStream = ((IO.StreamAccessor)Accessor).OpenRead(Accessor.Filename))
+            using (Stream wsiStream = Accessor.OpenRead(Accessor.Filename))
             {
                 using (var wsiReader = new BinaryReader(wsiStream))
                 {
@@ -444,7 +444,7 @@ namespace Obsarix.Lib.Wsi.Nikon
             Stream wsiStream = null;
             long blockStart = 0;
 
-            wsiStream = ((IO.StreamAccessor)Accessor).OpenRead(Accessor.Filename);
+            wsiStream = Accessor.OpenRead(Accessor.Filename);
 
             using (var wsiReader = new BinaryReader(wsiStream))
             {
@@ -593,7 +593,7 @@ namespace Obsarix.Lib.Wsi.Nikon
                     binaryWriter.Write(this.Height);
                     binaryWriter.Write(this.PhysicalSize);
 
-                    using (Stream wsiStream = ((IO.StreamAccessor)Accessor).OpenRead(Accessor.Filename))
+                    using (Stream wsiStream = Accessor.OpenRead(Accessor.Filename))
                     {
                         var metadataBlock = this.BlockList.Where(b => b.Name.StartsWith(le.sl.kI())).ElementAtOrDefault(0);
                         var bytesToRead = 0;

@@ -1053,7 +1053,7 @@ namespace Obsarix.Lib.Wsi.Olympus
                     bw.Write(Height);
                     bw.Write(PhysicalSize);
 
-                    using (var stream = ((StreamAccessor)Accessor).OpenRead(Accessor.Filename))
+                    using (var stream = Accessor.OpenRead(Accessor.Filename))
                     {
                         x = new byte[(int)Math.Min(4096L, stream.Length)];
                         stream.Read(x, 0, x.Length);
@@ -1176,7 +1176,7 @@ namespace Obsarix.Lib.Wsi.Olympus
                 // read pixel block to render
                 byte[] currentBytes = null;
 
-                using (Stream stream = ((StreamAccessor)Accessor).OpenRead(Accessor.Filename))
+                using (Stream stream = Accessor.OpenRead(Accessor.Filename))
                 using (ExtendedBinaryReader r = new ExtendedBinaryReader(stream, true))
                 {
                     currentBytes = await ReadBytesAsync(r, block.Offset);

@@ -57,7 +57,7 @@ namespace Obsarix.Lib.Wsi.Sakura
                 downSampledLevelH = 1;
             }
 
-            Stream tileStreamReader = (Accessor as StreamAccessor).OpenRead(Accessor.Filename);
+            Stream tileStreamReader = Accessor.OpenRead(Accessor.Filename);
             try
             {
                 return await wantedLevel.ReadRegion(
@@ -89,7 +89,7 @@ namespace Obsarix.Lib.Wsi.Sakura
                 writer.Write(Height);
                 writer.Write(PhysicalSize);
 
-                using (var s = ((Accessor as StreamAccessor).OpenRead(Accessor.Filename)))
+                using (var s = Accessor.OpenRead(Accessor.Filename))
                 {
                     var t = Levels[0].Tiles[Levels[0].Tiles.Count / 2];
 
