@@ -186,13 +186,13 @@ namespace Obsarix.Lib.Wsi
         }
 
         /// <summary>
-        /// Builds a tile in collection coordinates at scale bScale by fetching the overlapping part
-        /// of every intersecting slide and drawing it at its offset. Returns null when the scaled
-        /// size rounds to zero.
+        /// Builds a tile in collection coordinates at the given scale by fetching the overlapping
+        /// part of every intersecting slide and drawing it at its offset. Returns null when the
+        /// scaled size rounds to zero.
         /// </summary>
-        internal override async Task<Bitmap> ReadRegion(int timeframe, int layer, ChannelRenderOption[] options, long left, long top, long width, long height, double bScale)
+        internal override async Task<Bitmap> ReadRegion(int timeframe, int layer, ChannelRenderOption[] options, long left, long top, long width, long height, double scale)
         {
-            int resizedWidth = Convert.ToInt32(Math.Round(width * bScale)), resizedHeight = Convert.ToInt32(Math.Round(height * bScale));
+            int resizedWidth = Convert.ToInt32(Math.Round(width * scale)), resizedHeight = Convert.ToInt32(Math.Round(height * scale));
             if (resizedWidth <= 0 || resizedHeight <= 0)
             {
                 return null;
@@ -264,7 +264,7 @@ namespace Obsarix.Lib.Wsi
                             Convert.ToInt64(leftU / xUnits),
                             Convert.ToInt64(topU / yUnits),
                             Convert.ToInt64((rightU - leftU) / xUnits),
-                            Convert.ToInt64((bottomU - topU) / yUnits), bScale);
+                            Convert.ToInt64((bottomU - topU) / yUnits), scale);
 
                         // Write Resulting WSI
                         long channelTargetX = leftU + intersection.Left - left;
@@ -278,10 +278,10 @@ namespace Obsarix.Lib.Wsi
                             // placed tile up to a pixel narrower or shifted at scaled edges.
                             Imaging.FasterBitmaps.Copy(tile,
                                     resultData,
-                                    Convert.ToInt32(Math.Ceiling(channelTargetX * bScale)),
-                                    Convert.ToInt32(Math.Ceiling(channelTargetY * bScale)),
-                                    Convert.ToInt32(targetWidth * bScale),
-                                    Convert.ToInt32(targetHeight * bScale),
+                                    Convert.ToInt32(Math.Ceiling(channelTargetX * scale)),
+                                    Convert.ToInt32(Math.Ceiling(channelTargetY * scale)),
+                                    Convert.ToInt32(targetWidth * scale),
+                                    Convert.ToInt32(targetHeight * scale),
                                     false);
                         }
                     }

@@ -89,7 +89,7 @@ namespace Obsarix.Lib.Wsi.Jpeg
         /// The region is given in full-resolution pixels, and zoom scales the output bitmap, so
         /// 1000 pixels at zoom 0.5 give a 500-pixel-wide result.
         /// </summary>
-        internal override async Task<Bitmap> ReadRegion(int layer, int timeframe, ChannelRenderOption[] channelRenderOptions, long x, long y, long width, long height, double zoom)
+        internal override async Task<Bitmap> ReadRegion(int timeframe, int layer, ChannelRenderOption[] channelRenderOptions, long x, long y, long width, long height, double zoom)
         {
             // determine the tile indexes
             var tl = new Point(

@@ -58,7 +58,7 @@ namespace Obsarix.Lib.Wsi.Jpeg
         /// <summary>
         /// The decode runs on the thread pool because both decoders block while reading the file.
         /// </summary>
-        internal override async Task<Bitmap> ReadRegion(int layer, int timeframe, ChannelRenderOption[] channelRenderOptions, long x, long y, long width, long height, double zoom)
+        internal override async Task<Bitmap> ReadRegion(int timeframe, int layer, ChannelRenderOption[] channelRenderOptions, long x, long y, long width, long height, double zoom)
         {
             var res = await Task.Run(() =>
             {

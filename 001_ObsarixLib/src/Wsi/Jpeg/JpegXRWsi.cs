@@ -50,7 +50,7 @@ namespace Obsarix.Lib.Wsi.Jpeg
         /// <summary>
         /// Returns a null bitmap instead of pixels.
         /// </summary>
-        internal override Task<Bitmap> ReadRegion(int layer, int timeframe, ChannelRenderOption[] channelRenderOptions, long x, long y, long width, long height, double zoom)
+        internal override Task<Bitmap> ReadRegion(int timeframe, int layer, ChannelRenderOption[] channelRenderOptions, long x, long y, long width, long height, double zoom)
         {
             // nothing for now ...
             using (Stream stream = Accessor.OpenRead(this.Accessor.Filename))

@@ -57,7 +57,7 @@ namespace Obsarix.Lib.Wsi.Jpeg
             }
         }
 
-        internal override async Task<Bitmap> ReadRegion(int layer, int timeframe, ChannelRenderOption[] channelRenderOptions, long x, long y, long width, long height, double zoom)
+        internal override async Task<Bitmap> ReadRegion(int timeframe, int layer, ChannelRenderOption[] channelRenderOptions, long x, long y, long width, long height, double zoom)
         {
             var res = await Task.Run(() =>
             {

@@ -101,9 +101,9 @@ namespace Obsarix.Lib.Wsi.Leica
 
         #region Methods
 
-        internal override async Task<Bitmap> ReadRegion(int z, int zi, ChannelRenderOption[] channels, long x, long y, long w, long h, double scaleFactor)
+        internal override async Task<Bitmap> ReadRegion(int timeframe, int layer, ChannelRenderOption[] channels, long x, long y, long w, long h, double scaleFactor)
         {
-            Bitmap _return = await this.Dataset.ReadRegion(channels, this.Dataset.ZOffsets[zi], x, y, w, h, scaleFactor);
+            Bitmap _return = await this.Dataset.ReadRegion(channels, this.Dataset.ZOffsets[layer], x, y, w, h, scaleFactor);
 
             return _return;
         }

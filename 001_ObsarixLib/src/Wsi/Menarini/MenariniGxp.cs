@@ -82,14 +82,14 @@ namespace Obsarix.Lib.Wsi.Menarini
             return result;
         }
 
-        internal override async Task<Bitmap> ReadRegion(int frame, int layer, ChannelRenderOption[] channels, long x0, long y0, long x1, long y1, double scale)
+        internal override async Task<Bitmap> ReadRegion(int frame, int layer, ChannelRenderOption[] channels, long x, long y, long width, long height, double scale)
         {
             // Regions are read by reopening the hierarchy file named inside the main JPEG header,
             // extracted into the cache, as a separate JPEG slide each time.
             var jpegFilename = GetOrExtractFile(CamInfFilenames[0]);
             using (var miraxScan = new OpenJpegWsi(new FileSystemAccessor(string.Empty) { Filename = jpegFilename } ))
             {
-                return await miraxScan.ReadRegion(frame, layer, channels, x0, y0, x1, y1, scale);
+                return await miraxScan.ReadRegion(frame, layer, channels, x, y, width, height, scale);
             }
         }
 

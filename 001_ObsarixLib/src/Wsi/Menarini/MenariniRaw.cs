@@ -100,7 +100,7 @@ namespace Obsarix.Lib.Wsi.Menarini
                 .Select(i => Path.Combine(Path.GetDirectoryName(this.Accessor.Filename), this.SectionValues[string.Format(Defines.IndividualTileSections, i)][Defines.Wet__RGB]))).ToArray();
         }
 
-        internal override async Task<Bitmap> ReadRegion(int z, int zi, ChannelRenderOption[] channels, long x, long y, long w, long h, double scaleFactor)
+        internal override async Task<Bitmap> ReadRegion(int timeframe, int layer, ChannelRenderOption[] channels, long x, long y, long w, long h, double scaleFactor)
         {
             Point _startTile = new Point((int)Math.Floor((double)x / (this.TileSize - this.Overlap)), (int)Math.Floor((double)y / (this.TileHeight - this.Overlap)));
             Point _endTile = new Point((int)Math.Floor((double)(x - 1 + w) / (this.TileSize - this.Overlap)), (int)Math.Floor((double)(y - 1 + h) / (this.TileHeight - this.Overlap)));

@@ -86,7 +86,7 @@ namespace Obsarix.Lib.Wsi.MicrosoftWholeSlides
             return result.ToArray();
         }
 
-        internal override async Task<Bitmap> ReadRegion(int frame, int layer, ChannelRenderOption[] channels, long x0, long y0, long x1, long y1, double scale)
+        internal override async Task<Bitmap> ReadRegion(int frame, int layer, ChannelRenderOption[] channels, long x, long y, long width, long height, double scale)
         {
             // Picks the coarsest level that still has at least the requested resolution; scale
             // 0.25 on that 3000-pixel image gives level 10, and zoom then becomes 4
@@ -96,17 +96,17 @@ namespace Obsarix.Lib.Wsi.MicrosoftWholeSlides
 
             // Tile indices are found by converting full-resolution coordinates to level pixels
             // (divide by zoom) and then to tiles (divide by tileSize).
-            var tileTopLeft = new System.Drawing.Point(System.Convert.ToInt32(System.Math.Floor(x0 / zoom / tileSize)),
-                                                        System.Convert.ToInt32(System.Math.Floor(y0 / zoom / tileSize)));
-            // x1 and y1 act as width and height, so the last covered pixel is x0 + x1 - 1; without
-            // the -1 an edge that falls exactly on a tile boundary would ask for one extra tile.
-            var tileBottomRight = new System.Drawing.Point(System.Convert.ToInt32(System.Math.Floor((x0 - 1 + x1) / zoom / tileSize)),
-                                                        System.Convert.ToInt32(System.Math.Floor((y0 - 1 + y1) / zoom / tileSize)));
+            var tileTopLeft = new System.Drawing.Point(System.Convert.ToInt32(System.Math.Floor(x / zoom / tileSize)),
+                                                        System.Convert.ToInt32(System.Math.Floor(y / zoom / tileSize)));
+            // The last covered pixel is x + width - 1; without the -1 an edge that falls exactly on
+            // a tile boundary would ask for one extra tile.
+            var tileBottomRight = new System.Drawing.Point(System.Convert.ToInt32(System.Math.Floor((x - 1 + width) / zoom / tileSize)),
+                                                        System.Convert.ToInt32(System.Math.Floor((y - 1 + height) / zoom / tileSize)));
 
             // The output is sized from the requested extent times scale, rounded up so a
             // fractional result still gets its last pixel.
-            var bitmap = new Bitmap(System.Convert.ToInt32(System.Math.Ceiling(x1 * scale)),
-                                    System.Convert.ToInt32(System.Math.Ceiling(y1 * scale)),
+            var bitmap = new Bitmap(System.Convert.ToInt32(System.Math.Ceiling(width * scale)),
+                                    System.Convert.ToInt32(System.Math.Ceiling(height * scale)),
                                     PixelFormat.Format32bppPArgb);
             var bitmapData = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.WriteOnly, bitmap.PixelFormat);
 
@@ -126,8 +126,8 @@ namespace Obsarix.Lib.Wsi.MicrosoftWholeSlides
                         // repeats of its left and top neighbours, shifted by the region origin and
                         // scaled; scale * zoom is 1 when the level exactly matches the request,
                         // otherwise the tile is stretched up to twice its size.
-                        Imaging.FasterBitmaps.Copy(tileBitmap, bitmapData, System.Convert.ToSingle(((dx * tileSize - (dx > 0 ? tileOverlap : 0)) * zoom - x0) * scale),
-                                                                  System.Convert.ToSingle(((dy * tileSize - (dy > 0 ? tileOverlap : 0)) * zoom - y0) * scale),
+                        Imaging.FasterBitmaps.Copy(tileBitmap, bitmapData, System.Convert.ToSingle(((dx * tileSize - (dx > 0 ? tileOverlap : 0)) * zoom - x) * scale),
+                                                                  System.Convert.ToSingle(((dy * tileSize - (dy > 0 ? tileOverlap : 0)) * zoom - y) * scale),
                                                                   System.Convert.ToSingle(tileBitmap.Width * (scale * zoom)),
                                                                   System.Convert.ToSingle(tileBitmap.Height * (scale * zoom)), false);
                     }

@@ -421,10 +421,10 @@ namespace Obsarix.Lib.Wsi.Nikon
             return channels;
         }
 
-        internal override async Task<Bitmap> GetPhysicalTileAsync(int timeFrame, int zLayer, ChannelRenderOption[] chans, long tx, long ty, long sourceLength, long tileSize, double zoom)
+        internal override async Task<Bitmap> ReadRegion(int timeFrame, int zLayer, ChannelRenderOption[] chans, long tx, long ty, long width, long height, double zoom)
         {
-            var destinationWidth = Convert.ToInt32(sourceLength * zoom);
-            var destinationHeight = Convert.ToInt32(tileSize * zoom);
+            var destinationWidth = Convert.ToInt32(width * zoom);
+            var destinationHeight = Convert.ToInt32(height * zoom);
 
             if (destinationWidth <= 0 || destinationHeight <= 0)
             {
@@ -578,7 +578,7 @@ namespace Obsarix.Lib.Wsi.Nikon
             return bitmap;
         }
 
-        internal override byte[] GetFile()
+        internal override byte[] GetDescription()
         {
             //Return a file:  [FileFormat][Width][Height][PhysicalSize][Calibration data]
             using (var memoryStream = new MemoryStream())

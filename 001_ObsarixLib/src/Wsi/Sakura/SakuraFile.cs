@@ -27,9 +27,9 @@ namespace Obsarix.Lib.Wsi.Sakura
             }
         }
 
-        internal override async Task<Bitmap> ReadRegion(int deviceHandle, int focalPlane, ChannelRenderOption[] channelRenderOptions, long x, long y, long width, long height, double downsample)
+        internal override async Task<Bitmap> ReadRegion(int timeframe, int focalPlane, ChannelRenderOption[] channelRenderOptions, long x, long y, long width, long height, double downsample)
         {
-            // DeviceHandle is not used!
+            // The time frame is not used: a Sakura slide has one.
 
             long downSampledW = Convert.ToInt32(Math.Round(width * downsample));
             long downSampledH = Convert.ToInt32(Math.Round(height * downsample));
