@@ -15,8 +15,8 @@ namespace Obsarix.Lib.Wsi.Jpeg
     public class Jpeg2000Wsi : WholeSlideImage
     {
         private int TotalResolutions;
-        private int PackagesPerResolution;
-        private int PacketsPerPackage;
+        private int TilesDown;
+        private int TilesAcross;
         private int TileWidth;
         private int TileHeight;
 
@@ -43,11 +43,11 @@ namespace Obsarix.Lib.Wsi.Jpeg
             Width = j2kImg.Width;
             Height = j2kImg.Height;
             TotalResolutions = j2kImg.Resolutions;
-            PackagesPerResolution = j2kImg.VTiles;
-            PacketsPerPackage = j2kImg.HTiles;
+            TilesDown = j2kImg.VTiles;
+            TilesAcross = j2kImg.HTiles;
 
-            // Selecting tile 0 alone makes j2kImg report the size of one tile, which GetTile later
-            // uses to map pixels to tile indexes.
+            // Selecting tile 0 alone makes j2kImg report the size of one tile, which ReadRegion
+            // later uses to map pixels to tile indexes.
             Obsarix.Lib.Imaging.Jpeg2K.Tiles(ref j2kImg, 0, -1, false);
             Obsarix.Lib.Imaging.Jpeg2K.Tiles(ref j2kImg, 0, 0, true);
             TileWidth = j2kImg.Width;
@@ -124,10 +124,10 @@ namespace Obsarix.Lib.Wsi.Jpeg
                 {
                     // Row i selects a continuous run of tiles from column tl.X to br.X; with 10
                     // columns, row 2 and columns 3 to 5 select tiles 23 through 25.
-                    var index1d = i * PacketsPerPackage + tl.X;
-                    var index2d = index1d + (Math.Min(br.X, PacketsPerPackage - 1) - tl.X);
+                    var index1d = i * TilesAcross + tl.X;
+                    var index2d = index1d + (Math.Min(br.X, TilesAcross - 1) - tl.X);
                     // An end index beyond the tile count is passed as -1.
-                    if (index2d > PacketsPerPackage * PackagesPerResolution)
+                    if (index2d > TilesAcross * TilesDown)
                         index2d = -1;
                     Obsarix.Lib.Imaging.Jpeg2K.Tiles(ref j2kImg, Convert.ToInt32(index1d), Convert.ToInt32(index2d), true);
                 }
@@ -177,8 +177,8 @@ namespace Obsarix.Lib.Wsi.Jpeg
                     bw.Write(Width);
                     bw.Write(Height);
                     bw.Write(TotalResolutions);
-                    bw.Write(PacketsPerPackage);
-                    bw.Write(PackagesPerResolution);
+                    bw.Write(TilesAcross);
+                    bw.Write(TilesDown);
                     bw.Write(TileWidth);
                     bw.Write(TileHeight);
                     bw.Write(PhysicalSize);

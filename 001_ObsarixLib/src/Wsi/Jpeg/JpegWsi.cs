@@ -66,9 +66,9 @@ namespace Obsarix.Lib.Wsi.Jpeg
                 var bd = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), System.Drawing.Imaging.ImageLockMode.WriteOnly, bmp.PixelFormat);
                 // The bitmap from GetTileAsBitmap already has the zoomed size, so it is copied at
                 // the origin without scaling.
-                using (var bw = GetTileAsBitmap((int)x, (int)y, (int)width, (int)height, zoom))
+                using (var tile = GetTileAsBitmap((int)x, (int)y, (int)width, (int)height, zoom))
                 {
-                    Imaging.FasterBitmaps.Copy(bw, bd, 0, 0);
+                    Imaging.FasterBitmaps.Copy(tile, bd, 0, 0);
                 }
                 bmp.UnlockBits(bd);
                 return bmp;

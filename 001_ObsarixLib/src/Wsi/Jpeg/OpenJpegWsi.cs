@@ -14,7 +14,7 @@ namespace Obsarix.Lib.Wsi.Jpeg
     /// </summary>
     public class OpenJpegWsi : WholeSlideImage
     {
-        private int layers;
+        private int resolutionLevels;
 
         public OpenJpegWsi(IO.StreamAccessor accessor) : base(accessor)
         {
@@ -33,9 +33,8 @@ namespace Obsarix.Lib.Wsi.Jpeg
                         Imaging.WsiColorSpace.Rgb
                     );
 
-                // Also fills the layers field, which GetTile uses as the number of reduction
-                // levels to choose from.
-                reader.GetImageDimensions(out var width, out var height, out layers);
+                // Also fills resolutionLevels, which ReadRegion chooses a reduction level from.
+                reader.GetImageDimensions(out var width, out var height, out resolutionLevels);
                 Width = width;
                 Height = height;
 
@@ -71,7 +70,7 @@ namespace Obsarix.Lib.Wsi.Jpeg
 
                     // Chooses the level whose factor 2^r is closest to 1/zoom; zoom 0.3 gives 3.33
                     // and level 2, since 4 is closer than 2.
-                    var r = Enumerable.Range(0, layers).OrderBy(_ => Math.Abs(Math.Pow(2, _) - (1 / zoom))).First();
+                    var r = Enumerable.Range(0, resolutionLevels).OrderBy(_ => Math.Abs(Math.Pow(2, _) - (1 / zoom))).First();
                     var bitmap = reader.GetRegion(Convert.ToInt32(x), Convert.ToInt32(y), Convert.ToInt32(width), Convert.ToInt32(height), Convert.ToUInt32(r));
 
                     var eWidth = Convert.ToInt32(Math.Round(width * zoom));
