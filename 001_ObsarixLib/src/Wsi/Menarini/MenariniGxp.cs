@@ -87,9 +87,9 @@ namespace Obsarix.Lib.Wsi.Menarini
             // Regions are read by reopening the hierarchy file named inside the main JPEG header,
             // extracted into the cache, as a separate JPEG slide each time.
             var jpegFilename = GetOrExtractFile(CamInfFilenames[0]);
-            using (var miraxScan = new OpenJpegWsi(new FileSystemAccessor(string.Empty) { Filename = jpegFilename } ))
+            using (var jpegSlide = new OpenJpegWsi(new FileSystemAccessor(string.Empty) { Filename = jpegFilename } ))
             {
-                return await miraxScan.ReadRegion(frame, layer, channels, x, y, width, height, scale);
+                return await jpegSlide.ReadRegion(frame, layer, channels, x, y, width, height, scale);
             }
         }
 
@@ -241,7 +241,7 @@ namespace Obsarix.Lib.Wsi.Menarini
                             // later cache file name, for ZIP-style paths split on '/'.
                             overrideFilename = entry.Key.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries).First();
 
-                            return GetZipOrCabArchivedFile(entry);
+                            return GetArchivedFile(entry);
                         }
                     }
                     else
@@ -258,14 +258,14 @@ namespace Obsarix.Lib.Wsi.Menarini
                             // splitting on that instead.
                             overrideFilename = entry.FullName.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries).First();
 
-                            return GetCabOrZipArchivedFile(inputStream, engine, entry.FullName);
+                            return GetCabArchivedFile(inputStream, engine, entry.FullName);
                         }
                     }
                 }
             }
         }
 
-        private string GetZipOrCabArchivedFile(IArchiveEntry entry)
+        private string GetArchivedFile(IArchiveEntry entry)
         {
             string extractedFilename = GetOutputFileName(Accessor.CachePath, entry.Key);
             // An existing cache file is reused as is, without checking it against the archive.
@@ -277,7 +277,7 @@ namespace Obsarix.Lib.Wsi.Menarini
             return extractedFilename;
         }
 
-        private string GetCabOrZipArchivedFile(Stream stream, CabEngine engine, string filename)
+        private string GetCabArchivedFile(Stream stream, CabEngine engine, string filename)
         {
             string extractedFilename = GetOutputFileName(Accessor.CachePath, filename);
             if (!File.Exists(extractedFilename))

@@ -18,8 +18,8 @@ namespace Obsarix.Lib.Wsi.Menarini
 
         private int m_rows; private int Rows { get => m_rows; set => m_rows = value; }
         private int m_columns; private int Columns { get => m_columns; set => m_columns = value; }
-        private int m_width; private int TileSize { get => m_width; set => m_width = value; }
-        private int m_height; private int TileHeight { get => m_height; set => m_height = value; }
+        private int m_tileWidth; private int TileWidth { get => m_tileWidth; set => m_tileWidth = value; }
+        private int m_tileHeight; private int TileHeight { get => m_tileHeight; set => m_tileHeight = value; }
         private Dictionary<string, Dictionary<string, string>> m_sectionValues; private Dictionary<string, Dictionary<string, string>> SectionValues { get => m_sectionValues; set => m_sectionValues = value; }
         private int m_overlap; private int Overlap { get => m_overlap; set => m_overlap = value; }
         private int m_zoom; private int Zoom { get => m_zoom; set => m_zoom = value; }
@@ -47,19 +47,19 @@ namespace Obsarix.Lib.Wsi.Menarini
             {
                 this.Columns = int.Parse(this.SectionValues[Defines.LayoutCharacteristics][Defines.TileLayout_NTiles1]);
                 this.Rows = int.Parse(this.SectionValues[Defines.LayoutCharacteristics][Defines.TileLayout_NTiles2]);
-                this.TileSize = int.Parse(this.SectionValues[Defines.LayoutCharacteristics][Defines.ImageWidth]);
+                this.TileWidth = int.Parse(this.SectionValues[Defines.LayoutCharacteristics][Defines.ImageWidth]);
                 this.TileHeight = int.Parse(this.SectionValues[Defines.LayoutCharacteristics][Defines.ImageHeight]);
                 this.Overlap = int.Parse(this.SectionValues[Defines.LayoutCharacteristics][Defines.Overlap]);
                 this.Zoom = int.Parse(this.SectionValues[Defines.LayoutCharacteristics][Defines.Zoom]);
 
-                string zoom = Defines.ObjectiveMagnification;
-                if (this.SectionValues[Defines.LayoutCharacteristics].ContainsKey(zoom))
+                string magnificationKey = Defines.ObjectiveMagnification;
+                if (this.SectionValues[Defines.LayoutCharacteristics].ContainsKey(magnificationKey))
                 {
-                    int _zoom = int.Parse(this.SectionValues[Defines.LayoutCharacteristics][zoom]);
-                    if (_zoom > 0)
+                    int magnification = int.Parse(this.SectionValues[Defines.LayoutCharacteristics][magnificationKey]);
+                    if (magnification > 0)
                     {
-                        this.MicrometresPerPixelX = (_zoom * -0.0125) + 0.75;
-                        this.MicrometresPerPixelY = (_zoom * -0.0125) + 0.75;
+                        this.MicrometresPerPixelX = (magnification * -0.0125) + 0.75;
+                        this.MicrometresPerPixelY = (magnification * -0.0125) + 0.75;
                     }
                 }
             }
@@ -68,7 +68,7 @@ namespace Obsarix.Lib.Wsi.Menarini
                 throw new WsiException(Strings.CouldNotFindChapter);
             }
 
-            this.Width = ((this.TileSize - this.Overlap) * (this.Columns - 1)) + this.TileSize;
+            this.Width = ((this.TileWidth - this.Overlap) * (this.Columns - 1)) + this.TileWidth;
             this.Height = ((this.TileHeight - this.Overlap) * (this.Rows - 1)) + this.TileHeight;
 
             if (this.Width <= 0 || this.Height <= 0)
@@ -102,8 +102,8 @@ namespace Obsarix.Lib.Wsi.Menarini
 
         internal override async Task<Bitmap> ReadRegion(int timeframe, int layer, ChannelRenderOption[] channels, long x, long y, long w, long h, double scaleFactor)
         {
-            Point _startTile = new Point((int)Math.Floor((double)x / (this.TileSize - this.Overlap)), (int)Math.Floor((double)y / (this.TileHeight - this.Overlap)));
-            Point _endTile = new Point((int)Math.Floor((double)(x - 1 + w) / (this.TileSize - this.Overlap)), (int)Math.Floor((double)(y - 1 + h) / (this.TileHeight - this.Overlap)));
+            Point _startTile = new Point((int)Math.Floor((double)x / (this.TileWidth - this.Overlap)), (int)Math.Floor((double)y / (this.TileHeight - this.Overlap)));
+            Point _endTile = new Point((int)Math.Floor((double)(x - 1 + w) / (this.TileWidth - this.Overlap)), (int)Math.Floor((double)(y - 1 + h) / (this.TileHeight - this.Overlap)));
 
             if (_endTile.X == this.Columns) _endTile.X = this.Columns - 1;
             if (_endTile.Y == this.Rows) _endTile.Y = this.Rows - 1;
@@ -117,7 +117,7 @@ namespace Obsarix.Lib.Wsi.Menarini
                 for (int row = _startTile.Y; row <= _endTile.Y; row++)
                 {
                     int _tileIndex = (row * this.Columns) + col;
-                    int _tileX = col * (this.TileSize - this.Overlap);
+                    int _tileX = col * (this.TileWidth - this.Overlap);
                     int _tileY = row * (this.TileHeight - this.Overlap);
 
                     string filename = this.SectionValues[string.Format(Defines.IndividualTileSections, _tileIndex)][Defines.Wet__RGB];
@@ -129,7 +129,7 @@ namespace Obsarix.Lib.Wsi.Menarini
                         byte[] imageData = new byte[_tileStream.Length];
                         _tileStream.Read(imageData, 0, (int)_tileStream.Length);
 
-                        using (Bitmap _tile = new Bitmap(this.TileHeight, this.TileSize, PixelFormat.Format24bppRgb))
+                        using (Bitmap _tile = new Bitmap(this.TileHeight, this.TileWidth, PixelFormat.Format24bppRgb))
                         {
                             BitmapData _data = _tile.LockBits(new Rectangle(0, 0, _tile.Width, _tile.Height), ImageLockMode.WriteOnly, _tile.PixelFormat);
                             // The file's rows have no padding; the bitmap's rows are padded to its stride.
@@ -143,7 +143,7 @@ namespace Obsarix.Lib.Wsi.Menarini
                             Point _intersect = new Point(Convert.ToInt32(Math.Max(0, ((_tileX - x) * scaleFactor))), Convert.ToInt32(Math.Max(0, ((_tileY - y) * scaleFactor))));
                             Point _offset = new Point((int)Math.Max(0, x - _tileX), (int)Math.Max(0, y - _tileY));
 
-                            Imaging.FasterBitmaps.Copy(_tile, new Rectangle(_offset.X, _offset.Y, (int)(this.TileSize - _offset.X), (int)(this.TileHeight - _offset.Y)), _returnData, new Rectangle(_intersect.X, _intersect.Y, Convert.ToInt32((this.TileSize - _offset.X) * scaleFactor), Convert.ToInt32((this.TileHeight - _offset.Y) * scaleFactor)));
+                            Imaging.FasterBitmaps.Copy(_tile, new Rectangle(_offset.X, _offset.Y, (int)(this.TileWidth - _offset.X), (int)(this.TileHeight - _offset.Y)), _returnData, new Rectangle(_intersect.X, _intersect.Y, Convert.ToInt32((this.TileWidth - _offset.X) * scaleFactor), Convert.ToInt32((this.TileHeight - _offset.Y) * scaleFactor)));
                         }
                     }
                 }
