@@ -75,7 +75,7 @@ namespace Obsarix.Lib.Dicom
 			}
 		}
 
-		StreamAccessor ia;
+		StreamAccessor imageAccessor;
 
 		/// <summary>
 		/// Constructor/
@@ -83,10 +83,10 @@ namespace Obsarix.Lib.Dicom
 		/// <param name="imageAccessor"></param>
 		public DicomDataset(StreamAccessor imageAccessor)
 		{
-			ia = imageAccessor;
+			this.imageAccessor = imageAccessor;
 
 			// We're opening the root.
-			using (var stream = ia.OpenRead(ia.Filename))
+			using (var stream = imageAccessor.OpenRead(imageAccessor.Filename))
 			using (var reader = new BinaryReader(stream))
 			{
 				root = new DataItem(reader, true, -1);
@@ -134,17 +134,17 @@ namespace Obsarix.Lib.Dicom
 							{
 								item = directoryRecordSequence[i];
 
-								var itemType2 = item.FindElements(DataElement.ElementTag.DirectoryRecordType).FirstOrDefault();
+								var studyType = item.FindElements(DataElement.ElementTag.DirectoryRecordType).FirstOrDefault();
 
-								if (itemType2 != null && itemType2.GetString() == "STUDY")
+								if (studyType != null && studyType.GetString() == "STUDY")
 								{
 									// First() throws when a STUDY record has no ReferenceFileID.
-									var fileAsString = Path.Combine(new[] { Path.GetDirectoryName(ia.Filename) }.Concat(item.FindElements(DataElement.ElementTag.ReferenceFileID).First().GetString().Split('\\')).ToArray());
+									var fileAsString = Path.Combine(new[] { Path.GetDirectoryName(imageAccessor.Filename) }.Concat(item.FindElements(DataElement.ElementTag.ReferenceFileID).First().GetString().Split('\\')).ToArray());
 
 									// Only files that resolve inside the root file's folder and
 									// exist are kept. If none remain, this PATIENT adds no
 									// directory.
-									if (IsInsideFolder(Path.GetDirectoryName(ia.Filename), fileAsString) && ia.FileExists(fileAsString))
+									if (IsInsideFolder(Path.GetDirectoryName(imageAccessor.Filename), fileAsString) && imageAccessor.FileExists(fileAsString))
 										files.Add(fileAsString);
 								}
 								else
@@ -152,7 +152,7 @@ namespace Obsarix.Lib.Dicom
 							}
 
 							if (files.Count > 0)
-								Directories.Add(new DicomDirectory(ia, files));
+								Directories.Add(new DicomDirectory(imageAccessor, files));
 						}
 						else
 						{
@@ -248,10 +248,10 @@ namespace Obsarix.Lib.Dicom
 			{
 				//dicom can have multiple directories with overlapping regions
 				//calculate which regions intersect with our target region
-				double scaleX = directory.WidthInSlide / directory.Width;
+				double directoryUnitsPerPixel = directory.WidthInSlide / directory.Width;
 				// Ratio of the common grid's pixel size to this directory's pixel size, which is 1
 				// for the directory that defines the grid.
-				double scaleX2 = (this.slideUnitsPerPixel / scaleX);
+				double gridToDirectoryScale = (this.slideUnitsPerPixel / directoryUnitsPerPixel);
 
 				// Directory bounds are expressed in common-grid pixels so they can be compared
 				// with the requested region.
@@ -266,13 +266,12 @@ namespace Obsarix.Lib.Dicom
 					//and, using the calculated intersecting region, calculate the visible part (source)
 					int sourceX = (regionRectangle.X < subRegionRectangle.X) ? subRegionRectangle.X - regionRectangle.X : 0;
 					int sourceY = (regionRectangle.Y < subRegionRectangle.Y) ? subRegionRectangle.Y - regionRectangle.Y : 0;
-					// When the region starts inside the directory, this holds the start position
-					// within the directory, not a width.
-					int sourceWidth = (regionRectangle.X < subRegionRectangle.X) ? 0 : intersect.X - subRegionRectangle.X;
-					int sourceHeight = (regionRectangle.Y < subRegionRectangle.Y) ? 0 : intersect.Y - subRegionRectangle.Y;
+					// where the region starts within the directory
+					int directoryX = (regionRectangle.X < subRegionRectangle.X) ? 0 : intersect.X - subRegionRectangle.X;
+					int directoryY = (regionRectangle.Y < subRegionRectangle.Y) ? 0 : intersect.Y - subRegionRectangle.Y;
 
-					await directory.ReadRegion(data, channels, zOffset, Convert.ToInt32(sourceX * scale), Convert.ToInt32(sourceY * scale), Convert.ToInt32(sourceWidth * scaleX2),
-						Convert.ToInt32(sourceHeight * scaleX2), Convert.ToInt32(intersect.Width * scaleX2), Convert.ToInt32(intersect.Height * scaleX2), scale / scaleX2);
+					await directory.ReadRegion(data, channels, zOffset, Convert.ToInt32(sourceX * scale), Convert.ToInt32(sourceY * scale), Convert.ToInt32(directoryX * gridToDirectoryScale),
+						Convert.ToInt32(directoryY * gridToDirectoryScale), Convert.ToInt32(intersect.Width * gridToDirectoryScale), Convert.ToInt32(intersect.Height * gridToDirectoryScale), scale / gridToDirectoryScale);
 				}
 			}
 
@@ -315,30 +314,30 @@ namespace Obsarix.Lib.Dicom
 
 		void SearchAndAdd(string series)
 		{
-			var dir = Path.GetDirectoryName(ia.Filename);
+			var dir = Path.GetDirectoryName(imageAccessor.Filename);
 			// Every subfolder of the root's folder is searched.
-			var allFiles = ia.EnumerateFiles(dir, SearchOption.AllDirectories);
+			var allFiles = imageAccessor.EnumerateFiles(dir, SearchOption.AllDirectories);
 			if (allFiles == null || allFiles.Length == 0)
 				return;
 
 			// Only files with a .tif or .dcm extension, in any letter case, are candidates.
-			var allFilesWithTifExtension = allFiles.Where(file => file.EndsWith(".tif", StringComparison.OrdinalIgnoreCase) || file.EndsWith(".dcm", StringComparison.OrdinalIgnoreCase));
+			var candidateFiles = allFiles.Where(file => file.EndsWith(".tif", StringComparison.OrdinalIgnoreCase) || file.EndsWith(".dcm", StringComparison.OrdinalIgnoreCase));
 			var found = new List<string>();
 
-			foreach (var file in allFilesWithTifExtension)
+			foreach (var file in candidateFiles)
 			{
 				// Files that cannot be opened or parsed are skipped silently.
 				try
 				{
-					using (var stream = ia.OpenRead(file))
+					using (var stream = imageAccessor.OpenRead(file))
 					using (var reader = new BinaryReader(stream))
 					{
 						var dataItem = new DataItem(reader, true, -1);
 
-						var series2 = dataItem.FindElements(DataElement.ElementTag.SeriesInstanceUid).FirstOrDefault()?.GetString();
+						var fileSeries = dataItem.FindElements(DataElement.ElementTag.SeriesInstanceUid).FirstOrDefault()?.GetString();
 
 						// Series UIDs are compared ignoring case.
-						if (!String.IsNullOrEmpty(series2) && series2.Equals(series, StringComparison.OrdinalIgnoreCase))
+						if (!String.IsNullOrEmpty(fileSeries) && fileSeries.Equals(series, StringComparison.OrdinalIgnoreCase))
 							found.Add(file);
 					}
 				}
@@ -351,7 +350,7 @@ namespace Obsarix.Lib.Dicom
             if (found.Count > 0)
             {
 				// All matching files form a single directory.
-				Directories.Add(new DicomDirectory(ia, found));
+				Directories.Add(new DicomDirectory(imageAccessor, found));
             }
 		}
 	}

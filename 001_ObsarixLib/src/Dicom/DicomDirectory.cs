@@ -39,8 +39,7 @@ namespace Obsarix.Lib.Dicom
                     // matches the label type.
                     if ((imageType.Length >= 3 && imageType[2] == AppConstants.IMAGE_TYPE_VOLUME) || imageType.Length == 2)
                     {
-                        var file2 = new DicomLayer(this._imageAccessor, item, file);
-                        Layers.Add(file2);
+                        Layers.Add(new DicomLayer(this._imageAccessor, item, file));
                     }
                     else if(imageType.Any(a => a == AppConstants.IMAGE_TYPE_LABEL))
                     {

@@ -49,9 +49,9 @@ namespace Obsarix.Lib.Wsi.Leica
             this.MicrometresPerPixelX = this.Dataset.MicrometresPerPixelX;
             this.MicrometresPerPixelY = this.Dataset.MicrometresPerPixelY;
 
-            foreach (var layerPair in this.Dataset.ZOffsets.Select((index, offset) => new { offset, index }).OrderBy(pair => pair.index))
+            foreach (var layerPair in this.Dataset.ZOffsets.Select((zOffset, index) => new { index, zOffset }).OrderBy(pair => pair.zOffset))
             {
-                ImageLayer _imageLayer = new ImageLayer(layerPair.offset, _timeFrame, this.Width, this.Height);
+                ImageLayer _imageLayer = new ImageLayer(layerPair.index, _timeFrame, this.Width, this.Height);
                 _timeFrame.Layers.Add(_imageLayer);
 
                 if (this.Dataset.Channels.Count == 0)
@@ -103,9 +103,7 @@ namespace Obsarix.Lib.Wsi.Leica
 
         internal override async Task<Bitmap> ReadRegion(int timeframe, int layer, ChannelRenderOption[] channels, long x, long y, long w, long h, double scaleFactor)
         {
-            Bitmap _return = await this.Dataset.ReadRegion(channels, this.Dataset.ZOffsets[layer], x, y, w, h, scaleFactor);
-
-            return _return;
+            return await this.Dataset.ReadRegion(channels, this.Dataset.ZOffsets[layer], x, y, w, h, scaleFactor);
         }
 
         internal override byte[] GetDescription()
