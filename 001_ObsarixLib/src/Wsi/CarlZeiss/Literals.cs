@@ -9,13 +9,13 @@ namespace Obsarix.Lib.Wsi.CarlZeiss
     public static class Literals
     {
         public const string ImageInfo = "Contents";
-        public const string Contents = "Image";
-        public const string CoordinateXA1 = "Contents";
-        public const string Image = "Item(";
+        public const string ImageStorage = "Image";
+        public const string ContentsStream = "Contents";
+        public const string ItemPrefix = "Item(";
         public const string ItemSuffix = ")";
         public const string ScalingInfo = "Scaling";
         public const string Tags = "Tags";
-        public const string ZisFormat = "ZEISS_ZVI";
+        public const string ZviFormat = "ZEISS_ZVI";
         public const string HexFormat = "X8";
         public const string NoImages = "The ZVI file holds no images.";
         public const string UnexpectedHeaderValue = "Unexpected value in the ZVI header.";

@@ -55,7 +55,7 @@ namespace Obsarix.Lib.Wsi.CarlZeiss
         /// </summary>
         private static unsafe Bitmap Decode(Storage contents, ZviImage image)
         {
-            var stream = contents.OpenStorage(image.ItemName).OpenStream(Literals.CoordinateXA1);
+            var stream = contents.OpenStorage(image.ItemName).OpenStream(Literals.ContentsStream);
             stream.Seek(image.ImageDataOffset, SeekOrigin.Begin);
             var bytes = new byte[image.ImageDataLength];
             stream.ReadExactly(bytes, 0, bytes.Length);

@@ -29,7 +29,7 @@ namespace Obsarix.Lib.Wsi.CarlZeiss
         public ZviImage(Storage item)
         {
             this.ItemName = item.EntryInfo.Name;
-            var contents = item.OpenStream(Literals.CoordinateXA1);
+            var contents = item.OpenStream(Literals.ContentsStream);
             long position = 0;
             this.Width = contents.ReadTaggedInt32(ref position);
             this.Height = contents.ReadTaggedInt32(ref position);
@@ -46,7 +46,7 @@ namespace Obsarix.Lib.Wsi.CarlZeiss
 
             if (item.TryOpenStorage(Literals.Tags, out var tags))
             {
-                var tagStream = tags.OpenStream(Literals.CoordinateXA1);
+                var tagStream = tags.OpenStream(Literals.ContentsStream);
                 position = 0;
                 int count = tagStream.ReadTaggedInt32(ref position);
                 for (int i = 0; i < count; i++)

@@ -90,7 +90,7 @@ namespace Obsarix.Lib.Wsi.CarlZeiss
 			using (RootStorage cf = RootStorage.Open(s, StorageModeFlags.LeaveOpen))
 			{
 				// get the root storage for the file
-				Storage root = cf.OpenStorage(Literals.Contents);
+				Storage root = cf.OpenStorage(Literals.ImageStorage);
 
 				// create our output bitmap
 				Bitmap target = new Bitmap(actualWidth, actualHeight, PixelFormat.Format32bppPArgb);
@@ -170,8 +170,8 @@ namespace Obsarix.Lib.Wsi.CarlZeiss
 				ReadImageInfo(mainContent);
 
 				// read the contents storage
-				Storage contents = cf.OpenStorage(Literals.Contents);
-				CfbStream tagsContent = contents.OpenStream(Literals.CoordinateXA1);
+				Storage contents = cf.OpenStorage(Literals.ImageStorage);
+				CfbStream tagsContent = contents.OpenStream(Literals.ContentsStream);
 
 				long readLocation = 0;
 				tagsContent.ReadTaggedInt32(ref readLocation);
@@ -189,7 +189,7 @@ namespace Obsarix.Lib.Wsi.CarlZeiss
 
 				var result = new List<ZviImage>();
 				for (int i = 0; i < imageCount; i++)
-					result.Add(new ZviImage(contents.OpenStorage(Literals.Image + i + Literals.ItemSuffix)));
+					result.Add(new ZviImage(contents.OpenStorage(Literals.ItemPrefix + i + Literals.ItemSuffix)));
 
 				if (imageCount == 1)
 				{
@@ -210,7 +210,7 @@ namespace Obsarix.Lib.Wsi.CarlZeiss
 					this.BrightField = false;
 				}
 
-				this.FileFormat = Literals.ZisFormat;
+				this.FileFormat = Literals.ZviFormat;
 				this.Compression = result[0].Compression.ToString();
 				TimeFrames = new List<TimeFrame>();
 				foreach (var im in result)
@@ -245,7 +245,7 @@ namespace Obsarix.Lib.Wsi.CarlZeiss
 				}
 
 				Storage scStorage = contents.OpenStorage(Literals.ScalingInfo);
-				CfbStream scaleInfo = scStorage.OpenStream(Literals.CoordinateXA1);
+				CfbStream scaleInfo = scStorage.OpenStream(Literals.ContentsStream);
 				long offset = 0;
 				scaleInfo.ReadTaggedInt32(ref offset); // "ApplicationCount"  v_u32
 				scaleInfo.ReadString(ref offset); // "ApplicationId"  v_strz

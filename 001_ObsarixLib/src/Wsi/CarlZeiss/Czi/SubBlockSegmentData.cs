@@ -27,18 +27,18 @@ namespace Obsarix.Lib.Wsi.CarlZeiss.Czi
                                        "' as the first 16 bytes, found '" +
                                        HeaderId + "'");
 
-            var DataStart = br.BaseStream.Position;
+            var dataStart = br.BaseStream.Position;
             MetadataSize = br.ReadInt32();
             AttachmentSize = br.ReadInt32();
             DataSize = br.ReadInt64();
             DirectoryEntry = new SubBlockDirectorySegment.DirectoryEntryDV(br);
-            MetadataPosition = DataStart + Math.Max(256, br.BaseStream.Position - DataStart);
+            MetadataPosition = dataStart + Math.Max(256, br.BaseStream.Position - dataStart);
             DataPosition = MetadataPosition + MetadataSize;
             AttachmentPosition = MetadataPosition + MetadataSize + DataSize;
                 
-            var _metadata = GetMetadata(br);
+            var metadata = GetMetadata(br);
             
-            if (!string.IsNullOrEmpty(_metadata) && _metadata.IndexOf(AttachmentDirectory.XmlParentNode, StringComparison.InvariantCultureIgnoreCase) >= 0)
+            if (!string.IsNullOrEmpty(metadata) && metadata.IndexOf(AttachmentDirectory.XmlParentNode, StringComparison.InvariantCultureIgnoreCase) >= 0)
             {
                 br.BaseStream.Seek(AttachmentPosition, SeekOrigin.Begin);
                 AttachmentContainer = new AttachmentChunkContainer(br, AttachmentSize);
