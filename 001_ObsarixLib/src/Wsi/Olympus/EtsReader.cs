@@ -27,7 +27,7 @@ namespace Obsarix.Lib.Wsi.Olympus
         /// </summary>
         public const int EtsMagicNumber = 0x535445;
 
-        private int block0Dimension;
+        private int channelDimension;
         private List<ResLayer> resolutions;
 
         private int bitsPerPixel;
@@ -64,7 +64,7 @@ namespace Obsarix.Lib.Wsi.Olympus
 
         public EtsReader(StreamAccessor imageAccessor, string path, int channelDimension, bool hasZStacks, bool hasTimeFrames) : base (imageAccessor, path)
         {
-            this.block0Dimension = channelDimension;
+            this.channelDimension = channelDimension;
 
             this.hasZStacks = hasZStacks;
             this.hasTimeFrames = hasTimeFrames;
@@ -116,13 +116,13 @@ namespace Obsarix.Lib.Wsi.Olympus
         public override void SetChannelIndex(int index)
         {
             foreach (var resLayer in this.resolutions)
-                resLayer.Block0Index = index;
+                resLayer.ChannelIndex = index;
         }
 
         public override void IncreaseChannelIndex(int increment)
         {
             foreach (var resLayer in this.resolutions)
-                resLayer.Block0Index = resLayer.Block0Index + increment;
+                resLayer.ChannelIndex = resLayer.ChannelIndex + increment;
         }
 
         public override string GetCompression()
@@ -155,7 +155,7 @@ namespace Obsarix.Lib.Wsi.Olympus
                     var option = channelInfo.Item2;
 
                     var layer = this.resolutions
-                            .Where(l => l.BlockCIndex == timeFrameIndex && l.BlockZIndex == zStackIndex && l.Block0Index == channel.Index)
+                            .Where(l => l.BlockCIndex == timeFrameIndex && l.BlockZIndex == zStackIndex && l.ChannelIndex == channel.Index)
                             .OrderBy(l => Math.Abs(l.Coefficient - 1.0 / scale))
                             .FirstOrDefault();
 
@@ -182,12 +182,12 @@ namespace Obsarix.Lib.Wsi.Olympus
                         option.Clipping = null;
                     }
 
-                    using (var image1 = await ReadRegion(br, mask, bgColor, layer, x, y, regionWidth, regionHeight, destWidth, destHeight, displayLimits))
+                    using (var channelImage = await ReadRegion(br, mask, bgColor, layer, x, y, regionWidth, regionHeight, destWidth, destHeight, displayLimits))
                     {
                         if (channel.Brightfield)
-                            FasterBitmaps.Copy(image1, data, 0, 0);
+                            FasterBitmaps.Copy(channelImage, data, 0, 0);
                         else
-                            channel.Render(image1, data, option);
+                            channel.Render(channelImage, data, option);
                     }
                 }
             }
@@ -254,22 +254,22 @@ namespace Obsarix.Lib.Wsi.Olympus
 
                             int blockCIndex = 0;
                             int blockZIndex = 0;
-                            int block0Index = 0;
+                            int channelIndex = 0;
 
                             // Read t dims. and all the dimensions
                             for (int d = 0; d < dimNumber; d++)
                                 dimensions[d] = reader.ReadInt32();
 
-                            int ct = dimensions[0];
-                            int reg = dimensions[1];
+                            int column = dimensions[0];
+                            int row = dimensions[1];
 
-                            if (this.block0Dimension == -1)
+                            if (this.channelDimension == -1)
                             {
-                                // Single channel image, assuming block 0 index is 0
-                                block0Index = 0;
+                                // Single channel image, assuming channel index 0
+                                channelIndex = 0;
                             }
                             else
-                                block0Index = dimensions[this.block0Dimension + 2];
+                                channelIndex = dimensions[this.channelDimension + 2];
 
                             switch (dimensions.Length)
                             {
@@ -306,23 +306,23 @@ namespace Obsarix.Lib.Wsi.Olympus
                             reader.ReadUInt16(); // Param2
                             reader.ReadUInt16(); // Param3
 
-                            ResLayer resLayer = resolutions.Where(l => l.BlockCIndex == blockCIndex && l.Resolution == resolution && l.BlockZIndex == blockZIndex && l.Block0Index == block0Index).FirstOrDefault();
+                            ResLayer resLayer = resolutions.Where(l => l.BlockCIndex == blockCIndex && l.Resolution == resolution && l.BlockZIndex == blockZIndex && l.ChannelIndex == channelIndex).FirstOrDefault();
                             if (resLayer == null)
                             {
-                                resLayer = new ResLayer(resolution, tileWidth, tileHeight, Compression, ColorSpace, bitsPerPixel, blockCIndex, blockZIndex, block0Index, unsigned);
+                                resLayer = new ResLayer(resolution, tileWidth, tileHeight, Compression, ColorSpace, bitsPerPixel, blockCIndex, blockZIndex, channelIndex, unsigned);
                                 resolutions.Add(resLayer);
                             }
 
-                            if (ct >= 0 && reg >= 0)
+                            if (column >= 0 && row >= 0)
                             {
-                                resLayer.AddBlock(new Block0 { ContentX = ct, ContentY = reg, DataOffset = dataOffset, DataSize = dataSize });
+                                resLayer.AddBlock(new Block0 { ContentX = column, ContentY = row, DataOffset = dataOffset, DataSize = dataSize });
                             }
                         }
 
                         ResLayer resLayerZero = null;
                         resLayerZero = resolutions.Where(l => l.Resolution == 0).FirstOrDefault();
                         if (resLayerZero == null)
-                            throw new UnrecognizedFormatException(Path, Strings.ErsLayer0IsMissing);
+                            throw new UnrecognizedFormatException(Path, Strings.EtsLayer0IsMissing);
 
                         foreach (var resLayer in resolutions)
                             resLayer.CalculateLayerAttributes();
@@ -361,8 +361,8 @@ namespace Obsarix.Lib.Wsi.Olympus
             long width;
             long height;
 
-            int block1Width;
-            int block1Height;
+            int tileWidth;
+            int tileHeight;
 
             int blockCIndex;
             int blockZIndex;
@@ -374,17 +374,17 @@ namespace Obsarix.Lib.Wsi.Olympus
             /// </summary>
             public int Resolution { get; protected set; }
 
-            public int Block0Index { get; internal set; }
+            public int ChannelIndex { get; internal set; }
 
-            public ResLayer(int resolution, int block1Width, int block1Height, CompressionType compression, ColorSpaceType colorSpace, int bitsPerPixel, int blockCIndex, int blockZIndex, int block0Index, bool unsigned)
+            public ResLayer(int resolution, int tileWidth, int tileHeight, CompressionType compression, ColorSpaceType colorSpace, int bitsPerPixel, int blockCIndex, int blockZIndex, int channelIndex, bool unsigned)
             {
                 this.Resolution = resolution;
 
                 this.Width = -1;
                 this.Height = -1;
 
-                this.Block1Width = block1Width;
-                this.Block1Height = block1Height;
+                this.TileWidth = tileWidth;
+                this.TileHeight = tileHeight;
 
                 this.Block0s = new List<Block0>();
 
@@ -401,7 +401,7 @@ namespace Obsarix.Lib.Wsi.Olympus
                 this.BlockZIndex = blockZIndex;
                 this.BlockCIndex = blockCIndex;
 
-                this.Block0Index = block0Index;
+                this.ChannelIndex = channelIndex;
 
                 this.bitsPerPixel = bitsPerPixel;
 
@@ -456,19 +456,19 @@ namespace Obsarix.Lib.Wsi.Olympus
             /// <summary>
             /// TileWidth
             /// </summary>
-            public int Block1Width
+            public int TileWidth
             {
-                get { return block1Width; }
-                set { block1Width = value; }
+                get { return tileWidth; }
+                set { tileWidth = value; }
             }
 
             /// <summary>
             /// TileHeight
             /// </summary>
-            public int Block1Height
+            public int TileHeight
             {
-                get { return block1Height; }
-                set { block1Height = value; }
+                get { return tileHeight; }
+                set { tileHeight = value; }
             }
 
             public int BlockZIndex
@@ -514,8 +514,8 @@ namespace Obsarix.Lib.Wsi.Olympus
 
                 this.Block0s = null;
 
-                this.Width = BlockColumns * Block1Width;
-                this.Height = BlockRows * Block1Height;
+                this.Width = BlockColumns * TileWidth;
+                this.Height = BlockRows * TileHeight;
             }
 
             public async Task<Image> ReadBlock(BinaryReader reader, int blockX, int blockY, double[] displayLimits)
@@ -530,9 +530,9 @@ namespace Obsarix.Lib.Wsi.Olympus
                 {
                     var imageFile = new OpenJpegStreamSource(reader.BaseStream, CodecFormat.J2k, WsiColorSpace.Rgb, block.DataSize);
                     if (colorSpace == ColorSpaceType.Grayscale && bitsPerPixel == 16 && displayLimits != null)
-                        return ConvertImageRawToBitmap(imageFile.Decode(0, 0, this.Block1Width, this.Block1Height, 0, unsigned), displayLimits);
+                        return ConvertImageRawToBitmap(imageFile.Decode(0, 0, this.TileWidth, this.TileHeight, 0, unsigned), displayLimits);
 
-                    return imageFile.Decode(0, 0, this.Block1Width, this.Block1Height, 0);
+                    return imageFile.Decode(0, 0, this.TileWidth, this.TileHeight, 0);
                 }
                 else if (compression == CompressionType.LosslessJPEG)
                 {
@@ -560,7 +560,7 @@ namespace Obsarix.Lib.Wsi.Olympus
                     return ConvertImageRawToBitmap(dst, displayLimits);
                 }
 
-                Bitmap image = new Bitmap(Block1Width, Block1Height, PixelFormat.Format24bppRgb);
+                Bitmap image = new Bitmap(TileWidth, TileHeight, PixelFormat.Format24bppRgb);
                 BitmapData map = image.LockBits(new Rectangle(0, 0, image.Width, image.Height),
                                                   ImageLockMode.WriteOnly, image.PixelFormat);
 
@@ -573,17 +573,17 @@ namespace Obsarix.Lib.Wsi.Olympus
 
             private unsafe Bitmap ConvertImageRawToBitmap(ushort[] rawImage, double[] displayLimits)
             {
-                Bitmap image = new Bitmap(Block1Width, Block1Height, PixelFormat.Format32bppPArgb);
+                Bitmap image = new Bitmap(TileWidth, TileHeight, PixelFormat.Format32bppPArgb);
                 BitmapData map = image.LockBits(new Rectangle(0, 0, image.Width, image.Height),
                                                 ImageLockMode.ReadWrite, image.PixelFormat);
 
                 double ratio = displayLimits[1] - displayLimits[0];
                 byte* scan0 = (byte*)map.Scan0.ToPointer();
 
-                for (int imageY = 0; imageY < Block1Height; imageY++)
-                    for (int imageX = 0; imageX < Block1Width; imageX++)
+                for (int imageY = 0; imageY < TileHeight; imageY++)
+                    for (int imageX = 0; imageX < TileWidth; imageX++)
                     {
-                        int rawOffset = imageY * Block1Width + imageX;
+                        int rawOffset = imageY * TileWidth + imageX;
                         byte R = Convert.ToByte(Math.Min(255, Math.Max(0, (((double)rawImage[rawOffset]) - (double)displayLimits[0]) / ratio * 255)));
 
                         int offset = imageY * map.Stride + imageX * 4;
@@ -610,7 +610,7 @@ namespace Obsarix.Lib.Wsi.Olympus
                                             ImageLockMode.WriteOnly, image.PixelFormat);
 
             Rectangle regionRectangle = new Rectangle(regionX, regionY, regionWidth, regionHeight);
-            Rectangle rectangleBlock = new Rectangle(0, 0, resLayer.Block1Width, resLayer.Block1Height);
+            Rectangle rectangleBlock = new Rectangle(0, 0, resLayer.TileWidth, resLayer.TileHeight);
 
             for (int blockY = 0; blockY < resLayer.BlockRows; blockY++)
             {
@@ -634,10 +634,10 @@ namespace Obsarix.Lib.Wsi.Olympus
                         }
                     }
 
-                    rectangleBlock.X += resLayer.Block1Width;
+                    rectangleBlock.X += resLayer.TileWidth;
                 }
 
-                rectangleBlock.Y += resLayer.Block1Height;
+                rectangleBlock.Y += resLayer.TileHeight;
             }
 
             image.UnlockBits(map);

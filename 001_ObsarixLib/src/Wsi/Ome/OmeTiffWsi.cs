@@ -212,7 +212,7 @@ namespace Obsarix.Lib.Wsi.Ome
         /// <param name="idx">Index of the current Image subfile</param>
         private void assignIfdToDimensions(TiffDirectory directory, int idx, string uid)
         {
-            string dO = OmeMetadata.DimensionOrder.Replace("XY", string.Empty);
+            string dimensionOrder = OmeMetadata.DimensionOrder.Replace("XY", string.Empty);
             foreach (var tiffData in OmeMetadata.TiffDataList)
             {
                 if (!string.IsNullOrEmpty(tiffData.UUID) && tiffData.UUID != uid)
@@ -236,9 +236,9 @@ namespace Obsarix.Lib.Wsi.Ome
                 int stride = 1;
 
                 // Calculate the strides for time Z, C dimensions
-                for (int j = 0; j < dO.Length; j++)
+                for (int j = 0; j < dimensionOrder.Length; j++)
                 {
-                    char dim = dO[j];
+                    char dim = dimensionOrder[j];
                     switch (dim)
                     {
                         case 'C':
@@ -303,8 +303,8 @@ namespace Obsarix.Lib.Wsi.Ome
 
             if (pixelNode == null)
             {
-                string dO = doc.DocumentElement.SelectSingleNode("//ome:TiffData", manager)?.Attributes["IFD"]?.Value;
-                throw new WsiException("The file doesn't contain single image data. This is the first file of a multi-file OME-TIFF data structure. IFD = " + (!string.IsNullOrEmpty(dO) ? dO : string.Empty));
+                string ifd = doc.DocumentElement.SelectSingleNode("//ome:TiffData", manager)?.Attributes["IFD"]?.Value;
+                throw new WsiException("The file doesn't contain single image data. This is the first file of a multi-file OME-TIFF data structure. IFD = " + (!string.IsNullOrEmpty(ifd) ? ifd : string.Empty));
             }
 
             var tiffDataList = new List<OmeMetaClass.MultiFileOmeTiffStucture>();
