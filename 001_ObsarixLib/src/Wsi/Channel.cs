@@ -101,11 +101,11 @@ namespace Obsarix.Lib.Wsi
             // lightness scaled to 0..255.
             if (s == 0)
             {
-                r = System.Convert.ToByte(((double)l) * 255d);
-                g = System.Convert.ToByte(((double)l) * 255d);
-                b = System.Convert.ToByte(((double)l) * 255d);
+                r = System.Convert.ToByte(l * 255d);
+                g = System.Convert.ToByte(l * 255d);
+                b = System.Convert.ToByte(l * 255d);
 
-                return System.Drawing.Color.FromArgb((int)r, (int)g, (int)b);
+                return System.Drawing.Color.FromArgb(r, g, b);
             }
 
             double q = l < 0.5 ? l * (1 + s) : l + s - l * s;
@@ -158,7 +158,7 @@ namespace Obsarix.Lib.Wsi
             g = System.Convert.ToByte(T[1] * 255d);
             b = System.Convert.ToByte(T[2] * 255d);
 
-            return System.Drawing.Color.FromArgb((int)r, (int)g, (int)b);
+            return System.Drawing.Color.FromArgb(r, g, b);
         }
 
         public virtual void Render(Bitmap input, BitmapData output, ChannelRenderOption renderOptions)
@@ -196,13 +196,13 @@ namespace Obsarix.Lib.Wsi
 
             // A colour of -1 or opaque black means no override was given, so the channel's own
             // colour is used as the tint.
-            var _maskColor = (renderOptions.Color == -1) || (renderOptions.Color == System.Drawing.Color.Black.ToArgb()) ? Color : renderOptions.Color;
+            var maskColor = (renderOptions.Color == -1) || (renderOptions.Color == System.Drawing.Color.Black.ToArgb()) ? Color : renderOptions.Color;
 
             var pointer = (byte*)output.Scan0.ToPointer();
-            var maskA = ((_maskColor >> 24) & 0xff);   // A SRGBA
-            var maskR = ((_maskColor >> 16) & 0xff);   // R
-            var maskG = ((_maskColor >> 8) & 0xff);    // G
-            var maskB = ((_maskColor >> 0) & 0xff);    // B
+            var maskA = ((maskColor >> 24) & 0xff);   // A SRGBA
+            var maskR = ((maskColor >> 16) & 0xff);   // R
+            var maskG = ((maskColor >> 8) & 0xff);    // G
+            var maskB = ((maskColor >> 0) & 0xff);    // B
 
             var c = 0;
             var row = -1;
@@ -311,13 +311,13 @@ namespace Obsarix.Lib.Wsi
 
                     // Dividing by 256 keeps the index below 100, so a value of 255 lands in bin 99
                     // and a value of 3 in bin 1.
-                    result[System.Convert.ToInt32(Math.Floor(100 * ((double)pixelRed / 256d)))]++;
+                    result[System.Convert.ToInt32(Math.Floor(100 * (pixelRed / 256d)))]++;
                 }
             }
 
             for (var i = 0; i < result.Length; i++)
             {
-                result[i] = result[i] * 100d / (double)numPixels; // To percentage
+                result[i] = result[i] * 100d / numPixels; // To percentage
             }
 
             return result;

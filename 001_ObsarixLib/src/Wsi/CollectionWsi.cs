@@ -157,12 +157,12 @@ namespace Obsarix.Lib.Wsi
                     ImageLayer layer = new ImageLayer(l, timeFrame, Width, Height);
                     layer.LayerID = l;
                     timeFrame.Layers.Add(layer);
-                    foreach (var name in combinedChannels)
+                    foreach (var combined in combinedChannels)
                     {
                         var channel = new Channel()
                         {
-                            Name = name.Name,
-                            Color = name.Color
+                            Name = combined.Name,
+                            Color = combined.Color
                         };
 
                         layer.Channels.Add(channel);
@@ -322,7 +322,7 @@ namespace Obsarix.Lib.Wsi
             MicrometresPerPixelY = mpp_y;
 
             // Rounded up, so there are no more lines than rows: 5 sources in 2 rows give 3 a line.
-            int itemsPerRow = Convert.ToInt32(Math.Ceiling((double)Config.WholeSlideImageSources.Count() / (double)Config.CollectionRows));
+            int itemsPerRow = Convert.ToInt32(Math.Ceiling((double)Config.WholeSlideImageSources.Count() / Config.CollectionRows));
             itemsPerRow = Math.Max(1, itemsPerRow);
 
             long curX = 0;

@@ -71,10 +71,10 @@ namespace Obsarix.Lib.Wsi
             var useLookupTable = renderOptions.Color == -1 || renderOptions.Color == System.Drawing.Color.Black.ToArgb() || renderOptions.Color == this.Color;
 
             byte* o_ptr = (byte*)output.Scan0.ToPointer();
-            int i = 0;
+            int column = 0;
             // Starts at -1 because the first pixel (c = 0) advances the row to 0.
-            int x = -1;
-            int stepX = 1;
+            int row = -1;
+            int rowStep = 1;
             int offset = 0;
 
             byte* i_ptr = (byte*)input.Scan0.ToPointer();
@@ -85,13 +85,13 @@ namespace Obsarix.Lib.Wsi
             {
                 if (c % input.Width == 0)
                 {
-                    i = 0;
-                    x += stepX;
+                    column = 0;
+                    row += rowStep;
                 }
 
                 // Addresses 4 bytes per pixel in both buffers using the input stride, so the
                 // output must share that stride.
-                offset = x * input.Stride + i * 4;
+                offset = row * input.Stride + column * 4;
 
                 int color;
                 if (useLookupTable)
@@ -163,7 +163,7 @@ namespace Obsarix.Lib.Wsi
                 o_ptr[offset + 2] |= (byte)r;
                 o_ptr[offset + 3] |= (byte)alpha;
 
-                i++;
+                column++;
             }
         }
     }

@@ -160,9 +160,9 @@ namespace Obsarix.Lib.Wsi.MicrosoftWholeSlides
 
                 using (var fileStream = Accessor.OpenRead(tileFilenameAbsolute))
                 {
-                    var barcodeBuffer = new byte[1024];
-                    var barcodeRead = fileStream.Read(barcodeBuffer, 0, barcodeBuffer.Length);
-                    ms.Write(barcodeBuffer, 0, barcodeRead);
+                    var tileBytes = new byte[1024];
+                    var tileRead = fileStream.Read(tileBytes, 0, tileBytes.Length);
+                    ms.Write(tileBytes, 0, tileRead);
                 }
 
                 return ms.ToArray();

@@ -108,7 +108,7 @@ namespace Obsarix.Lib.Wsi.Sakura
             int scaledWidth, int scaledHeight, int layer)
         {
             var factor = (double)scaledWidth / width;
-            var m_downSampledX = Convert.ToInt32(x / DownSampleFactor);
+            var downSampledX = Convert.ToInt32(x / DownSampleFactor);
             var downSampledY = Convert.ToInt32(y / DownSampleFactor);
             Bitmap background = new Bitmap(scaledWidth, scaledHeight, PixelFormat.Format32bppArgb);
             BitmapData dataBackground = background.LockBits(
@@ -118,7 +118,7 @@ namespace Obsarix.Lib.Wsi.Sakura
 
             Imaging.FasterBitmaps.Clear(dataBackground, m_backgroundColor);
 
-            Rectangle regionInLevelSpace = new Rectangle(m_downSampledX, downSampledY, width, height);
+            Rectangle regionInLevelSpace = new Rectangle(downSampledX, downSampledY, width, height);
             Rectangle regionInTileSpace = new Rectangle(0, 0, TileSize, TileSize);
 
             var border = Convert.ToInt32(factor / 2);
@@ -145,7 +145,7 @@ namespace Obsarix.Lib.Wsi.Sakura
                         if (tile != null)
                         {
                             Imaging.FasterBitmaps.Copy(tile, dataBackground,
-                                Convert.ToInt32(Math.Ceiling((regionInTileSpace.X - m_downSampledX) * factor)),
+                                Convert.ToInt32(Math.Ceiling((regionInTileSpace.X - downSampledX) * factor)),
                                 Convert.ToInt32(Math.Ceiling((regionInTileSpace.Y - downSampledY) * factor)),
                                 outputX, outputY, false);
                         }
