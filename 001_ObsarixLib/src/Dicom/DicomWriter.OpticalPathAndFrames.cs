@@ -21,9 +21,9 @@ namespace Obsarix.Lib.Dicom
             using (var bwb = new BinaryWriter(buf))
             {
                 await G(bwb);
-                A(bwb, (UInt16)0x0028, (UInt16)0x2000);
+                WriteTag(bwb, (UInt16)0x0028, (UInt16)0x2000);
                 await A(bwb, new byte[] { 0x30, 0x30, 0, 0 });
-                A(bwb, (UInt16)0x0048, (UInt16)0x0106);
+                WriteTag(bwb, (UInt16)0x0048, (UInt16)0x0106);
                 await A(bwb, le.sl.Cf(), le.sl.JC());
                 await g(bwb);
 
@@ -33,14 +33,14 @@ namespace Obsarix.Lib.Dicom
 
                 var d = buf.ToArray();
 
-                A(bw, (UInt16)0x0048, (UInt16)0x0105);
+                WriteTag(bw, (UInt16)0x0048, (UInt16)0x0105);
                 // The outer length adds 8 for the item header that B writes before the item body.
                 await a(bw, (UInt32)(d.Length + 8));
                 B(bw, (UInt32)d.Length);
                 await bw.BaseStream.WriteAsync(d, 0, d.Length);
             }
 
-            A(bw, DataElement.ElementTag.NumberOfOpticalPaths);
+            WriteTag(bw, DataElement.ElementTag.NumberOfOpticalPaths);
             await b(bw, 1u);
         }
 
@@ -53,7 +53,7 @@ namespace Obsarix.Lib.Dicom
             using (var buf = new MemoryStream())
             using (var bwb = new BinaryWriter(buf))
             {
-                A(bwb, (UInt16)0x0048, (UInt16)0x0106);
+                WriteTag(bwb, (UInt16)0x0048, (UInt16)0x0106);
                 await A(bwb, le.sl.Cf(), le.sl.JC());
 
                 if (buf.Length % 2 == 1)
@@ -61,7 +61,7 @@ namespace Obsarix.Lib.Dicom
 
                 var d = buf.ToArray();
 
-                A(bw, (UInt16)0x0048, (UInt16)0x0207);
+                WriteTag(bw, (UInt16)0x0048, (UInt16)0x0207);
                 // buf.Length already includes any padding byte, so it equals d.Length here.
                 await a(bw, (UInt32)(buf.Length + 8));
                 B(bw, (UInt32)buf.Length);
@@ -119,7 +119,7 @@ namespace Obsarix.Lib.Dicom
                             await A(bwi, frameNumber);
                             // Positions in source pixels are converted to millimetres, and the
                             // matrix positions are 1-based in the scaled, exported image.
-                            await A(bwi, px * dsx.MicrometresPerPixelX / 1000d, py * dsx.MicrometresPerPixelY / 1000d, zOffset, Convert.ToInt32((px - x) * scale) + 1, Convert.ToInt32((py - y) * scale) + 1);
+                            await A(bwi, px * _slide.MicrometresPerPixelX / 1000d, py * _slide.MicrometresPerPixelY / 1000d, zOffset, Convert.ToInt32((px - x) * scale) + 1, Convert.ToInt32((py - y) * scale) + 1);
 
                             // Each item is preceded only by its length, so the items must be read
                             // in the same order as the frame numbers, row by row.
@@ -134,7 +134,7 @@ namespace Obsarix.Lib.Dicom
 
                 var d = buf.ToArray();
 
-                A(bw, (UInt16)0x5200, (UInt16)0x9230);
+                WriteTag(bw, (UInt16)0x5200, (UInt16)0x9230);
                 await a(bw, (UInt32)buf.Length);
                 await bw.BaseStream.WriteAsync(d, 0, d.Length);
             }
@@ -152,19 +152,19 @@ namespace Obsarix.Lib.Dicom
             var levelTileHeight = (y2 + (tileHeight - 1)) / tileHeight;
             var levelTiles = levelTileWidth * levelTileHeight;
 
-            A(bw, DataElement.ElementTag.VariablePixelData);
+            WriteTag(bw, DataElement.ElementTag.VariablePixelData);
             await bw.BaseStream.WriteAsync(Encoding.ASCII.GetBytes(le.sl.bT()), 0, 2);
             bw.Write((ushort)0x0000);
             // An all-ones length marks undefined-length encapsulated pixel data, which is ended by
             // the closing tag written after the loop.
             bw.Write(uint.MaxValue);
 
-            A(bw, DataElement.ElementTag.Item);
+            WriteTag(bw, DataElement.ElementTag.Item);
             // Reserve one 4-byte slot per tile now. The real offsets are only known after each
             // JPEG is written. For example, 3×2 tiles give a 24-byte table.
             bw.Write((uint)(levelTiles * 4));
-            var posDimOffTbL = bw.BaseStream.Position;
-            var tbL = new uint[levelTiles];
+            var offsetTablePosition = bw.BaseStream.Position;
+            var offsets = new uint[levelTiles];
             for (var i = 0; i < levelTiles; i++) bw.Write((uint)0);
 
             var renderer = new WsiRenderer() {
@@ -179,7 +179,7 @@ namespace Obsarix.Lib.Dicom
 
             // With no layer given, the first layer of the first time frame is used.
             if (layer == null)
-                layer = dsx.TimeFrames[0].Layers[0];
+                layer = _slide.TimeFrames[0].Layers[0];
 
             if (opts == null)
                 opts = Enumerable.Range(0, layer.Channels.Count).Select(i => new ChannelRenderOption(i) { View = ChannelView.Pseudo, Gamma = 1.8 }).ToArray();
@@ -209,17 +209,17 @@ namespace Obsarix.Lib.Dicom
                     var py = y + i * TileHeightScaled;
                     // Clip the region to the slide, so the renderer is never asked for pixels past
                     // its right or bottom border.
-                    var w = (px + TileWidthScaled <= dsx.Width) ? TileWidthScaled : Convert.ToInt32(dsx.Width - px);
-                    var h = (py + TileHeightScaled <= dsx.Height) ? TileHeightScaled : Convert.ToInt32(dsx.Height - py);
+                    var w = (px + TileWidthScaled <= _slide.Width) ? TileWidthScaled : Convert.ToInt32(_slide.Width - px);
+                    var h = (py + TileHeightScaled <= _slide.Height) ? TileHeightScaled : Convert.ToInt32(_slide.Height - py);
 
-                    using (var strm = await renderer.Render(dsx, layer, opts, px, py, w, h, scale, normalizePixels, names, borderColor, 0.0, false, false))
+                    using (var strm = await renderer.Render(_slide, layer, opts, px, py, w, h, scale, normalizePixels, names, borderColor, 0.0, false, false))
                     {
 
                         // Record the offset before the item tag is written, because offsets point
                         // at item starts, counted from the first tile's item tag after the table.
                         // This cast throws once the pixel data passes 4 GiB.
-                        tbL[TileIndex] = Convert.ToUInt32(bw.BaseStream.Position - posDimOffTbL - levelTiles * 4);
-                        A(bw, DataElement.ElementTag.Item);
+                        offsets[TileIndex] = Convert.ToUInt32(bw.BaseStream.Position - offsetTablePosition - levelTiles * 4);
+                        WriteTag(bw, DataElement.ElementTag.Item);
 
                         // Edge tiles are clipped to the slide bounds and render smaller than a
                         // full tile, so they are passed through A with the full tile size. This
@@ -254,9 +254,9 @@ namespace Obsarix.Lib.Dicom
             // is the distance from the first tile's item tag to that tile's item tag. The stream
             // must be seekable, and the stream position is left at the end of
             // the table, not at the end of the data.
-            bw.BaseStream.Seek(posDimOffTbL, SeekOrigin.Begin);
+            bw.BaseStream.Seek(offsetTablePosition, SeekOrigin.Begin);
             for (var i = 0; i < levelTiles; i++)
-                bw.Write((uint)tbL[i]);
+                bw.Write((uint)offsets[i]);
 
         }
     }

@@ -11,14 +11,14 @@ namespace Obsarix.Lib.Dicom
     {
         private async Task WriteFileMetaInformation(BinaryWriter writer, string sopInstanceUid)
         {
-            Write(writer, DataElement.ElementTag.FileMetaInformationVersion);
+            WriteTag(writer, DataElement.ElementTag.FileMetaInformationVersion);
             // The version is written as the two bytes 0 and 1.
             await Write(writer, new byte[] { 0, 1});
         }
 
         private async Task WriteTransferSyntax(BinaryWriter group)
         {
-            Write(group, (ushort)0x0002, (ushort)0x0010);
+            WriteTag(group, (ushort)0x0002, (ushort)0x0010);
             await WriteUid(group, le.sl.CB());
         }
 
@@ -35,13 +35,13 @@ namespace Obsarix.Lib.Dicom
             using (var stream = new MemoryStream())
             using (var item = new BinaryWriter(stream))
             {
-                Write(item, (ushort)0x0040, (ushort)0x0551);
+                WriteTag(item, (ushort)0x0040, (ushort)0x0551);
                 await Write(item, le.sl.JT(), le.sl.JA());
-                Write(item, (ushort)0x0040, (ushort)0x0554);
+                WriteTag(item, (ushort)0x0040, (ushort)0x0554);
                 await WriteUid(item, GenerateUid());
-                Write(item, (ushort)0x0040, (ushort)0x0562);
+                WriteTag(item, (ushort)0x0040, (ushort)0x0562);
                 await Write(item, 0u);
-                Write(item, (ushort)0x0040, (ushort)0x0610);
+                WriteTag(item, (ushort)0x0040, (ushort)0x0610);
                 await Write(item, 0u);
 
                 // Pads the buffered item to an even byte count, so the length written below is
@@ -52,7 +52,7 @@ namespace Obsarix.Lib.Dicom
                 // The item is built in memory first so its byte length is known before the header
                 // that precedes it is written.
                 byte[] data = stream.ToArray();
-                Write(writer, (ushort)0x0040, (ushort)0x0560);
+                WriteTag(writer, (ushort)0x0040, (ushort)0x0560);
                 await Write(writer, uint.MaxValue);
                 WriteUint(writer, (uint)stream.Length);
                 await writer.BaseStream.WriteAsync(data, 0, data.Length);
@@ -65,16 +65,16 @@ namespace Obsarix.Lib.Dicom
             using (var stream = new MemoryStream())
             using (var item = new BinaryWriter(stream))
             {
-                Write(item, (ushort)0x0040, (ushort)0x072A);
+                WriteTag(item, (ushort)0x0040, (ushort)0x072A);
                 await Write(item, le.sl.Ew(), le.sl.Jh());
-                Write(item, (ushort)0x0040, (ushort)0x073A);
+                WriteTag(item, (ushort)0x0040, (ushort)0x073A);
                 await Write(item, le.sl.Ew(), le.sl.Jh());
 
                 if (stream.Length % 2 == 1)
                     item.Write((byte)0);
 
                 byte[] data = stream.ToArray();
-                Write(writer, (ushort)0x0048, (ushort)0x0008);
+                WriteTag(writer, (ushort)0x0048, (ushort)0x0008);
                 await Write(writer, uint.MaxValue);
                 WriteUint(writer, (uint)stream.Length);
                 await writer.BaseStream.WriteAsync(data, 0, data.Length);
@@ -87,14 +87,14 @@ namespace Obsarix.Lib.Dicom
             using (var stream = new MemoryStream())
             using (var item = new BinaryWriter(stream))
             {
-                Write(item, (ushort)0x0008, (ushort)0x9007);
+                WriteTag(item, (ushort)0x0008, (ushort)0x9007);
                 await Write(item, string.Concat(le.sl.JK(), useFirstFrameType ? le.sl.ir() : le.sl.CE(), le.sl.Jk()), le.sl.Jf());
 
                 if (stream.Length % 2 == 1)
                     item.Write((byte)0);
 
                 byte[] data = stream.ToArray();
-                Write(writer, (ushort)0x0040, (ushort)0x0710);
+                WriteTag(writer, (ushort)0x0040, (ushort)0x0710);
                 // The value written here is the buffered item length plus 8. For example, a
                 // 20-byte item gives 28.
                 await Write(writer, (uint)(stream.Length + 8));

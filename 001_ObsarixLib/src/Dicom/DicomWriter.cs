@@ -20,95 +20,95 @@ namespace Obsarix.Lib.Dicom {
 			// One frame per tile, so the frame count is the full tile grid.
 			int frames = tilesAcross * tilesDown;
 
-			A(bw, (ushort)0x0028, (ushort)0x0002);
+			WriteTag(bw, (ushort)0x0028, (ushort)0x0002);
 			await A(bw, (ushort)3);
-			A(bw, (ushort)0x0028, (ushort)0x0004);
+			WriteTag(bw, (ushort)0x0028, (ushort)0x0004);
 			await A(bw, le.sl.JF(), le.sl.Jf());
-			A(bw, (ushort)0x0028, (ushort)0x0006);
+			WriteTag(bw, (ushort)0x0028, (ushort)0x0006);
 			await A(bw, (ushort)0);
-			A(bw, (ushort)0x0028, (ushort)0x0008);
+			WriteTag(bw, (ushort)0x0028, (ushort)0x0008);
 			await A(bw, frames.ToString(), le.sl.JG());
-			A(bw, (ushort)0x0028, (ushort)0x0010);
+			WriteTag(bw, (ushort)0x0028, (ushort)0x0010);
 			// Each frame's Rows and Columns are the tile size, not the image size. The ushort cast
 			// truncates anything above 65535.
 			await A(bw, (ushort)tileHeight);
-			A(bw, (ushort)0x0028, (ushort)0x0011);
+			WriteTag(bw, (ushort)0x0028, (ushort)0x0011);
 			await A(bw, (ushort)tileWidth);
-			A(bw, (ushort)0x0028, (ushort)0x0100);
+			WriteTag(bw, (ushort)0x0028, (ushort)0x0100);
 			await A(bw, (ushort)8);
-			A(bw, (ushort)0x0028, (ushort)0x0101);
+			WriteTag(bw, (ushort)0x0028, (ushort)0x0101);
 			await A(bw, (ushort)8);
 			// High Bit must equal Bits Stored minus one (8 - 1 = 7).
-			A(bw, (ushort)0x0028, (ushort)0x0102);
+			WriteTag(bw, (ushort)0x0028, (ushort)0x0102);
 			await A(bw, (ushort)7);
-			A(bw, (ushort)0x0028, (ushort)0x0103);
+			WriteTag(bw, (ushort)0x0028, (ushort)0x0103);
 			await A(bw, (ushort)0);
-			A(bw, (ushort)0x0028, (ushort)0x0301);
+			WriteTag(bw, (ushort)0x0028, (ushort)0x0301);
 			await A(bw, le.sl.Jg(), le.sl.Jf());
-			A(bw, (ushort)0x0028, (ushort)0x2110);
+			WriteTag(bw, (ushort)0x0028, (ushort)0x2110);
 			await A(bw, le.sl.JH(), le.sl.Jf());
-			A(bw, (ushort)0x0028, (ushort)0x2112);
+			WriteTag(bw, (ushort)0x0028, (ushort)0x2112);
 			await A(bw, le.sl.GM(), le.sl.Jh());
-			A(bw, (ushort)0x0028, (ushort)0x2114);
+			WriteTag(bw, (ushort)0x0028, (ushort)0x2114);
 			await A(bw, le.sl.JI(), le.sl.Jf());
 
-			A(bw, (ushort)0x0040, (ushort)0x0512);
+			WriteTag(bw, (ushort)0x0040, (ushort)0x0512);
 			await A(bw, le.sl.Ji(), le.sl.JA());
-			A(bw, (ushort)0x0040, (ushort)0x0513);
+			WriteTag(bw, (ushort)0x0040, (ushort)0x0513);
 			await a(bw, 0u);
-			A(bw, (ushort)0x0040, (ushort)0x0518);
+			WriteTag(bw, (ushort)0x0040, (ushort)0x0518);
 			await a(bw, 0u);
-			A(bw, (ushort)0x0040, (ushort)0x0555);
+			WriteTag(bw, (ushort)0x0040, (ushort)0x0555);
 			await a(bw, 0u);
 
 			await e(bw);
-			A(bw, (ushort)0x0048, (ushort)0x0001);
+			WriteTag(bw, (ushort)0x0048, (ushort)0x0001);
 			// Imaged volume is in millimetres: 40000 columns × 0.25 µm ÷ 1000 = 10 mm.
-			await A(bw, Convert.ToSingle(columns * dsx.MicrometresPerPixelX / 1000.0));
-			A(bw, (ushort)0x0048, (ushort)0x0002);
-			await A(bw, Convert.ToSingle(rows * dsx.MicrometresPerPixelY / 1000.0));
-			A(bw, (ushort)0x0048, (ushort)0x0003);
+			await A(bw, Convert.ToSingle(columns * _slide.MicrometresPerPixelX / 1000.0));
+			WriteTag(bw, (ushort)0x0048, (ushort)0x0002);
+			await A(bw, Convert.ToSingle(rows * _slide.MicrometresPerPixelY / 1000.0));
+			WriteTag(bw, (ushort)0x0048, (ushort)0x0003);
 			await A(bw, 0.0001f);
 			// The total matrix is the whole scaled image that the tiles cover, not one frame.
-			A(bw, DataElement.ElementTag.TotalPixelMatrixColumns);
+			WriteTag(bw, DataElement.ElementTag.TotalPixelMatrixColumns);
 			await b(bw, (uint)columns);
-			A(bw, DataElement.ElementTag.TotalPixelMatrixRows);
+			WriteTag(bw, DataElement.ElementTag.TotalPixelMatrixRows);
 			await b(bw, (uint)rows);
 
 			await E(bw);
-			A(bw, (ushort)0x0048, (ushort)0x0010);
+			WriteTag(bw, (ushort)0x0048, (ushort)0x0010);
 			await A(bw, le.sl.Jg(), le.sl.Jf());
-			A(bw, (ushort)0x0048, (ushort)0x0011);
+			WriteTag(bw, (ushort)0x0048, (ushort)0x0011);
 			await A(bw, le.sl.JJ(), le.sl.Jf());
-			A(bw, (ushort)0x0048, (ushort)0x0012);
+			WriteTag(bw, (ushort)0x0048, (ushort)0x0012);
 			await A(bw, le.sl.Jg(), le.sl.Jf());
-			A(bw, (ushort)0x0048, (ushort)0x0102);
+			WriteTag(bw, (ushort)0x0048, (ushort)0x0102);
 			await A(bw, le.sl.Jj(), le.sl.Jh());
 
 			await f(bw);
 		}
 
 		private async Task WriteImageType(BinaryWriter bw, bool derived) {
-			A(bw, DataElement.ElementTag.ImageType);
+			WriteTag(bw, DataElement.ElementTag.ImageType);
 
 			await A(bw, le.sl.JK() + (derived ? le.sl.ir() : le.sl.CE()) + le.sl.Jk(), le.sl.Jf());
 		}
 
 		private async Task WriteImplementationClassUid(BinaryWriter bw) {
-			A(bw, (ushort)0x0002, (ushort)0x0012);
+			WriteTag(bw, (ushort)0x0002, (ushort)0x0012);
 			await b(bw, le.sl.JL());
 		}
 
 		private async Task WriteImplementationVersionName(BinaryWriter bw) {
-			A(bw, (ushort)0x0002, (ushort)0x0013);
+			WriteTag(bw, (ushort)0x0002, (ushort)0x0013);
 			await A(bw, le.sl.Jl(), le.sl.JC());
 		}
 
 		private async Task WriteInstanceCreation(BinaryWriter bw, DateTime creation) {
 			// Creation date and time are written from the same value so the two always agree.
-			A(bw, (ushort)0x0008, (ushort)0x0012);
+			WriteTag(bw, (ushort)0x0008, (ushort)0x0012);
 			await a(bw, creation);
-			A(bw, (ushort)0x0008, (ushort)0x0013);
+			WriteTag(bw, (ushort)0x0008, (ushort)0x0013);
 			await B(bw, creation);
 		}
 	}
