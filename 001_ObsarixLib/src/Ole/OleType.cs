@@ -3,7 +3,7 @@ using System;
 namespace Obsarix.Lib.Ole
 {
     /// <summary>
-    /// This enumeration is defined in the ObjStream Specification.
+    /// The property types of the OLE property set format ([MS-OLEPS]).
     /// </summary>
     public enum OleType
     {

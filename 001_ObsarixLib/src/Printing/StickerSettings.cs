@@ -1,4 +1,4 @@
-namespace Printing
+namespace Obsarix.Lib.Printing
 {
     /// <summary>
     /// Mutable value type: a copy made by assignment, parameter passing or a property getter is

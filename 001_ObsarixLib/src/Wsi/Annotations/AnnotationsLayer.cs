@@ -40,12 +40,12 @@ namespace Obsarix.Lib.Wsi.Annotations
             Aperio
         };
 
-        readonly private AnnotationsLayerType laterType;
+        readonly private AnnotationsLayerType layerType;
 
         /// <summary>
         /// Gets the annotations layer's type
         /// </summary>
-        public virtual AnnotationsLayerType LayerType => laterType;
+        public virtual AnnotationsLayerType LayerType => layerType;
 
         /// <summary>
         /// Exports shapes

@@ -85,12 +85,12 @@ namespace Obsarix.Lib.Wsi.Annotations.Visiopharm
 
         /// <summary>
         /// Section header of 69 bytes: the name as ASCII in a zero-filled 64-byte field, one zero
-        /// byte, then v2 as a 4-byte int. Names longer than 64 bytes throw.
+        /// byte, then the count as a 4-byte int. Names longer than 64 bytes throw.
         /// </summary>
-        private void writePaddedString(BinaryWriter b, string v, int v2)
+        private void writePaddedString(BinaryWriter b, string name, int count)
         {
             byte[] bytes = new byte[64];
-            byte[] stringBytes = Encoding.ASCII.GetBytes(v);
+            byte[] stringBytes = Encoding.ASCII.GetBytes(name);
             if (stringBytes.Length > 64)
             {
                 throw new Exception(LookupTableLoader.StringAt879());
@@ -98,7 +98,7 @@ namespace Obsarix.Lib.Wsi.Annotations.Visiopharm
             Buffer.BlockCopy(stringBytes, 0, bytes, 0, stringBytes.Length);
             b.Write(bytes);
             b.Write((byte)0);
-            b.Write(v2);
+            b.Write(count);
         }
 
         /// <summary>
