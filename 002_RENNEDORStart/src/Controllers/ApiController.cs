@@ -45,14 +45,14 @@ namespace RENNEDOR.Start.Controllers
 		/// <param name="appConfiguration"></param>
 		/// <param name="cache"></param>
 		/// <param name="rdRepository"></param>
-		/// <param name="sh"></param>
-		public ApiController(IOptionsMonitor<AppConfiguration> appConfiguration, IMemoryCache cache, RootDirectoriesRepository rdRepository, SlideHelper sh)
+		/// <param name="slideHelper"></param>
+		public ApiController(IOptionsMonitor<AppConfiguration> appConfiguration, IMemoryCache cache, RootDirectoriesRepository rdRepository, SlideHelper slideHelper)
 		{
 			this.appConfiguration = appConfiguration.CurrentValue;
 			this.wsiCache = cache;
 			this.rdRepository = rdRepository;
 
-			this.slideHelper = sh;
+			this.slideHelper = slideHelper;
 		}
 
 		/// <summary>

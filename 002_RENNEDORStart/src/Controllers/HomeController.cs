@@ -26,12 +26,12 @@ namespace RENNEDOR.Start.Controllers
         private readonly TransferQueue uploadQueue;
         private readonly ICorsPolicyAccessor corsPolicyAccessor;
 
-        public HomeController(IWritableOptions<AppConfiguration> options, RootDirectoriesRepository rdRepository, TransferQueue queue, SlideHelper sh, ICorsPolicyAccessor corsPolicyAccessor)
+        public HomeController(IWritableOptions<AppConfiguration> options, RootDirectoriesRepository rdRepository, TransferQueue queue, SlideHelper slideHelper, ICorsPolicyAccessor corsPolicyAccessor)
         {
             appConfiguration = options;
             this.rdRepository = rdRepository;
             this.uploadQueue = queue;
-            this.slideHelper = sh;
+            this.slideHelper = slideHelper;
             this.corsPolicyAccessor = corsPolicyAccessor;
         }
 

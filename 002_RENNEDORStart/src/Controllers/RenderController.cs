@@ -26,12 +26,12 @@ namespace RENNEDOR.Start.Controllers
         readonly AppConfiguration appConfiguration;
         readonly SlideHelper slideHelper;
 
-        public RenderController(IOptionsMonitor<AppConfiguration> appConfiguration, SlideHelper sh)
+        public RenderController(IOptionsMonitor<AppConfiguration> appConfiguration, SlideHelper slideHelper)
         {
             // The configuration is read once per controller instance, which means once per
             // request, so a configuration change applies to the next request.
             this.appConfiguration = appConfiguration.CurrentValue;
-            this.slideHelper = sh;
+            this.slideHelper = slideHelper;
         }
 
         [ActionName("tile")]

@@ -15,10 +15,10 @@ namespace RENNEDOR.Start.Hubs
         private readonly SlideHelper slideHelper;
         private readonly RootDirectoriesRepository rdRepo;
 
-        public TransferHub(TransferQueue queue, RootDirectoriesRepository rdRepository, SlideHelper sh)
+        public TransferHub(TransferQueue queue, RootDirectoriesRepository rdRepository, SlideHelper slideHelper)
         {
             this.queue = queue;
-            this.slideHelper = sh;
+            this.slideHelper = slideHelper;
             this.rdRepo = rdRepository;
         }
 

@@ -13,9 +13,9 @@ namespace RENNEDOR.Start.Models.RennedorCore
         private readonly SlideHelper slideHelper;
         private CancellationTokenSource cancellationTokenSource;
 
-        public TransferJob(SlideHelper sh, RennedorCoreClient client, string virtualPath, string uploadPath, string downloadPath)
+        public TransferJob(SlideHelper slideHelper, RennedorCoreClient client, string virtualPath, string uploadPath, string downloadPath)
         {
-            this.slideHelper = sh;
+            this.slideHelper = slideHelper;
             this.Client = client;
             this.VirtualPath = virtualPath;
             this.UploadPath = uploadPath;
@@ -25,8 +25,8 @@ namespace RENNEDOR.Start.Models.RennedorCore
             this.Id = Guid.NewGuid().ToString();
             this.TotalSizeBytes = 0;
         }
-        public TransferJob(SlideHelper sh, RennedorCoreClient client, string virtualPath, string uploadPath, string downloadPath, IProgress<int> progress)
-            : this(sh, client, virtualPath, uploadPath, downloadPath)
+        public TransferJob(SlideHelper slideHelper, RennedorCoreClient client, string virtualPath, string uploadPath, string downloadPath, IProgress<int> progress)
+            : this(slideHelper, client, virtualPath, uploadPath, downloadPath)
         {
             this.Progress = progress;
         }

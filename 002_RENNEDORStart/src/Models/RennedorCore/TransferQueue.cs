@@ -17,12 +17,12 @@ namespace RENNEDOR.Start.Models.RennedorCore
         private readonly SlideHelper slideHelper;
         private TransferJob currentJob;
 
-        public TransferQueue(IHubContext<TransferHub> uploadHub, SlideHelper sh)
+        public TransferQueue(IHubContext<TransferHub> uploadHub, SlideHelper slideHelper)
         {
             this.tasks = new List<TransferJob>();
             this.failedTasks = new List<FaultedTask>();
             this.uploadHub = uploadHub;
-            this.slideHelper = sh;
+            this.slideHelper = slideHelper;
         }
 
         public void Push(TransferJob job)
