@@ -1,10 +1,10 @@
 using Dropbox.Api;
 using Dropbox.Api.Files;
+using Obsarix.Lib.IO;
 using Obsarix.Lib.IO.Dropbox;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ObsarixLib = Obsarix.Lib;
 
 namespace RENNEDOR.Start.Models.RootDirectories
 {
@@ -21,7 +21,7 @@ namespace RENNEDOR.Start.Models.RootDirectories
         /// Each call builds a new accessor for one file. The path it uses is the virtual path with
         /// the alias prefix removed.
         /// </summary>
-        public override ObsarixLib.IO.IWsiAccessor GetAccessor(string virtualPath, string cachePath)
+        public override IWsiAccessor GetAccessor(string virtualPath, string cachePath)
         {
             string absolutePath = ToAbsolutePath(virtualPath);
             var accessor = new DropboxAccessor(AccessToken, string.Empty, chunkSize, cachePath)
@@ -43,9 +43,7 @@ namespace RENNEDOR.Start.Models.RootDirectories
             var list = dbx.Files.ListFolderAsync(absolutePath, includeDeleted: false, includeMediaInfo: false).GetAwaiter().GetResult();
 
             // Returns lower-cased paths, so callers see the store's paths in lower case.
-            var files = list.Entries.Where(e => e.IsFolder).Select(i => i.PathLower);
-
-            return files;
+            return list.Entries.Where(e => e.IsFolder).Select(i => i.PathLower);
         }
 
         public override IEnumerable<string> GetFiles(string virtualPath, SearchScope scope)

@@ -53,8 +53,7 @@ namespace RENNEDOR.Start.Models.RootDirectories
 
         public override IEnumerable<string> GetFiles(string virtualPath, SearchScope scope)
         {
-            string absolutePath = virtualPath;
-            absolutePath = ToAbsolutePath(virtualPath);
+            string absolutePath = ToAbsolutePath(virtualPath);
 
             switch (scope)
             {
@@ -88,9 +87,9 @@ namespace RENNEDOR.Start.Models.RootDirectories
                                     (info.Attributes & (FileAttributes.Hidden | FileAttributes.System)) == 0).Select(info => info.FullName);
             directories = WholeSlideImage.FilterDirectories(directories, allFiles);
 
-            var acc = new FileSystemAccessor(string.Empty){ Filename = absolutePath };
+            var accessor = new FileSystemAccessor(string.Empty){ Filename = absolutePath };
 
-            List<string> filesInCurrentDirectory = WholeSlideImage.FilterFiles(allFiles, acc);
+            List<string> filesInCurrentDirectory = WholeSlideImage.FilterFiles(allFiles, accessor);
             foreach (var filename in filesInCurrentDirectory)
                 yield return filename;
 

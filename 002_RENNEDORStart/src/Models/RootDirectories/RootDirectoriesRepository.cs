@@ -118,7 +118,7 @@ namespace RENNEDOR.Start.Models.RootDirectories
                     // Results are turned into virtual paths with '/' separators and sorted
                     // ordinally.
                     return allDirs.
-                            Select(d => d = rd.ToVirtualPath(d).Replace(System.IO.Path.DirectorySeparatorChar, '/')).
+                            Select(d => rd.ToVirtualPath(d).Replace(System.IO.Path.DirectorySeparatorChar, '/')).
                             OrderBy(d => d).
                             ToArray();
                 }
@@ -143,7 +143,7 @@ namespace RENNEDOR.Start.Models.RootDirectories
                     files = WholeSlideImage.FilterFiles(files, GetAccessor(virtualPath));
 
                     return files.
-                            Select(f => f = rd.ToVirtualPath(f).Replace(System.IO.Path.DirectorySeparatorChar, '/')).
+                            Select(f => rd.ToVirtualPath(f).Replace(System.IO.Path.DirectorySeparatorChar, '/')).
                             OrderBy(s => s).
                             ToArray();
                 }
