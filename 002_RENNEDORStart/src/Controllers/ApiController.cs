@@ -532,17 +532,15 @@ namespace RENNEDOR.Start.Controllers
 			{
 				try
 				{
-					var i = ImageInfo(pathOrUid);
-					result.Add(i);
+					result.Add(ImageInfo(pathOrUid));
 				}
 				catch (Exception e)
 				{
-					var i2 = new ImageInfo()
+					result.Add(new ImageInfo()
 					{
 						Filename = pathOrUid,
 						ErrorMessage = e.Message
-					};
-					result.Add(i2);
+					});
 				}
 			}
 
@@ -594,8 +592,6 @@ namespace RENNEDOR.Start.Controllers
 		[ProducesResponseType(typeof(ApiError), 400)]
 		public IActionResult EnumerateAllFilesForSlide(string pathOrUid)
 		{
-			var uid = string.Empty;
-
 			try
 			{
 				if (AllowHeaderCORS(Request))
@@ -827,7 +823,7 @@ namespace RENNEDOR.Start.Controllers
 
 		private ImageInfo ImageInfo(string path)
 		{
-			var baseUrl = Request.Scheme.ToString() + "://" + Request.Host.ToUriComponent().ToString();
+			var baseUrl = Request.Scheme + "://" + Request.Host.ToUriComponent();
 			if (!baseUrl.EndsWith("/"))
 			{
 				baseUrl += "/";
@@ -928,18 +924,17 @@ namespace RENNEDOR.Start.Controllers
 		{
 			var host = "connectivity-check.example";
 
-			var result = false;
-			using var p = new Ping();
+			using var ping = new Ping();
 
 			try
 			{
-				var reply = p.Send(host, 3000);
+				var reply = ping.Send(host, 3000);
 				if (reply.Status == IPStatus.Success)
 				{ return true; }
 			}
 			catch { }
 
-			return result;
+			return false;
 		}
 	}
 }

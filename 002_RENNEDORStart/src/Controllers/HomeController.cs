@@ -152,7 +152,7 @@ namespace RENNEDOR.Start.Controllers
             // If delimiter is "http(s)://" -> add both http://www.Domain and https://www.Domain
             else
             {
-                int countAdded = 0;
+                int countExisting = 0;
                 List<string> domains = new List<string>();
                 domains.Add("http://" + domain);
                 domains.Add("https://" + domain);
@@ -161,7 +161,7 @@ namespace RENNEDOR.Start.Controllers
                 {
                     if (hosts.Contains(d))
                     {
-                        countAdded++;
+                        countExisting++;
                     }
                     else
                     {
@@ -172,7 +172,7 @@ namespace RENNEDOR.Start.Controllers
                         }
                     }
                 }
-                if (countAdded == 2)
+                if (countExisting == 2)
                 {
                     result = new ResultViewModel { Message = "Domain already exists!", Success = false };
                     return Json(result);
@@ -266,7 +266,7 @@ namespace RENNEDOR.Start.Controllers
             {
                 string localDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
-                var appDataDir = Path.Combine(localDir, "RENNEDOR.start.data"); /// hosts file in .data folder
+                var appDataDir = Path.Combine(localDir, "RENNEDOR.start.data"); // hosts file in .data folder
                 using (var file = new StreamReader(Path.Combine(appDataDir, "hosts.txt")))
                 {
                     string host;
@@ -286,7 +286,7 @@ namespace RENNEDOR.Start.Controllers
             try
             {
                 string localDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                var appDataDir = Path.Combine(localDir, "RENNEDOR.start.data"); /// hosts file in .data folder
+                var appDataDir = Path.Combine(localDir, "RENNEDOR.start.data"); // hosts file in .data folder
                 using (var file = new StreamWriter(Path.Combine(appDataDir, "hosts.txt"), true))
                 {
                     file.WriteLine(host);
@@ -306,7 +306,7 @@ namespace RENNEDOR.Start.Controllers
             try
             {
                 string localDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                var appDataDir = Path.Combine(localDir, "RENNEDOR.start.data"); /// hosts file in .data folder
+                var appDataDir = Path.Combine(localDir, "RENNEDOR.start.data"); // hosts file in .data folder
                 List<string> hosts = new List<String>();
                 using (var file = new StreamReader(Path.Combine(appDataDir, "hosts.txt")))
                 {

@@ -85,7 +85,7 @@ namespace RENNEDOR.Start.Controllers
             {
                 // The stream is rewound before it is returned, because the response is copied from
                 // its current position.
-                ms?.Seek(0, System.IO.SeekOrigin.Begin);
+                ms.Seek(0, System.IO.SeekOrigin.Begin);
                 return File(ms, renderHelper.EncodingMime);
             }
             else
@@ -311,9 +311,9 @@ namespace RENNEDOR.Start.Controllers
             // Gamma null.
             if ((channelClipping == null) || (channelClipping.Length == 0))
             {
-                return channels.Select((i, index) => new ChannelRenderOption
+                return channels.Select((channel, index) => new ChannelRenderOption
                 {
-                    Index = i,
+                    Index = channel,
                     Color = (colors?.Length > 0) ? colors[index] : -1,
                     Gamma = (gammas?.Length > 0) ? gammas[index] : null
                 }).ToArray();
