@@ -12,8 +12,7 @@ namespace RENNEDOR.Start.Models
             if (place == -1)
                 return source;
 
-            string result = source.Remove(place, find.Length).Insert(place, replace);
-            return result;
+            return source.Remove(place, find.Length).Insert(place, replace);
         }
     }
 }

@@ -20,12 +20,10 @@ namespace RENNEDOR.Start.Models.RennedorCore
         public static async Task<MyObsarixAuthenticateResponse> Authenticate(string accessToken)
         {
             using var wc = new WebClient();
-            string getRennedorUrl = MyObsarixUrl + "api/user/authenticate/";
+            string authenticateUrl = MyObsarixUrl + "api/user/authenticate/";
             // Network and HTTP errors surface as WebException from this await.
-            var responseJson = await wc.DownloadStringTaskAsync(getRennedorUrl + "?accessToken=" + accessToken + "&caller=" + Caller);
-            var response = JsonConvert.DeserializeObject<MyObsarixAuthenticateResponse>(responseJson);
-
-            return response;
+            var responseJson = await wc.DownloadStringTaskAsync(authenticateUrl + "?accessToken=" + accessToken + "&caller=" + Caller);
+            return JsonConvert.DeserializeObject<MyObsarixAuthenticateResponse>(responseJson);
         }
 
         /// <summary>

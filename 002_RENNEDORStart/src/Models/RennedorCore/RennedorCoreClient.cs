@@ -108,8 +108,7 @@ namespace RENNEDOR.Start.Models.RennedorCore
                 {
                     var json = JsonConvert.SerializeObject(uploadModel);
                     var result = await client.UploadStringTaskAsync(new Uri(ServerUrl + "transfer/Upload"), "POST", json);
-                    var uploadResult = JsonConvert.DeserializeObject<UploadResponse>(result);
-                    return uploadResult;
+                    return JsonConvert.DeserializeObject<UploadResponse>(result);
                 }
                 catch (Exception)
                 {
@@ -140,7 +139,7 @@ namespace RENNEDOR.Start.Models.RennedorCore
             };
             httpProgressHandler.InnerHandler = handler;
 
-            var uploadToS3 = !string.IsNullOrEmpty(uploadUrl);
+            var directUpload = !string.IsNullOrEmpty(uploadUrl);
 
             using (var client = new HttpClient(httpProgressHandler))
             {
@@ -163,7 +162,7 @@ namespace RENNEDOR.Start.Models.RennedorCore
                         content.Add(streamContent, "file", WebUtility.UrlEncode(relativePath.Split('/').Last()));
 
                         HttpResponseMessage resp;
-                        if (uploadToS3)
+                        if (directUpload)
                         {
                             if (uploadType.HasValue && uploadType == UploadResponse.UploadTypeEnum.Azure)
                             {
@@ -249,8 +248,7 @@ namespace RENNEDOR.Start.Models.RennedorCore
                 client.QueryString.Add("pathOrUid", path);
                 client.Encoding = System.Text.Encoding.UTF8;
                 var stringResults = await client.DownloadStringTaskAsync(serviceUrl);
-                var result = ParseJson<FileInfo[]>(stringResults);
-                return result;
+                return ParseJson<FileInfo[]>(stringResults);
             }
         }
         #endregion public methods
@@ -280,9 +278,7 @@ namespace RENNEDOR.Start.Models.RennedorCore
                 client.QueryString.Add("caller", caller);
                 client.Encoding = System.Text.Encoding.UTF8;
                 string stringResults = client.DownloadString(serviceUrl);
-                var jsonResults = ParseJson<AuthenticateResponse>(stringResults);
-
-                return jsonResults;
+                return ParseJson<AuthenticateResponse>(stringResults);
             }
         }
 

@@ -67,7 +67,7 @@ namespace RENNEDOR.Start.Models.RennedorCore
             var files = await this.Client.GetFilenames(this.DownloadPath);
             foreach (var f in files)
             {
-                f.Path = f.Path = f.Path.Replace(slidePath, string.Empty);
+                f.Path = f.Path.Replace(slidePath, string.Empty);
             }
             this.TotalSizeBytes = files.Sum(x => x.Size);
 
@@ -106,8 +106,7 @@ namespace RENNEDOR.Start.Models.RennedorCore
             }
 
             this.ProgressPercent = 0;
-            var wsiAndAccessor = slideHelper.FetchWsiAndAccessor(VirtualPath);
-            var wsi = wsiAndAccessor.Item1;
+            var (wsi, _) = slideHelper.FetchWsiAndAccessor(VirtualPath);
             var allFiles = slideHelper.GetAllFilesForSlide(VirtualPath);
             // main file's folder for the slide group
             int lastSlash = VirtualPath.LastIndexOf("/") + 1;
@@ -130,8 +129,8 @@ namespace RENNEDOR.Start.Models.RennedorCore
             var uploadHeader = await this.Client.UploadHeader(header);
 
             Action<HttpProgressEventArgs> uploadProgressWrapper = e => {
-                var bytarr = uploaded + e.BytesTransferred;
-                var perc = (100L * bytarr) / totalSize;
+                var transferred = uploaded + e.BytesTransferred;
+                var perc = (100L * transferred) / totalSize;
                 var newProg = Convert.ToInt32(perc);
                 if (newProg != lastProg)
                 {
