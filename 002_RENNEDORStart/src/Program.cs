@@ -49,7 +49,7 @@ namespace RENNEDOR.Start
                                 )
                             )
                             .Enrich.WithProperty("OS", RuntimeInformation.OSDescription)
-                            .Enrich.WithProperty("Version", $"2.1.0.{Properties.Resources.CurrentCommit.Trim('\n')}");
+                            .Enrich.WithProperty("Version", VersionInfo.VersionFull);
                     }
                     catch { }
                 })
