@@ -1,8 +1,8 @@
 using Obsarix.Lib.IO;
+using Obsarix.Lib.Imaging;
 using Obsarix.Lib.Imaging.JpegLossless;
 using Obsarix.Lib.Imaging.OpenJpeg;
 using CodecFormat = Obsarix.Lib.Imaging.OpenJpeg.Interop.CodecFormat;
-using Obsarix.Lib.Imaging;
 
 using System;
 using System.Collections.Generic;
